@@ -1,0 +1,18 @@
+namespace RenlaVia.Device
+{
+    /// <summary>
+    /// 16-bit Bluetooth SIG descriptor UUIDs; ushort holds each short UUID exactly.
+    /// </summary>
+    public enum GattNativeDescriptorUuid : ushort
+    {
+        CharacteristicExtendedProperties = 0x2900,
+        CharacteristicUserDescription = 0x2901,
+        ClientCharacteristicConfiguration = 0x2902,
+        ServerCharacteristicConfiguration = 0x2903,
+        CharacteristicPresentationFormat = 0x2904,
+        CharacteristicAggregateFormat = 0x2905,
+        ValidRange = 0x2906,
+        ExternalReportReference = 0x2907,
+        ReportReference = 0x2908
+    }
+}
