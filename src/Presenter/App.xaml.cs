@@ -1378,33 +1378,34 @@ namespace Presenter
 
             {/* mouse click menu */
                 {
-                    System.Windows.Forms.MenuItem exitItem = new System.Windows.Forms.MenuItem(StaticMethods.GetResource("TrayExit"));
+                    System.Windows.Forms.ToolStripMenuItem exitItem = new System.Windows.Forms.ToolStripMenuItem(StaticMethods.GetResource("TrayExit"));
                     exitItem.Click += new System.EventHandler(this.TrayMenuExitClick);
 
-                    System.Windows.Forms.MenuItem openItem = new System.Windows.Forms.MenuItem(StaticMethods.GetResource("TrayOpen"));
+                    System.Windows.Forms.ToolStripMenuItem openItem = new System.Windows.Forms.ToolStripMenuItem(StaticMethods.GetResource("TrayOpen"));
                     openItem.Click += new System.EventHandler(this.TrayMenuOpenClick);
 
-                    System.Windows.Forms.MenuItem menuOthers = new System.Windows.Forms.MenuItem(StaticMethods.GetResource("MenuOthers"));
-                    System.Windows.Forms.MenuItem OnlineStore = new System.Windows.Forms.MenuItem(StaticMethods.GetResource("TrayOnlineStore"));
+                    System.Windows.Forms.ToolStripMenuItem menuOthers = new System.Windows.Forms.ToolStripMenuItem(StaticMethods.GetResource("MenuOthers"));
+                    System.Windows.Forms.ToolStripMenuItem OnlineStore = new System.Windows.Forms.ToolStripMenuItem(StaticMethods.GetResource("TrayOnlineStore"));
 
-                    System.Windows.Forms.MenuItem tmall = new System.Windows.Forms.MenuItem(StaticMethods.GetResource("TrayOnlineStore_Tmall"));
+                    System.Windows.Forms.ToolStripMenuItem tmall = new System.Windows.Forms.ToolStripMenuItem(StaticMethods.GetResource("TrayOnlineStore_Tmall"));
                     tmall.Click += new EventHandler(TrayMenuOpenTmall);
 
-                    System.Windows.Forms.MenuItem jd = new System.Windows.Forms.MenuItem(StaticMethods.GetResource("TrayOnlineStore_JD"));
+                    System.Windows.Forms.ToolStripMenuItem jd = new System.Windows.Forms.ToolStripMenuItem(StaticMethods.GetResource("TrayOnlineStore_JD"));
                     jd.Click += new EventHandler(TrayMenuOpenJD);
 
-                    OnlineStore.MenuItems.Add(tmall);
-                    OnlineStore.MenuItems.Add(jd);
+                    OnlineStore.DropDownItems.Add(tmall);
+                    OnlineStore.DropDownItems.Add(jd);
 
-                    System.Windows.Forms.MenuItem deleteProgramItem = new System.Windows.Forms.MenuItem(RenlaVia.Utils.StaticMethods.GetResource("DeleteProgram"));
+                    System.Windows.Forms.ToolStripMenuItem deleteProgramItem = new System.Windows.Forms.ToolStripMenuItem(RenlaVia.Utils.StaticMethods.GetResource("DeleteProgram"));
                     deleteProgramItem.Click += new System.EventHandler(this.DeleteProgramClick);
 
-                    menuOthers.MenuItems.Add(OnlineStore);
-                    menuOthers.MenuItems.Add(deleteProgramItem);
+                    menuOthers.DropDownItems.Add(OnlineStore);
+                    menuOthers.DropDownItems.Add(deleteProgramItem);
 
-                    System.Windows.Forms.MenuItem[] childen = { openItem, menuOthers, exitItem };
+                    System.Windows.Forms.ToolStripItem[] childen = { openItem, menuOthers, exitItem };
 
-                    notifyIcon.ContextMenu = new System.Windows.Forms.ContextMenu(childen);
+                    notifyIcon.ContextMenuStrip = new System.Windows.Forms.ContextMenuStrip();
+                    notifyIcon.ContextMenuStrip.Items.AddRange(childen);
                 }
             }
         }

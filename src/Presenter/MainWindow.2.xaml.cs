@@ -322,7 +322,7 @@ namespace Presenter
             // Brightness factor is 0.5 plus one tenth of the value. Value 0 gives 0.5, 5 gives 1.0
             // and 10 gives 1.5 times the red.
             var factor = 0.5 + (value / 10.0);
-            Color inner = ColorUtils.ModifyBrightness(Colors.Red, factor);
+            Color inner = RenlaVia.Model.ColorConvert.AdjustBrightness(Colors.Red, factor);
             opticalLaserNaturalInnerPath.Stroke = new SolidColorBrush(inner);
         }
         #endregion

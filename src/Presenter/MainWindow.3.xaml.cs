@@ -426,7 +426,7 @@ namespace Presenter
                     if (combobox.IsEnabled)
                     {
                         byte index = 0;
-                        HotKeyEvent ev = new HotKeyEvent((byte)HotKeyName.HotKeyNone);
+                        HotKeyEvent ev = new HotKeyEvent(HotKeyEvent.None);
                         if (ComboxGetBindKey(combobox.Name, ref index, ref ev))
                         {
                             ComboxInitialItems(ref combobox, index, ev);
@@ -502,22 +502,22 @@ namespace Presenter
                 switch(match.Groups["event"].Value)
                 {
                     case "Down":
-                        ev = new HotKeyEvent((byte)HotKeyEventType.KeyEventDown);
+                        ev = new HotKeyEvent(HotKeyEvent.DOWN);
                         break;
                     case "Up":
-                        ev = new HotKeyEvent((byte)HotKeyEventType.KeyEventUp);
+                        ev = new HotKeyEvent(HotKeyEvent.UP);
                         break;
                     case "Click":
-                        ev = new HotKeyEvent((byte)HotKeyEventType.KeyEventClick);
+                        ev = new HotKeyEvent(HotKeyEvent.CLICK);
                         break;
                     case "DClick":
-                        ev = new HotKeyEvent((byte)HotKeyEventType.KeyEventDoubleClick);
+                        ev = new HotKeyEvent(HotKeyEvent.DOUBLE_CLICK);
                         break;
                     case "Press":
-                        ev = new HotKeyEvent((byte)HotKeyEventType.KeyEventLongPress);
+                        ev = new HotKeyEvent(HotKeyEvent.PRESS);
                         break;
                     case "LPress":
-                        ev = new HotKeyEvent((byte)HotKeyEventType.KeyEventLongLongPress);
+                        ev = new HotKeyEvent(HotKeyEvent.LONG_PRESS);
                         break;
                     default:
                         Trace.WriteLine(string.Format("无法确定事件({0})名称", name));
@@ -539,7 +539,7 @@ namespace Presenter
             }
 
             byte index = 0;
-            HotKeyEvent ev = new HotKeyEvent((byte)HotKeyName.HotKeyNone);
+            HotKeyEvent ev = new HotKeyEvent(HotKeyEvent.None);
             if (ComboxGetBindKey(box.Name, ref index, ref ev) == false)
             {
                 return;

@@ -2,12 +2,8 @@ using RenlaVia.Device;
 using RenlaVia.Model;
 using RenlaVia.Utils;
 using CSCore;
-using CSCore.Codecs;
-using CSCore.Codecs.WAV;
 using CSCore.SoundIn;
 using CSCore.SoundOut;
-using CSCore.Streams.Effects;
-using CSCore.Win32;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -648,7 +644,7 @@ namespace Presenter
             // (true) or remote (false).
             bool enableOTA = true;
             bool allowPIDSame = true;
-            JLUpdateClick(true, enableOTA, allowPIDSame);
+            JLUpdateClick(true, enableOTA, allowPIDSame, "", "");
         }
 
         private void buttonRemoteFirmwareUpdaterClick(object sender, RoutedEventArgs e)
@@ -659,7 +655,7 @@ namespace Presenter
                 return;
             bool enableOTA = true;
             bool allowPIDSame = true;
-            JLUpdateClick(false, enableOTA, allowPIDSame);
+            JLUpdateClick(false, enableOTA, allowPIDSame, "", "");
         }
 
         private void UpdateEvent(object sender, Updater.UpdaterEventArgs e)

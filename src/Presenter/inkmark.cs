@@ -16,6 +16,7 @@ using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using Utils = RenlaVia.Utils;
 using Model = RenlaVia.Model;
 using Device = RenlaVia.Device;
+using EditMode = RenlaVia.Model.EditMode;
 
 namespace Presenter
 {

@@ -95,12 +95,12 @@ namespace Presenter
             if (chip.Length == 0)
             {
                 bool dongle = arg.Dongle;
-                DeviceHid.GetJlChip(dongle ? HidDeviceType.Dongle : HidDeviceType.Presenter);
+                DeviceHid.GetJlChip(dongle ? HidDeviceType.Dongle : HidDeviceType.Remote);
                 int retry = 50;
                 while (retry-- > 0)
                 {
                     Thread.Sleep(200);
-                    chip = DeviceHid.ReadJlChip(dongle ? HidDeviceType.Dongle : HidDeviceType.Presenter);
+                    chip = DeviceHid.ReadJlChip(dongle ? HidDeviceType.Dongle : HidDeviceType.Remote);
                     if (chip.Length > 0) break;
                 }
                 if (chip.Length == 0)
@@ -252,9 +252,9 @@ namespace Presenter
             // starts on that drive.
             if (diskName.Length == 0)
             {
-                DeviceHid.GetJlPid(arg.Dongle ? HidDeviceType.Dongle : HidDeviceType.Presenter);
+                DeviceHid.GetJlPid(arg.Dongle ? HidDeviceType.Dongle : HidDeviceType.Remote);
                 Thread.Sleep(100);
-                DeviceHid.GetJlVid(arg.Dongle ? HidDeviceType.Dongle : HidDeviceType.Presenter);
+                DeviceHid.GetJlVid(arg.Dongle ? HidDeviceType.Dongle : HidDeviceType.Remote);
                 // Allows 15 polls at 200 ms, about 3 s, for the device's PID and VID to match the
                 // file.
                 int retry = 15;
@@ -262,9 +262,9 @@ namespace Presenter
                 while (retry-- > 0)
                 {
                     Thread.Sleep(200);
-                    if (DeviceHid.ReadJlPid(arg.Dongle ? HidDeviceType.Dongle : HidDeviceType.Presenter) == sysFilePidString)
+                    if (DeviceHid.ReadJlPid(arg.Dongle ? HidDeviceType.Dongle : HidDeviceType.Remote) == sysFilePidString)
                     {
-                        if (DeviceHid.ReadJlVid(arg.Dongle ? HidDeviceType.Dongle : HidDeviceType.Presenter) == sysFileVidString)
+                        if (DeviceHid.ReadJlVid(arg.Dongle ? HidDeviceType.Dongle : HidDeviceType.Remote) == sysFileVidString)
                         {
                             pidvidMatch = true;
                             break;
@@ -292,7 +292,7 @@ namespace Presenter
                 }
 
 
-                DeviceHid.SetUpdateMode(arg.Dongle ? HidDeviceType.Dongle : HidDeviceType.Presenter);
+                DeviceHid.SetUpdateMode(arg.Dongle ? HidDeviceType.Dongle : HidDeviceType.Remote);
                 // Allows up to 15 checks at 1 s for the removable drive count to change.
                 retry = 15;
                 bool diskChanged = false;
@@ -497,17 +497,17 @@ namespace Presenter
             String diskName = arg.Drive;
             if (diskName.Length == 0)
             {
-                DeviceHid.GetJlPid(arg.Dongle ? HidDeviceType.Dongle : HidDeviceType.Presenter);
+                DeviceHid.GetJlPid(arg.Dongle ? HidDeviceType.Dongle : HidDeviceType.Remote);
                 Thread.Sleep(100);
-                DeviceHid.GetJlVid(arg.Dongle ? HidDeviceType.Dongle : HidDeviceType.Presenter);
+                DeviceHid.GetJlVid(arg.Dongle ? HidDeviceType.Dongle : HidDeviceType.Remote);
                 int retry = 50;
                 bool pidvidMatch = false;
                 while (retry-- > 0)
                 {
                     Thread.Sleep(200);
-                    if (DeviceHid.ReadJlPid(arg.Dongle ? HidDeviceType.Dongle : HidDeviceType.Presenter) == sysFilePidString)
+                    if (DeviceHid.ReadJlPid(arg.Dongle ? HidDeviceType.Dongle : HidDeviceType.Remote) == sysFilePidString)
                     {
-                        if (DeviceHid.ReadJlVid(arg.Dongle ? HidDeviceType.Dongle : HidDeviceType.Presenter) == sysFileVidString)
+                        if (DeviceHid.ReadJlVid(arg.Dongle ? HidDeviceType.Dongle : HidDeviceType.Remote) == sysFileVidString)
                         {
                             pidvidMatch = true;
                             break;
@@ -533,7 +533,7 @@ namespace Presenter
                 }
 
 
-                DeviceHid.SetUpdateMode(arg.Dongle ? HidDeviceType.Dongle : HidDeviceType.Presenter);
+                DeviceHid.SetUpdateMode(arg.Dongle ? HidDeviceType.Dongle : HidDeviceType.Remote);
                 retry = 10;
                 bool diskChanged = false;
                 while (retry-- > 0)

@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using RenlaVia.Device;
-using RenlaVia.LocalDB;
 using RenlaVia.Utils;
 using EditMode = RenlaVia.Model.EditMode;
 using RefreshArg = RenlaVia.Model.RefreshArg;

@@ -5,6 +5,13 @@ using System.Windows.Media;
 
 namespace Presenter.Controls
 {
+    public enum SeatMode
+    {
+        Ready,
+        Called,
+        Disable,
+    }
+
     /// <summary>
     /// Button for one seat in roll call. Its colours, enabled state and caption follow Mode.
     /// </summary>

@@ -3,6 +3,16 @@ using System.Windows.Controls;
 
 namespace Presenter.Controls
 {
+    public enum UpdateMode
+    {
+        Ready,
+        Checking,
+        Downloading,
+        Confirm,
+        Lastest,
+        Updating,
+    }
+
     /// <summary>
     /// Button whose text and enabled state follow the update workflow.
     /// </summary>

@@ -2,6 +2,14 @@ using System;
 using System.Runtime.Serialization;
 
 namespace Presenter.Updater {
+    enum UpdaterEvent {
+        Ready,
+        Confirm,
+        Downloading,
+        Lastest,
+        UpdateInfo,
+    }
+
     /// <summary>
     /// JSON contract for an update check; property names are the wire keys, and DataMember includes
     /// internal members.

@@ -4,6 +4,19 @@ using System.Windows.Controls;
 using System.Windows.Media;
 
 namespace Presenter.Windows {
+    internal enum MSG_ICON_TYPE {
+        MSG_ICON_OK,
+        MSG_ICON_ERROR,
+        MSG_ICON_WARNING,
+        MSG_ICON_INFO,
+    }
+
+    internal enum MSGBOX_BTN {
+        MSG_BTN_OK,
+        MSG_BTN_OKCANCEL,
+        MSG_BTN_YESNO,
+    }
+
     public partial class MsgWnd : Window {
         /// <summary>
         /// Window to centre over; when null, OnLoaded centres over the application's main window

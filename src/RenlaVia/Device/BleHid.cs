@@ -1283,11 +1283,11 @@ namespace RenlaVia.Device
 
         private void InitAlarm()
         {
-            if (LocalConfig.GetTimerEnable())
+            if (LocalConfig.GetTimerEnable(true))
             {
-                uint secs = (uint)LocalConfig.GetTimerDuration();
-                uint remind = (uint)LocalConfig.GetTimerRemind();
-                ulong start = LocalConfig.GetTimerStart();
+                uint secs = (uint)LocalConfig.GetTimerDuration(UInt32.MaxValue);
+                uint remind = (uint)LocalConfig.GetTimerRemind(UInt32.MaxValue);
+                ulong start = LocalConfig.GetTimerStart(UInt32.MaxValue);
 
                 ulong current = StaticMethods.GetTimeStamp();
                 byte handle = LocalConfig.GetTimerHandle();

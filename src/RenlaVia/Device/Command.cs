@@ -362,9 +362,9 @@ namespace RenlaVia.Device
         /// <returns></returns>
         internal bool SendCommand(HidDeviceType device, byte cmd, byte[] data)
         {
-            // Only the ALIPRESENTER device gets the bare command code. Every other device type has
+            // Only the dongle gets the bare command code. Every other device type has
             // the high bit set, so a device checking that bit can tell the two targets apart.
-            if (device != HidDeviceType.ALIPRESENTER)
+            if (device != HidDeviceType.Dongle)
             {
                 // Example: CMD_STATUS 0x0c becomes 0x8c. Command codes must stay below 0x80, or
                 // this bit would clash with the code itself.

@@ -1,8 +1,6 @@
 using RenlaVia.Hook;
-using RenlaVia.Log;
 using RenlaVia.Model;
 using RenlaVia.Model.HotKey;
-using RenlaVia.View;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

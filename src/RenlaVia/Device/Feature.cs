@@ -142,13 +142,13 @@ namespace RenlaVia.Device
                 case (byte)FeatureAppVersion.Base:
                     verinfo = "(基础版)";
                     break;
-                case (byte)FeatureAppVersion.Advanced:
+                case (byte)FeatureAppVersion.Advance:
                     verinfo = "(进阶版)";
                     break;
-                case (byte)FeatureAppVersion.Premiun:
+                case (byte)FeatureAppVersion.Premium:
                     verinfo = "(高级版)";
                     break;
-                case (byte)FeatureAppVersion.Pro:
+                case (byte)FeatureAppVersion.Professional:
                     verinfo = "(专业版)";
                     break;
                 default:

@@ -17,6 +17,10 @@ namespace RenlaVia.Device
         /// </summary>
         Remote,
         Ring,
+        /// <summary>
+        /// No device sends this type.
+        /// </summary>
+        Default = 0xFE,
         NotDongle = 0xFF
     }
     internal enum Mode

@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using System.Windows;
-using UsbLibrary;
 using RenlaVia.Utils;
 using System.Runtime.InteropServices;
 
 using RenlaVia.Model;
 using RenlaVia.Model.HotKey;
 using System.Text;
-using RenlaVia.Device.Report.Out;
 using RenlaVia.Device.Spot;
 
 namespace RenlaVia.Device

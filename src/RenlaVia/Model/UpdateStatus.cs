@@ -24,6 +24,23 @@ namespace RenlaVia.Model
         internal const byte UPDATE_STATUS_USB_ERROR = 251;  //USB传输错误
         internal const byte UPDATE_STATUS_WAIT_TIMEOUT = 250;  //等待超时
 
+        /// <summary>
+        /// States of the raw HID update as the update thread polls them; Init is no code a device
+        /// reports.
+        /// </summary>
+        internal enum enumCode : byte
+        {
+            UpdateStatusCodeInit = 0x80,
+            UpdateStatusCodeReady = UPDATE_STATUS_ERASE_DONE,
+            UpdateStatusCodeUpdateData = UPDATE_STATUS_WRITE_WAIT,
+            UpdateStatusCodeDone = UPDATE_STATUS_WRITE_OK,
+            UpdateStatusCodeTimeout = UPDATE_STATUS_WAIT_TIMEOUT,
+            UpdateStatusCodeDataCommError = UPDATE_STATUS_USB_ERROR,
+            UpdateStatusCodeExit = UPDATE_STATUS_OUT_SYNC,
+        }
+
+        internal static readonly UpdateStatus Unknown = new UpdateStatus((byte)enumCode.UpdateStatusCodeInit);
+
         internal UpdateStatus(byte code)
         {
             Code = code;

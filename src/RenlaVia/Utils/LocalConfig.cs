@@ -1246,4 +1246,32 @@ namespace RenlaVia.Utils
             return Settings.SerialPorts;
         }
     }
+
+    /// <summary>
+    /// Pen of the screen annotation, as LocalConfig.AnnotationMode stores it.
+    /// </summary>
+    internal enum AnnotationMode : uint
+    {
+        ANNOTATION_WATERCOLOUR_PEN = 0,
+        ANNOTATION_HIGHLIGHTER = 1,
+    }
+
+    /// <summary>
+    /// Pen of the whiteboard, as LocalConfig.WhiteboardMode stores it.
+    /// </summary>
+    internal enum WhiteboardPenMode : uint
+    {
+        WHITEBOARD_WATERCOLOUR_PEN = 0,
+        WHITEBOARD_HIGHLIGHTER = 1,
+    }
+
+    /// <summary>
+    /// Background of the whiteboard, as LocalConfig.WhiteboardBackground stores it.
+    /// </summary>
+    internal enum WhiteboardMode : uint
+    {
+        WHITEBOARD_GREEN = 0,
+        WHITEBOARD_WHITE = 1,
+        WHITEBOARD_BLACK = 2,
+    }
 }
