@@ -384,6 +384,10 @@ namespace Presenter
 
         void HookKeyDown(object sender, KeyboardHook.HookEventArgs e)
         {
+            // A key the simulated device takes goes no further.
+            e.Handled = DeviceHid.EvalKeyDown(e.Key, e.Control);
+            if (e.Handled)
+                return;
             //监测一个健被按下 
             if (mode == Mode.Scene)
             {
@@ -415,8 +419,12 @@ namespace Presenter
             winInk?.QrCodeClose();
         }
 
+        MouseHook.POINT lastMousePoint;
+
         void HookMouseMove(MouseHook.MSLLHOOKSTRUCT mouseStruct)
         {
+            DeviceHid.EvalSpotMove(mouseStruct.pt.x - lastMousePoint.x, mouseStruct.pt.y - lastMousePoint.y);
+            lastMousePoint = mouseStruct.pt;
         }
 
         void SaveTopMostApp()

@@ -86,9 +86,9 @@ namespace RenlaVia.Device
 
         private static void RunAsync(Action action)
         {
-            // BeginInvoke on a delegate queues the action on the thread pool and returns at once;
-            // exceptions inside the action are not observed.
-            new Action(() => { action.Invoke(); }).BeginInvoke(null, null);
+            // The action is queued on the thread pool and this returns at once; exceptions inside
+            // the action are not observed.
+            Task.Run(action);
         }
 
         private void BleCoreCharacteristicAdded(GattDeviceService service, GattCharacteristic characteristic)

@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
@@ -63,6 +64,7 @@ namespace RenlaVia.Device
             // 创建线程：查找并监控 USB 设备连接情况
             var usbEnumThread = new Thread(TaskUsbDeviceEnumerate);
             usbEnumThread.Start();
+            CreateEvalDevice();
 
             // 只有能在win10下才能加载该库
             if (!OsVersion.IsSupportBLE())
@@ -862,9 +864,8 @@ namespace RenlaVia.Device
 
         public static void RunAsync(Action action)
         {
-            // Delegate BeginInvoke runs the action on a thread pool thread in .NET Framework, so
-            // the watcher callback returns at once.
-            new Action(action).BeginInvoke(null, null);
+            // The action runs on a thread pool thread, so the watcher callback returns at once.
+            Task.Run(action);
         }
 
         private static void BleCoreDeviceWatcherChanged(BluetoothLEDevice bluetoothLEDevice)

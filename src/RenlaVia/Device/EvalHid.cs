@@ -181,9 +181,8 @@ namespace RenlaVia.Device
                 hidEvalConnect = true;
                 Trace.WriteLine("模拟设备电源开启");
                 NotifyMessage?.Invoke(hidDevice, HidMessage.DEV_CONNECT, null);
-                // This path sends the id as a ulong, while the plug-in path sends GetDeviceId as a
-                // string, so DEV_IDINFO handlers receive either type.
-                NotifyMessage?.Invoke(hidDevice, HidMessage.DEV_IDINFO, (ulong)666666);
+                // The id goes out as a string, as on the plug-in path and from the real devices.
+                NotifyMessage?.Invoke(hidDevice, HidMessage.DEV_IDINFO, this.GetDeviceId());
             }
         }
 
