@@ -117,6 +117,7 @@ namespace Presenter
 
             Visibility = Visibility.Visible;
             Activate();
+            (Application.Current as App)?.QrCodeRefresh();
             pointerTimer.Start();
         }
 
@@ -283,6 +284,7 @@ namespace Presenter
 
         private void OnQrCodeClick(object sender, RoutedEventArgs e)
         {
+            (Application.Current as App)?.ShowQrCodeInWhiteboard();
         }
 
         private void OnCloseClick(object sender, RoutedEventArgs e)
