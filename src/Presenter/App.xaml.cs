@@ -1490,12 +1490,12 @@ namespace Presenter
 
         void TrayMenuOpenTmall(object sender, System.EventArgs e)
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(StaticMethods.GetResource("url_TmallStore")));
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(StaticMethods.GetResource("url_TmallStore")) { UseShellExecute = true });
         }
 
         void TrayMenuOpenJD(object sender, System.EventArgs e)
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(StaticMethods.GetResource("url_JDStore")));
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(StaticMethods.GetResource("url_JDStore")) { UseShellExecute = true });
         }
 
         void TrayClick(object sender, System.Windows.Forms.MouseEventArgs e)

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -211,9 +212,23 @@ namespace Presenter
         }
         private void buttonDeviceNextClick(object sender, RoutedEventArgs e)
         {
+            DeviceStep(1);
         }
         private void buttonDevicePreviousClick(object sender, RoutedEventArgs e)
         {
+            DeviceStep(-1);
+        }
+        /// <summary>
+        /// Makes the connected device after (or before) the active one active, in the order
+        /// DeviceHid lists them, going round at either end.
+        /// </summary>
+        private void DeviceStep(int step)
+        {
+            var paths = DeviceHid.GetDevices(out string active).Where(d => d.IsDeviceOpen()).Select(d => d.DevicePath()).ToList();
+            if (paths.Count == 0)
+                return;
+            int index = (paths.IndexOf(active) + step + paths.Count) % paths.Count;
+            DeviceHid.ChangeTo(paths[index]);
         }
         #endregion
         #region 主窗体事件响应

@@ -331,12 +331,13 @@ public partial class MainWindow : Window, IDisposable {
     }
   }
 
-  void
+  internal void
   ShowHelp() {
     // Nothing is launched when no help URL is available.
     string url = GetHelpURL();
     if (!string.IsNullOrEmpty(url))
-      Process.Start(new ProcessStartInfo(url));
+      // A web address opens through the shell, in the default browser.
+      Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
   }
 
   private void 

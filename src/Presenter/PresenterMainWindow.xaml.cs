@@ -599,7 +599,9 @@ namespace Presenter
             {
                 case Controls.UpdateMode.Ready:
                     // check update
-                    request = new Updater.UpdaterRequest("software", "", "", "", appVersion);
+                    // The Updater compares dotted version numbers, as the assembly version gives them.
+                    request = new Updater.UpdaterRequest("software", "", "", "", System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString());
+                    buttonSoftwareUpdate.Mode = Controls.UpdateMode.Checking;
                     Updater.Updater.Instance.UpdateCheck(request);
                     break;
 
@@ -660,6 +662,12 @@ namespace Presenter
 
         private void UpdateEvent(object sender, Updater.UpdaterEventArgs e)
         {
+            // The Updater reports from its request and download threads.
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.BeginInvoke(new Action(() => UpdateEvent(sender, e)));
+                return;
+            }
             if (e.Event == Updater.UpdaterEvent.Downloading)
             {                
                 // Progress below 100 only updates the label. Reaching 100 offers to install, and
@@ -683,6 +691,9 @@ namespace Presenter
             }
             else if (e.Event != Updater.UpdaterEvent.UpdateInfo)
             {
+                // The mode decides what the next click does: apply, report the latest, or check.
+                buttonSoftwareUpdate.Mode = e.Event == Updater.UpdaterEvent.Confirm ? Controls.UpdateMode.Confirm
+                    : e.Event == Updater.UpdaterEvent.Lastest ? Controls.UpdateMode.Lastest : Controls.UpdateMode.Ready;
                 buttonSoftwareUpdate.Content = (string)StaticMethods.GetResource("ButtonUpdate");
                 buttonSoftwareUpdate.IsEnabled = true;
             }
@@ -697,7 +708,7 @@ namespace Presenter
                 if (h != null)
                 {
                     Trace.WriteLine(string.Format("访问网址: {0}", h.NavigateUri.AbsoluteUri));
-                    Process.Start(new ProcessStartInfo(h.NavigateUri.AbsoluteUri));
+                    Process.Start(new ProcessStartInfo(h.NavigateUri.AbsoluteUri) { UseShellExecute = true });
                 }
             }
         }
@@ -712,7 +723,7 @@ namespace Presenter
                 {
                     Trace.WriteLine(string.Format("发送邮件: {0}", h.NavigateUri.OriginalString));
                     // OriginalString must be a bare address; the mailto: prefix is added here.
-                    Process.Start("mailto:"+h.NavigateUri.OriginalString);
+                    Process.Start(new ProcessStartInfo("mailto:"+h.NavigateUri.OriginalString) { UseShellExecute = true });
                 }
             }
         }

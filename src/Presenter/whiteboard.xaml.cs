@@ -151,7 +151,7 @@ namespace Presenter
                 drawingAttributes = inkCanvas.DefaultDrawingAttributes;
             }
            
-            drawingAttributes.Color = LocalConfig.AnnotationPenColor();
+            drawingAttributes.Color = LocalConfig.WhiteboardPenColor();
 
             var alpha = InkAlpha();
             if (alpha != 0)
@@ -161,7 +161,7 @@ namespace Presenter
                 var r = drawingAttributes.Color.R;
                 var g = drawingAttributes.Color.G;
                 var b = drawingAttributes.Color.B;
-                // Only the alpha is swapped in; the RGB values stay from the annotation pen color
+                // Only the alpha is swapped in; the RGB values stay from the whiteboard pen color
                 // set above.
                 drawingAttributes.Color = Color.FromArgb(alpha, r, g, b);
                 drawingAttributes.IsHighlighter = true;

@@ -1,4 +1,8 @@
+using System;
+using System.IO;
+using System.Reflection;
 using RenlaVia.Device;
+using RenlaVia.Model;
 using RenlaVia.Model.HotKey;
 using RenlaVia.Utils;
 using Xunit;
@@ -47,6 +51,24 @@ namespace Presenter.Tests
             Assert.True(StaticMethods.IsIntersection(diagonal, new LineSegment { x1 = 0, y1 = 2, x2 = 2, y2 = 0 }));
             Assert.True(StaticMethods.IsIntersection(diagonal, new LineSegment { x1 = 2, y1 = 2, x2 = 3, y2 = 5 }));
             Assert.False(StaticMethods.IsIntersection(diagonal, new LineSegment { x1 = 1, y1 = 0, x2 = 3, y2 = 2 }));
+        }
+    
+        [Fact]
+        public void LoggerWritesEachLineToTheDaysFile()
+        {
+            string file = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\" + typeof(Logger).Assembly.GetName().Name + "\\logs\\" + string.Format(".\\{0:yyyyMMdd}.log", DateTime.Now);
+            var logger = new Logger();
+            try
+            {
+                logger.WriteLine("logged line");
+                logger.Flush();
+                logger.Close();
+                Assert.Contains("] logged line", File.ReadAllText(file));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
     }
 }

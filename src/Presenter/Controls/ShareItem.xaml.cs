@@ -507,11 +507,10 @@ namespace Presenter.Controls
                 ServicePoint sPoint = request.ServicePoint;
                 // Get ServicePoint instance of the current HttpWebRequest instance
                 Type type = sPoint.GetType();
-                // Sets a non-public ServicePoint member through reflection before each request. If
-                // the member is not found, prop is null and SetValue throws, which the surrounding
-                // catch logs.
+                // Sets a non-public ServicePoint member through reflection before each request,
+                // where the runtime has it; where it is not found, prop is null and nothing is set.
                 PropertyInfo prop = type.GetProperty("HttpBehaviour", BindingFlags.NonPublic | BindingFlags.Instance);
-                prop.SetValue(sPoint, (byte)0, null);
+                prop?.SetValue(sPoint, (byte)0, null);
                 request.Method = "GET";
                 request.Timeout = 3000;
                 request.KeepAlive = true;
@@ -584,7 +583,7 @@ namespace Presenter.Controls
                 // Get ServicePoint instance of the current HttpWebRequest instance
                 Type pointType = sPoint.GetType();
                 PropertyInfo prop = pointType.GetProperty("HttpBehaviour", BindingFlags.NonPublic | BindingFlags.Instance);
-                prop.SetValue(sPoint, (byte)0, null);
+                prop?.SetValue(sPoint, (byte)0, null);
 
                 var mime = GetMimeMapping(filename);
                 request.Method = "POST";
@@ -902,7 +901,7 @@ namespace Presenter.Controls
                 // Get ServicePoint instance of the current HttpWebRequest instance
                 Type type = sPoint.GetType();
                 PropertyInfo prop = type.GetProperty("HttpBehaviour", BindingFlags.NonPublic | BindingFlags.Instance);
-                prop.SetValue(sPoint, (byte)0, null);
+                prop?.SetValue(sPoint, (byte)0, null);
                 request.Method = "GET";
                 request.Timeout = 3000;
                 request.KeepAlive = true;
@@ -1001,7 +1000,7 @@ namespace Presenter.Controls
                 // Get ServicePoint instance of the current HttpWebRequest instance
                 Type type = sPoint.GetType();
                 PropertyInfo prop = type.GetProperty("HttpBehaviour", BindingFlags.NonPublic | BindingFlags.Instance);
-                prop.SetValue(sPoint, (byte)0, null);
+                prop?.SetValue(sPoint, (byte)0, null);
                 request.Method = "GET";
                 request.Timeout = 3000;
                 request.KeepAlive = true;
@@ -1150,7 +1149,7 @@ namespace Presenter.Controls
                     // Get ServicePoint instance of the current HttpWebRequest instance
                     Type type = spLog.GetType();
                     PropertyInfo prop = type.GetProperty("HttpBehaviour", BindingFlags.NonPublic | BindingFlags.Instance);
-                    prop.SetValue(spLog, (byte)0, null);
+                    prop?.SetValue(spLog, (byte)0, null);
                     uploadRequest.Method = "POST";
                     uploadRequest.Timeout = 3000;
                     uploadRequest.KeepAlive = true;

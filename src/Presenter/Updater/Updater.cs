@@ -39,7 +39,7 @@ namespace Presenter.Updater
 
 		internal EventHandler<UpdaterEventArgs> UpdateEvent;
 
-		string versionUrl = "https://updates.example/updater/version";
+		internal string versionUrl = "https://updates.example/updater/version";
 		string downloadPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\" + Assembly.GetExecutingAssembly().GetName().Name + @"\download";
 		string setupExe = "AiPresenter.exe";
 		string setupXml = "AiPresenter.xml";
@@ -53,6 +53,12 @@ namespace Presenter.Updater
 
 			dlClient.DownloadFileCompleted += new AsyncCompletedEventHandler((sender, args) => {
 				UpdaterRequest req = args.UserState as UpdaterRequest;
+				if (args.Error != null || args.Cancelled)
+				{
+					Trace.WriteLine(string.Format("版本{0}升级包下载失败: {1}", req.Result.Version, args.Error));
+					UpdateEvent?.Invoke(sender, new UpdaterEventArgs(req, UpdaterEvent.Ready));
+					return;
+				}
 				XmlTextWriter writer = new XmlTextWriter(downloadPath + @"\" + setupXml, Encoding.UTF8);
 				writer.Formatting = Formatting.Indented;
 				writer.WriteStartDocument();
@@ -77,23 +83,19 @@ namespace Presenter.Updater
 				Trace.WriteLine(string.Format("版本{0}升级包下载完成", req.Result.Version));
 				
 				dlPercent = 0;
+				// The package and its description are in place: the update can be applied now.
+				UpdateEvent?.Invoke(sender, new UpdaterEventArgs(req, UpdaterEvent.Confirm, 100));
 			});
 
 			dlClient.DownloadProgressChanged += new DownloadProgressChangedEventHandler((sender, args) => {
 				double percent = 100 * args.BytesReceived / args.TotalBytesToReceive;
 				int realPercent = (int)percent;
-				if(realPercent != dlPercent)
+				// 100 % is left to the completion handler, which confirms once the package is written.
+				if(realPercent != dlPercent && realPercent < 100)
 				{
-					if(realPercent >= 100)
-					{
-						UpdaterRequest req = args.UserState as UpdaterRequest;
-						UpdateEvent?.Invoke(sender, new UpdaterEventArgs(req, UpdaterEvent.Confirm, 100));
-					}
-					else {
-						dlPercent = realPercent;
-						UpdaterRequest req = args.UserState as UpdaterRequest;
-						UpdateEvent?.Invoke(sender, new UpdaterEventArgs(req, UpdaterEvent.Downloading, (int)percent));
-					}
+					dlPercent = realPercent;
+					UpdaterRequest req = args.UserState as UpdaterRequest;
+					UpdateEvent?.Invoke(sender, new UpdaterEventArgs(req, UpdaterEvent.Downloading, (int)percent));
 				}
 			});
 		}
@@ -283,6 +285,42 @@ namespace Presenter.Updater
 			return Cookies;
 		}
 
+		/// <summary>
+		/// Confirms a package that is already downloaded for this version, or downloads it; the
+		/// download confirms when it completes.
+		/// </summary>
+		void DownloadOrConfirm(UpdaterRequest arg, string strNewVersion, ulong NewVersion)
+		{
+			ulong ulNewExeVersion = 0;
+			string exeVersion = "";
+			if (HasNewVersion(out exeVersion))
+			{
+				ulNewExeVersion = GetVersion(exeVersion);
+			}
+
+			if (ulNewExeVersion == NewVersion)
+			{
+				// 已下载好升级包
+				Trace.WriteLine("最新版本程序已经下载完成");
+				UpdateEvent?.Invoke(this, new UpdaterEventArgs(arg, UpdaterEvent.Confirm, strNewVersion, arg.Result.Description));
+			}
+			else
+			{
+				// 没有升级包，开始下载程序和升级包
+				Trace.WriteLine("开始下载最新版本程序");
+				UpdateEvent?.Invoke(this, new UpdaterEventArgs(arg, UpdaterEvent.Downloading, strNewVersion, arg.Result.Description));
+				try
+				{
+					string strExePath = downloadPath + @"\" + setupExe;
+					Directory.CreateDirectory(downloadPath);
+					dlClient.DownloadFileAsync(new Uri(arg.Result.Url), strExePath, arg);
+				}
+				catch (Exception)
+				{
+				}
+			}
+		}
+
 		internal void UpdateCheck(UpdaterRequest arg)
 		{
 			bool bRequestAbort = false;
@@ -290,18 +328,18 @@ namespace Presenter.Updater
 			HttpWebRequest wrq = null;
 			try
 			{
-				string url = string.Format("%s?os=win&target={0}&vender={1}&model={2}&device={3}&r={4}",
+				string url = string.Format("{5}?os=win&target={0}&vender={1}&model={2}&device={3}&r={4}",
 					HttpUtility.UrlEncode(arg.Target, Encoding.UTF8),
 					HttpUtility.UrlEncode(arg.Vender, Encoding.UTF8),
 					HttpUtility.UrlEncode(arg.Model, Encoding.UTF8),
 					HttpUtility.UrlEncode(arg.DeviceId, Encoding.UTF8),
-					StaticMethods.GetTimeStamp(false));
+					StaticMethods.GetTimeStamp(false), versionUrl);
 
-				wrq = (HttpWebRequest)HttpWebRequest.Create(versionUrl);
+				wrq = (HttpWebRequest)HttpWebRequest.Create(url);
 
 				ServicePoint sp = wrq.ServicePoint;
 				Type t = sp.GetType();
-				t.GetProperty("HttpBehaviour", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(sp, (byte)0, null);
+				t.GetProperty("HttpBehaviour", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(sp, (byte)0, null);
 
 				wrq.Method = "GET";
 				wrq.Timeout = 3000;
@@ -353,33 +391,7 @@ namespace Presenter.Updater
 										}
 										else
 										{
-											ulong ulNewExeVersion = 0;
-											string exeVersion = "";
-											if (HasNewVersion(out exeVersion))
-											{
-												ulNewExeVersion = GetVersion(exeVersion);
-											}
-
-											if (ulNewExeVersion == NewVersion)
-											{
-												// 已下载好升级包
-												Trace.WriteLine("最新版本程序已经下载完成");
-												UpdateEvent?.Invoke(this, new UpdaterEventArgs(arg, UpdaterEvent.Confirm, strNewVersion, arg.Result.Description));
-											}
-											else
-											{
-												// 没有升级包，开始下载程序和升级包
-												Trace.WriteLine("开始下载最新版本程序");
-												UpdateEvent?.Invoke(this, new UpdaterEventArgs(arg, UpdaterEvent.Downloading, strNewVersion, arg.Result.Description));
-												try
-												{
-													string strExePath = downloadPath + @"\" + setupExe;
-													dlClient.DownloadFileAsync(new Uri(arg.Result.Url), strExePath, arg);
-												}
-												catch (Exception)
-												{
-												}
-											}
+											DownloadOrConfirm(arg, strNewVersion, NewVersion);
 										}
 									} else
 									{
@@ -391,9 +403,9 @@ namespace Presenter.Updater
 										}
 										else if (LocalVersion < NewVersion)
 										{
-											// 发现新版本，提醒用户是否更新
+											// 发现新版本，下载后提醒用户是否更新
 											Trace.WriteLine("发现新版本，等待更新");
-											UpdateEvent?.Invoke(this, new UpdaterEventArgs(arg, UpdaterEvent.Confirm, strNewVersion, arg.Result.Description));
+											DownloadOrConfirm(arg, strNewVersion, NewVersion);
 										}
 										else
 										{

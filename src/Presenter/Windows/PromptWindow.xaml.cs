@@ -34,7 +34,8 @@ namespace Presenter.Windows {
             timer.Enabled = true;
         }
         private void ShowHelp() {
-
+            // The same help page as the main window's, for the device it shows.
+            (Application.Current.MainWindow as MainWindow)?.ShowHelp();
         }
 
         private void OnKeyDown(object sender, KeyEventArgs e) {

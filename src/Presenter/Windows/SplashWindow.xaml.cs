@@ -51,7 +51,7 @@ namespace Presenter.Windows {
         }
         private void OnMouseDown(object sender, MouseButtonEventArgs e) {
             // A click opens the vendor site in the default browser, then closes the splash.
-            var ps = new ProcessStartInfo("https://www.presenter-vendor.example");
+            var ps = new ProcessStartInfo("https://www.presenter-vendor.example") { UseShellExecute = true };
             _ = Process.Start(ps);
             Close();
         }

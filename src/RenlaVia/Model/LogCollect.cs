@@ -122,10 +122,10 @@ namespace RenlaVia.Model
                 string url = collectUrl + "/" + path;
 
                 request = (HttpWebRequest)WebRequest.Create(url);
-                // This sets a non-public ServicePoint property by reflection; if that member is
-                // absent, the call throws and the generic catch below abandons the upload.
+                // This sets a non-public ServicePoint property by reflection where the runtime has
+                // it; where it is absent, the request goes out without it.
                 typeof(ServicePoint).GetProperty("HttpBehaviour", BindingFlags.Instance | BindingFlags.NonPublic)
-                .SetValue(request.ServicePoint, (byte)0, null);
+                ?.SetValue(request.ServicePoint, (byte)0, null);
                 request.Method = "POST";
                 request.KeepAlive = true;
                 request.ServicePoint.Expect100Continue = false;

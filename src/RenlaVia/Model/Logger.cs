@@ -47,13 +47,13 @@ namespace RenlaVia.Model {
               }
 
               // The base writer is closed first, so the next write lazily reopens the file named
-              // by the private fileName field set below.
+              // by the private _fileName field set below.
               base.Close();
 
               Type baseType = typeof(TextWriterTraceListener);
-              // Relies on the framework's private field name; if it is absent, GetField returns
-              // null and SetValue throws.
-              FieldInfo fileNameFieldInfo = baseType.GetField("fileName", BindingFlags.Instance | BindingFlags.NonPublic);
+              // Relies on the runtime's private field name (_fileName on .NET); if it is absent,
+              // GetField returns null and SetValue throws.
+              FieldInfo fileNameFieldInfo = baseType.GetField("_fileName", BindingFlags.Instance | BindingFlags.NonPublic);
               fileNameFieldInfo.SetValue(this, filename);
               Writer = null;
               LogDate = DateTime.Now;

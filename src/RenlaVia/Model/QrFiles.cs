@@ -138,7 +138,7 @@ namespace RenlaVia.Model
             try
             {
                 request = (HttpWebRequest)WebRequest.Create(uploadUrl);
-                typeof(ServicePoint).GetProperty("HttpBehaviour", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(request.ServicePoint, (byte)0, null);
+                typeof(ServicePoint).GetProperty("HttpBehaviour", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(request.ServicePoint, (byte)0, null);
                 request.Method = "GET";
                 // Timeout does not apply to the BeginGetResponse call below, so this 3-second
                 // limit does not bound the async request.
