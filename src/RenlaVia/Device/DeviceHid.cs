@@ -64,7 +64,6 @@ namespace RenlaVia.Device
             // 创建线程：查找并监控 USB 设备连接情况
             var usbEnumThread = new Thread(TaskUsbDeviceEnumerate);
             usbEnumThread.Start();
-            CreateEvalDevice();
 
             // 只有能在win10下才能加载该库
             if (!OsVersion.IsSupportBLE())
@@ -430,6 +429,10 @@ namespace RenlaVia.Device
 
         internal static bool EvalKeyDown(KeyboardHook.VKeys keyCode, bool ctrl)
         {
+            // The simulated device comes into being with its first plug-in key, so it stands
+            // beside no real device until it is asked for.
+            if (keyCode == KeyboardHook.VKeys.F3 && GetActivated("eval") == null)
+                CreateEvalDevice();
             var activated = GetActivated("eval");
             return activated != null && activated.EvalKeyDown(keyCode, ctrl);
         }
