@@ -5,10 +5,10 @@ using RenlaVia.Utils;
 namespace RenlaVia.Hook
 {
     /// <summary>
-    /// Global low-level keyboard hook (WH_KEYBOARD_LL). Install it on a thread with a message loop.
-    /// A handler that sets Handled keeps the key from the other applications.
+    /// Global low-level keyboard hook (WH_KEYBOARD_LL). A handler that sets Handled keeps the key
+    /// from the other applications.
     /// </summary>
-    internal class KeyboardHook
+    internal class KeyboardHook : LowLevelHook
     {
         /// <summary>
         /// Win32 virtual-key codes.
@@ -52,33 +52,19 @@ namespace RenlaVia.Hook
         private const int WM_SYSKEYUP = 0x105;
         private const int VK_CONTROL = 0x11;
 
-        // Kept in a field so the collector does not free the callback while Windows holds it.
-        private NativeMethods.HookProc proc;
-        private IntPtr hook = IntPtr.Zero;
-
-        internal void Install()
+        internal KeyboardHook() : base(WH_KEYBOARD_LL)
         {
-            if (hook != IntPtr.Zero)
-                return;
-            proc = HookCallback;
-            hook = NativeMethods.SetWindowsHookEx(WH_KEYBOARD_LL, proc, NativeMethods.GetModuleHandle("user32"), 0);
         }
 
-        private IntPtr HookCallback(int nCode, IntPtr wParam, IntPtr lParam)
+        protected override bool OnMessage(int message, IntPtr lParam)
         {
-            if (nCode >= 0)
-            {
-                int msg = wParam.ToInt32();
-                var key = (VKeys)Marshal.ReadInt32(lParam);
-                var args = new HookEventArgs(key, (NativeMethods.GetKeyState(VK_CONTROL) & 0x8000) != 0);
-                if (msg == WM_KEYDOWN || msg == WM_SYSKEYDOWN)
-                    KeyDown?.Invoke(this, args);
-                else if (msg == WM_KEYUP || msg == WM_SYSKEYUP)
-                    KeyUp?.Invoke(this, args);
-                if (args.Handled)
-                    return (IntPtr)1;
-            }
-            return NativeMethods.CallNextHookEx(hook, nCode, wParam, lParam);
+            var key = (VKeys)Marshal.ReadInt32(lParam);
+            var args = new HookEventArgs(key, (NativeMethods.GetKeyState(VK_CONTROL) & 0x8000) != 0);
+            if (message == WM_KEYDOWN || message == WM_SYSKEYDOWN)
+                KeyDown?.Invoke(this, args);
+            else if (message == WM_KEYUP || message == WM_SYSKEYUP)
+                KeyUp?.Invoke(this, args);
+            return args.Handled;
         }
     }
 }

@@ -1,13 +1,12 @@
 using System;
 using System.Runtime.InteropServices;
-using RenlaVia.Utils;
 
 namespace RenlaVia.Hook
 {
     /// <summary>
-    /// Global low-level mouse hook (WH_MOUSE_LL). Install it on a thread with a message loop.
+    /// Global low-level mouse hook (WH_MOUSE_LL).
     /// </summary>
-    internal class MouseHook
+    internal class MouseHook : LowLevelHook
     {
         [StructLayout(LayoutKind.Sequential)]
         internal struct POINT
@@ -35,30 +34,18 @@ namespace RenlaVia.Hook
         private const int WM_MOUSEMOVE = 0x200;
         private const int WM_LBUTTONDOWN = 0x201;
 
-        // Kept in a field so the collector does not free the callback while Windows holds it.
-        private NativeMethods.HookProc proc;
-        private IntPtr hook = IntPtr.Zero;
-
-        internal void Install()
+        internal MouseHook() : base(WH_MOUSE_LL)
         {
-            if (hook != IntPtr.Zero)
-                return;
-            proc = HookCallback;
-            hook = NativeMethods.SetWindowsHookEx(WH_MOUSE_LL, proc, NativeMethods.GetModuleHandle("user32"), 0);
         }
 
-        private IntPtr HookCallback(int nCode, IntPtr wParam, IntPtr lParam)
+        protected override bool OnMessage(int message, IntPtr lParam)
         {
-            if (nCode >= 0)
-            {
-                var mouseStruct = Marshal.PtrToStructure<MSLLHOOKSTRUCT>(lParam);
-                int msg = wParam.ToInt32();
-                if (msg == WM_MOUSEMOVE)
-                    MouseMove?.Invoke(mouseStruct);
-                else if (msg == WM_LBUTTONDOWN)
-                    LeftButtonDown?.Invoke(mouseStruct);
-            }
-            return NativeMethods.CallNextHookEx(hook, nCode, wParam, lParam);
+            var mouseStruct = Marshal.PtrToStructure<MSLLHOOKSTRUCT>(lParam);
+            if (message == WM_MOUSEMOVE)
+                MouseMove?.Invoke(mouseStruct);
+            else if (message == WM_LBUTTONDOWN)
+                LeftButtonDown?.Invoke(mouseStruct);
+            return false;
         }
     }
 }
