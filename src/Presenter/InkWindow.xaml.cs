@@ -29,6 +29,7 @@ namespace Presenter
         private bool drawing;
         private Stroke stroke;
         private double scaleFactor = 1;
+        private Point lastPointer;
         private readonly DispatcherTimer pointerTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(20) };
 
         internal InkWindow()
@@ -241,7 +242,11 @@ namespace Presenter
 
         private void OnPointerTick(object sender, EventArgs e)
         {
+            // A still pointer leaves the mouse free and adds nothing to the stroke.
             var p = PointerPosition();
+            if (p == lastPointer)
+                return;
+            lastPointer = p;
             // The simulated device follows the mouse already; a remote takes the cursor along.
             if (!DeviceHid.IsEvalOpen() && new Rect(0, 0, Width, Height).Contains(p))
                 NativeMethods.SetCursorPos((int)((p.X + Left) / scaleFactor), (int)((p.Y + Top) / scaleFactor));

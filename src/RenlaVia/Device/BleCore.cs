@@ -74,7 +74,22 @@ namespace RenlaVia.Device
 
         private void OnConnectionStatusChanged(BluetoothLEDevice sender, object args)
         {
+            // The characteristics are found anew after a reconnection, and SetOpertor then
+            // reports the pair complete again.
+            if (sender.ConnectionStatus == BluetoothConnectionStatus.Disconnected)
+                ReleaseCharacteristics();
             ConnectionStatusChanged?.Invoke();
+        }
+
+        private void ReleaseCharacteristics()
+        {
+            if (notifyCharacteristic != null)
+            {
+                notifyCharacteristic.ValueChanged -= OnValueChanged;
+                notifyCharacteristic.Service.Dispose();
+                notifyCharacteristic = null;
+            }
+            writeCharacteristic = null;
         }
 
         /// <summary>
@@ -216,13 +231,7 @@ namespace RenlaVia.Device
                 advertisementWatcher.Stop();
                 advertisementWatcher = null;
             }
-            if (notifyCharacteristic != null)
-            {
-                notifyCharacteristic.ValueChanged -= OnValueChanged;
-                notifyCharacteristic.Service.Dispose();
-                notifyCharacteristic = null;
-            }
-            writeCharacteristic = null;
+            ReleaseCharacteristics();
             if (device != null)
             {
                 device.ConnectionStatusChanged -= OnConnectionStatusChanged;
