@@ -50,6 +50,11 @@ namespace Presenter.Tests
                 return Commands[ScsiCommandCode.Read10].Sptw.Cdb;
             }
 
+            internal byte CdbLength(ScsiCommandCode code)
+            {
+                return Commands[code].Sptw.Buffered.Spt.CommandDescriptorBlockLength;
+            }
+
             internal float CapacityOf(byte[] reply)
             {
                 Array.Copy(reply, ReadCapacity.Sptw.GetDataBuffer(), reply.Length);
@@ -63,6 +68,8 @@ namespace Presenter.Tests
             var cdrom = new Cdrom();
             var cdb = cdrom.Read10Cdb(0x01020304, 64);
             Assert.Equal(new byte[] { 0x28, 0, 1, 2, 3, 4, 0, 0, 64, 0 }, cdb[..10]);
+            Assert.Equal(6, cdrom.CdbLength(ScsiCommandCode.Inquiry));
+            Assert.Equal(10, cdrom.CdbLength(ScsiCommandCode.ReadCapacity));
             // 2048 blocks (last block 2047) of 512 bytes: 1 MiB.
             Assert.Equal(1f, cdrom.CapacityOf(new byte[] { 0, 0, 0x07, 0xFF, 0, 0, 0x02, 0 }));
         }

@@ -15,7 +15,9 @@ namespace RenlaVia.Device.Scsi
         internal Sptw(ScsiCommandCode code, DataDirection direction, uint length)
         {
             Buffered.Spt.Length = (ushort)Marshal.SizeOf<ScsiPassThrough>();
-            Buffered.Spt.CommandDescriptorBlockLength = code >= ScsiCommandCode.Read10 ? (byte)10 : (byte)6;
+            // The opcode's group (its top three bits) sets the CDB length: group 0 takes 6 bytes,
+            // the others used here (READ CAPACITY, READ/WRITE (10), the vendor commands) take 10.
+            Buffered.Spt.CommandDescriptorBlockLength = ((byte)code >> 5) == 0 ? (byte)6 : (byte)10;
             Buffered.Spt.DataIn = (byte)direction;
             Buffered.Spt.DataTransferLength = length;
             Buffered.Spt.TimeOutValue = 10;
