@@ -13,10 +13,9 @@ namespace RenlaVia.Device.Spot
     {
         // Plain numbers rather than WPF structs, so the devices that hold a filter need no WPF
         // type until the position is asked for.
-        protected double X;
-        protected double Y;
+        private double X;
+        private double Y;
         protected double Width;
-        protected double Height;
         private double factor = 1.0;
         private readonly List<double[]> screens = new List<double[]>();
 
@@ -28,7 +27,6 @@ namespace RenlaVia.Device.Spot
                 foreach (var r in rects)
                     screens.Add(new[] { r.X, r.Y, r.X + r.Width, r.Y + r.Height });
                 Width = screen.Width;
-                Height = screen.Height;
                 this.factor = factor;
                 X = point.X;
                 Y = point.Y;
