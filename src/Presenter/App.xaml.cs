@@ -154,6 +154,8 @@ namespace Presenter
         {
             base.OnStartup(e);
             LoadDll.FromResources("*.dll");
+            // Code page 0 is then the system's ANSI code page, in which the batch files are written.
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             LocalConfig.Init();
             firstLaunch = LocalConfig.GetFirstLaunch();
             Resources = StaticMethods.GetResourceDictionary();
@@ -864,8 +866,7 @@ namespace Presenter
                     }
                 case HidMessage.DONGLE_PLUG:
                     {
-                        // The same as a disconnect, except the tray text tells that the dongle is
-                        // missing and anti-loss is turned off.
+                        // The same as a disconnect, except anti-loss is turned off.
                         if (mode == Mode.Config && winMain.Visibility == Visibility.Visible)
                         {
                             ShowMain();
@@ -877,7 +878,7 @@ namespace Presenter
 
                         winInk?.AppClose(InnerApp.None);
 
-                        TrayUpdate(false, false);
+                        TrayUpdate(false, true);
 
                         winMain.AntiLossEnable(false);
                         break;
@@ -887,7 +888,7 @@ namespace Presenter
                         // The cached device features are dropped, so all APP_* messages are
                         // ignored until DEV_FEATURE arrives again.
                         deviceFeature = null;
-                        TrayUpdate(false, true);
+                        TrayUpdate(false, false);
                         break;
                     }
                 case HidMessage.POWER_LOW:
@@ -1073,7 +1074,7 @@ namespace Presenter
                             SceneClose();
                         }
 
-                        TrayUpdate(false, false);
+                        TrayUpdate(false, true);
                         if (winMain != null)
                             winMain.AntiLossEnable(false);
 
@@ -1443,6 +1444,7 @@ namespace Presenter
             {
                 //关闭自启动
                 RenlaVia.Utils.LocalConfig.SetAutoStart(false);
+                SetAutoStart(false);
 
                 string exePath = Process.GetCurrentProcess().MainModule.FileName;//自身程序路径
 
@@ -1454,15 +1456,16 @@ namespace Presenter
                     string content = "@echo off\r\nping -n 5 127.1 > nul 2> nul\r\ndel \"";
                     // The system ANSI code page is used because cmd.exe reads batch files in that
                     // encoding. The exe path is written between the quotes.
-                    Byte[] os = System.Text.Encoding.Default.GetBytes(content);
+                    var ansi = System.Text.Encoding.GetEncoding(0);
+                    Byte[] os = ansi.GetBytes(content);
 
                     //写入自身应用程序完整路径
                     fs.Write(os, 0, os.Length);
-                    os = System.Text.Encoding.Default.GetBytes(exePath);
+                    os = ansi.GetBytes(exePath);
                     fs.Write(os, 0, os.Length);
 
                     content = "\"\r\n@echo on\r\nexit\r\n"; ;
-                    os = System.Text.Encoding.Default.GetBytes(content);
+                    os = ansi.GetBytes(content);
                     fs.Write(os, 0, os.Length);
                     fs.Close();
 

@@ -238,6 +238,7 @@ public partial class MainWindow : Window, IDisposable {
 
     /* 加载断开预防设置 */
     checkboxLossPrevent.IsChecked = LocalConfig.GetLossPrevention();
+    lossPreventInit = false;
 
 
 

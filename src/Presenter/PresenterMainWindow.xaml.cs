@@ -381,8 +381,8 @@ namespace Presenter
             bool enable = checkboxLossPrevent.IsChecked ?? false;
             LocalConfig.SetLossPrevent(enable);
 
-            // The first change event, while lossPreventInit is false, switches the timer on or
-            // off. After that, every event goes to the else branch and only sets the flag.
+            // The change event raised while the saved setting loads only ends the init; every
+            // later one switches the timer on or off.
             if (!lossPreventInit)
             {
                 // The countdown starts only when the receiver is plugged in but the device is not
@@ -393,7 +393,7 @@ namespace Presenter
                     AntiLossEnable(false);
             }
             else
-                lossPreventInit = true;
+                lossPreventInit = false;
 
             Trace.WriteLine(string.Format("防丢提醒: {0}", enable ? "开" : "关"));
         }

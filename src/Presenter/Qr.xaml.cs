@@ -310,19 +310,19 @@ namespace Presenter
             this.Width = screen.Bounds.Width * scaleFactor;
             this.Height = screen.Bounds.Height * scaleFactor;
 
+            // Every screen goes black; the codes show once, on the primary screen's window.
+            QrScreen.Children.Clear();
             var count = 0;
-            if (arg.QrCodes != null)
+            if (arg.QrCodes != null && screen.Primary)
             {
                 count = arg.QrCodes.Count;
             }
 
-            // The layout gets the window's own offset, so the returned rects include Left and Top
-            // before they are used as margins.
-            var rects = GetLayout(new Rect(this.Left, this.Top, this.Width, this.Height), count);
+            // The rects are margins inside this window, so the layout starts at 0,0.
+            var rects = GetLayout(new Rect(0, 0, this.Width, this.Height), count);
             if (rects != null && rects.Length > 0)
             {
                 var pos = 0;
-                QrScreen.Children.Clear();
                 // Each timer takes the rect at its index. This relies on GetLayout returning one
                 // rect per code, which holds for 1 to 5 codes.
                 foreach (QrTimer qr in arg.QrCodes)

@@ -1,7 +1,12 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text;
 using RenlaVia.Device;
 using RenlaVia.Device.Scsi;
+using RenlaVia.Model.HotKey;
 using Xunit;
 
 namespace Presenter.Tests
@@ -21,6 +26,55 @@ namespace Presenter.Tests
             Assert.Equal(0xBA, sent[0].Item1);
             Assert.Equal(new byte[] { Command.CMD_COUNTDOWN | 0x80, 0x63, 0x2C, 0x01, 60, 0 }, sent[0].Item2);
             Assert.Equal(new byte[] { Command.CMD_COUNTDOWN, 0x82, 0, 0, 0, 0 }, sent[1].Item2);
+        }
+
+        /// <summary>
+        /// Makes a USB device the active one, as DeviceHid.ChangeTo does, and collects the reports
+        /// that the device layer writes to it.
+        /// </summary>
+        private static List<byte[]> ActivateUsbDevice()
+        {
+            var device = new DeviceVirtual(new UsbDevice());
+            var sent = new List<byte[]>();
+            device.HidUsb.SetReport += (id, data) => { Assert.Equal(0xBA, id); sent.Add((byte[])data.Clone()); return true; };
+            var flags = BindingFlags.NonPublic | BindingFlags.Static;
+            ((ConcurrentDictionary<string, DeviceVirtual>)typeof(DeviceHid).GetField("AllDevices", flags).GetValue(null))["usb"] = device;
+            typeof(DeviceHid).GetField("ActivatePath", flags).SetValue(null, "usb");
+            return sent;
+        }
+
+        private static readonly Dictionary<string, Action> Settings = new Dictionary<string, Action>
+        {
+            ["alias"] = () => DeviceHid.SetAlias(HidDeviceType.Remote, Encoding.UTF8.GetBytes("Talk 1")),
+            ["key map"] = () => DeviceHid.SetKeymap(new HotKey(3, HotKeyType.Keyboard, new HotKeyEvent(HotKeyEvent.CLICK), new HotKeyCode("PageDown", HotKeyType.Keyboard, 0x4E))),
+            ["pointer speed"] = () => DeviceHid.SetSpeed(HidDeviceType.Remote, 40),
+            ["optical laser on"] = () => DeviceHid.SetOpticalLaser(HidDeviceType.NotDongle, true, 200),
+            ["optical laser off"] = () => DeviceHid.SetOpticalLaser(HidDeviceType.NotDongle, false, 200),
+            ["calibration"] = () => DeviceHid.SetCalibrate(HidDeviceType.NotDongle, 0),
+            ["clear pairing"] = () => DeviceHid.RestoreDefault(HidDeviceType.Dongle, 1),
+            ["scene map"] = () => DeviceHid.SetSceneMap(HidDeviceType.Remote, 0x05),
+            ["slide show"] = () => DeviceHid.AppSlideName("PPT"),
+            ["slide show of a longer name"] = () => DeviceHid.AppSlideName("Keynote"),
+            ["slide show ends"] = () => DeviceHid.AppSlideQuitShow(),
+        };
+
+        [Theory]
+        [InlineData("alias", "9A 86 54 61 6C 6B 20|9A 01 31")]
+        [InlineData("key map", "88 03 05 02 4E 00")]
+        [InlineData("pointer speed", "97 28")]
+        [InlineData("optical laser on", "A7 09 C8")]
+        [InlineData("optical laser off", "A7 08 C8")]
+        [InlineData("calibration", "9C 00")]
+        [InlineData("clear pairing", "0D 01")]
+        [InlineData("scene map", "96 05")]
+        [InlineData("slide show", "A1 00 50 50 54 00")]
+        [InlineData("slide show of a longer name", "")]
+        [InlineData("slide show ends", "A1 01")]
+        public void SettingsReachTheActiveDeviceAsReports(string setting, string reports)
+        {
+            var sent = ActivateUsbDevice();
+            Settings[setting]();
+            Assert.Equal(reports, string.Join("|", sent.Select(r => BitConverter.ToString(r).Replace('-', ' '))));
         }
 
         [Fact]

@@ -53,7 +53,7 @@ namespace Presenter.Controls
         {
             // Index 0 marks no slot, and the control is cleared. Any other index keeps its slot ID
             // even when the record is expired or holds neither a name nor a URL, in which case
-            // only the fields are cleared and the stored value stays as it was.
+            // the fields are cleared and the row holds a fresh record of its own for that slot.
             set
             {
                 
@@ -66,6 +66,7 @@ namespace Presenter.Controls
                 if (value.IsExpired() || value.Name.Length == 0 && value.Url.Length == 0)
                 {
                     //值不存在或者已经过期清空
+                    SetValue(QrFileProperty, new CloudFile(value.Index));
                     SetEmpty();
                     
                 }
@@ -818,8 +819,8 @@ namespace Presenter.Controls
             var uploadAuthorization = GetAuthorization(0, filesize, hash);
             //缓存命中，及时返回结果
             var cloudFile = CacheHit(uploadAuthorization);
-            // On a cache hit no upload takes place: the returned record is saved directly to its
-            // local slot.
+            // On a cache hit no upload takes place: the returned record fills the row and is saved
+            // to its local slot.
             if (cloudFile != null && cloudFile.Url != null)
             {
                 System.Diagnostics.Trace.WriteLine(string.Format("文件极速上传返回: {0}", cloudFile.GetContent()));
@@ -830,6 +831,7 @@ namespace Presenter.Controls
                 }
                 var app = (App)App.Current;
                 checkBoxEnable.IsEnabled = true; //相信快传，比较快；
+                QrFile = cloudFile;
                 LocalConfig.SetQrFile(fileId, cloudFile);
                 WaitingUpdate(false, 0);
                 MsgWnd.Show(null, "MessageTitleInfo", "ShareFileSuccess", MSG_ICON_TYPE.MSG_ICON_OK);

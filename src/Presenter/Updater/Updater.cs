@@ -199,29 +199,31 @@ namespace Presenter.Updater
 				string strAppPath = Process.GetCurrentProcess().MainModule.FileName;
 				string strExePath = downloadPath + @"\" + setupExe;
 
+                // cmd reads the batch file in the system's code page, not in UTF-8.
+                var ansi = Encoding.GetEncoding(0);
                 using (FileStream fs = new FileStream(strBatPath, FileMode.Create))
                 {
 					string strHead = "@echo off\r\nping -n 5 127.1 > nul 2> nul\r\ncopy \"";
-					byte[] buffer = Encoding.Default.GetBytes(strHead);
+					byte[] buffer = ansi.GetBytes(strHead);
 					fs.Write(buffer, 0, buffer.Length);
-					buffer = Encoding.Default.GetBytes(strExePath);
+					buffer = ansi.GetBytes(strExePath);
 					fs.Write(buffer, 0, buffer.Length);
-                    buffer = Encoding.Default.GetBytes("\" \"");
+                    buffer = ansi.GetBytes("\" \"");
                     fs.Write(buffer, 0, buffer.Length);
-                    buffer = Encoding.Default.GetBytes(strAppPath);
+                    buffer = ansi.GetBytes(strAppPath);
                     fs.Write(buffer, 0, buffer.Length);
-                    buffer = Encoding.Default.GetBytes("\"\r\nstart \" \" \"");
+                    buffer = ansi.GetBytes("\"\r\nstart \" \" \"");
 					fs.Write(buffer, 0, buffer.Length);
-					buffer = Encoding.Default.GetBytes(strAppPath);
+					buffer = ansi.GetBytes(strAppPath);
 					fs.Write(buffer, 0, buffer.Length);
-					buffer = Encoding.Default.GetBytes("\"\r\n@echo on\r\nexit\r\n");
+					buffer = ansi.GetBytes("\"\r\n@echo on\r\nexit\r\n");
 					fs.Write(buffer, 0, buffer.Length);
 					fs.Close();
 				}
 
 				Process process = new Process();
 				process.StartInfo.WorkingDirectory = downloadPath;
-				process.StartInfo.FileName = setupBat;
+				process.StartInfo.FileName = strBatPath;
 				process.StartInfo.Arguments = string.Format("10");
 				process.Start();
 

@@ -926,6 +926,7 @@ namespace RenlaVia.Device
                 {
                     Trace.WriteLine(string.Format("应用关闭: {0}", AppName(curApp)));
                     NotifyMessage?.Invoke(dev, HidMessage.APP_CLOSE, curApp);
+                    curApp = InnerApp.None;
                 }
                 else if ((cmd & 0x02) == 0x02)
                 {
@@ -936,6 +937,7 @@ namespace RenlaVia.Device
                     }
                     Trace.WriteLine(string.Format("应用打开: {0}", AppName(value)));
                     NotifyMessage?.Invoke(dev, HidMessage.APP_OPEN, value);
+                    curApp = value;
                 }
 
                 if ((cmd & 0x08) == 0x08)

@@ -323,6 +323,8 @@ namespace RenlaVia.Device
 
         private static void NotifyConnect(string path)
         {
+            // A connection changes how many devices can be switched to.
+            OnNotifyMessage(HidDeviceType.NotDongle, HidMessage.DEVICE_REFRESH, null);
             Lock.WaitOne();
             var activated = GetActivated();
             // 如果已有激活设备了则不再连接
@@ -386,7 +388,7 @@ namespace RenlaVia.Device
         internal static bool IsDeviceInsert()
         {
             var activated = GetActivated();
-            return activated !=null && activated.IsDeviceOpen();
+            return activated !=null && activated.IsDeviceInsert();
         }
 
         internal static bool IsDeviceOpen()

@@ -398,14 +398,13 @@ namespace RenlaVia.Device
             return new System.Windows.Point(0, 0);
         }
         /// <summary>
-        /// Same check as IsDeviceOpen: insertion is taken to mean the backend reports the device
-        /// open.
+        /// A BLE remote has no receiver, so its insertion is its open state.
         /// </summary>
         internal bool IsDeviceInsert()
         {
             if (IsDeviceUsb && HidUsb != null)
             {
-                return HidUsb.IsDeviceOpen();
+                return HidUsb.IsDeviceInsert();
             }
             else if (IsDeviceBle && HidBle != null)
             {
@@ -413,7 +412,7 @@ namespace RenlaVia.Device
             }
             else if (IsDeviceEval && HidEval != null)
             {
-                return HidEval.IsDeviceOpen();
+                return HidEval.IsDeviceInsert();
             }
             return false;
         }
