@@ -141,6 +141,14 @@ namespace Presenter
         /// </summary>
         bool isInited;
 
+        /// <summary>
+        /// The last mouse hook point, and the pointer filter's units per screen pixel as the last
+        /// SpotReset set them: the simulated device's pointer moves by the mouse's steps in those
+        /// units, so it follows the mouse at any display scaling.
+        /// </summary>
+        MouseHook.POINT lastMousePoint;
+        double spotScale = 1;
+
         #endregion 定义参数
 
         #region 窗口消息
@@ -421,11 +429,9 @@ namespace Presenter
             winInk?.QrCodeClose();
         }
 
-        MouseHook.POINT lastMousePoint;
-
         void HookMouseMove(MouseHook.MSLLHOOKSTRUCT mouseStruct)
         {
-            DeviceHid.EvalSpotMove(mouseStruct.pt.x - lastMousePoint.x, mouseStruct.pt.y - lastMousePoint.y);
+            DeviceHid.EvalSpotMove((mouseStruct.pt.x - lastMousePoint.x) * spotScale, (mouseStruct.pt.y - lastMousePoint.y) * spotScale);
             lastMousePoint = mouseStruct.pt;
         }
 
@@ -1094,6 +1100,8 @@ namespace Presenter
                             return;
                         }
 
+                        // The pointer filter gets the screen geometry, as it does when a scene opens.
+                        SpotReset();
                         winInk?.AppOpen((InnerApp)param);
                         break;
                     }
@@ -1300,6 +1308,7 @@ namespace Presenter
 
 
             Trace.WriteLine(string.Format("鼠标移动范围: {0} 转换系数: {1} 鼠标位置 {2}", windowsize, factor, point));
+            spotScale = 1;
 
             DeviceHid.SpotReset(windowsize, rect, point, factor);
         }
@@ -1325,7 +1334,7 @@ namespace Presenter
                 factor = (double)96.0f / (double)graphics.DpiX;
             }
             double widthfactor = GetTransformFactor();
-
+            spotScale = factor * widthfactor;
 
             NativeMethods.POINT pos;
             NativeMethods.GetCursorPos(out pos);

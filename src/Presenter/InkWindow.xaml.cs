@@ -294,6 +294,8 @@ namespace Presenter
 
         private void OnCloseClick(object sender, RoutedEventArgs e)
         {
+            // The remote leaves the app too, so its next app key opens one again.
+            DeviceHid.AppInnerQuit(openApp);
             AppClose(InnerApp.None);
         }
     }

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Text;
 using RenlaVia.Device;
 using RenlaVia.Device.Scsi;
+using RenlaVia.Hook;
 using RenlaVia.Model.HotKey;
 using Xunit;
 
@@ -32,9 +33,10 @@ namespace Presenter.Tests
         /// Makes a USB device the active one, as DeviceHid.ChangeTo does, and collects the reports
         /// that the device layer writes to it.
         /// </summary>
-        private static List<byte[]> ActivateUsbDevice()
+        private static List<byte[]> ActivateUsbDevice(out UsbHid hid)
         {
             var device = new DeviceVirtual(new UsbDevice());
+            hid = device.HidUsb;
             var sent = new List<byte[]>();
             device.HidUsb.SetReport += (id, data) => { Assert.Equal(0xBA, id); sent.Add((byte[])data.Clone()); return true; };
             var flags = BindingFlags.NonPublic | BindingFlags.Static;
@@ -72,9 +74,23 @@ namespace Presenter.Tests
         [InlineData("slide show ends", "A1 01")]
         public void SettingsReachTheActiveDeviceAsReports(string setting, string reports)
         {
-            var sent = ActivateUsbDevice();
+            var sent = ActivateUsbDevice(out _);
             Settings[setting]();
             Assert.Equal(reports, string.Join("|", sent.Select(r => BitConverter.ToString(r).Replace('-', ' '))));
+        }
+
+        [Fact]
+        public void APluggedInReceiverCountsAsInsertedAndKeepsTheSimulatedDeviceAway()
+        {
+            ActivateUsbDevice(out var hid);
+            Assert.False(DeviceHid.IsDeviceInsert());
+            typeof(UsbHid).GetMethod("OnInserted", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(hid, null);
+
+            Assert.True(DeviceHid.IsDeviceInsert());
+            Assert.False(DeviceHid.IsDeviceOpen());
+            Assert.False(DeviceHid.EvalKeyDown(KeyboardHook.VKeys.F3, false));
+            Assert.False(DeviceHid.EvalKeyDown(KeyboardHook.VKeys.F4, false));
+            Assert.Single(DeviceHid.GetDevices(out _));
         }
 
         [Fact]

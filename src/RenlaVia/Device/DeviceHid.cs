@@ -423,7 +423,7 @@ namespace RenlaVia.Device
             return activated != null && activated.IsDeviceEval;
         }
 
-        internal static void EvalSpotMove(int movx, int movy)
+        internal static void EvalSpotMove(double movx, double movy)
         {
             var activated = GetActivated("eval");
             activated?.EvalSpotMove(movx, movy);
@@ -431,8 +431,12 @@ namespace RenlaVia.Device
 
         internal static bool EvalKeyDown(KeyboardHook.VKeys keyCode, bool ctrl)
         {
-            // The simulated device comes into being with its first plug-in key, so it stands
-            // beside no real device until it is asked for.
+            // The simulated device is for trying the program without hardware: while a real
+            // receiver or remote is present, it is not made and takes no key.
+            if (AllDevices.Values.Any(d => !d.IsDeviceEval && d.IsDeviceInsert()))
+                return false;
+            // It comes into being with its first plug-in key, so it stands beside no real device
+            // until it is asked for.
             if (keyCode == KeyboardHook.VKeys.F3 && GetActivated("eval") == null)
                 CreateEvalDevice();
             var activated = GetActivated("eval");

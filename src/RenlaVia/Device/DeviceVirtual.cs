@@ -508,7 +508,7 @@ namespace RenlaVia.Device
         /// Moves the simulated spotlight by the given offsets; calls on other transports are
         /// ignored.
         /// </summary>
-        internal void EvalSpotMove(int movx, int movy)
+        internal void EvalSpotMove(double movx, double movy)
         {
             if (IsDeviceEval && HidEval != null)
             {

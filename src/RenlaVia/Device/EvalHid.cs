@@ -391,7 +391,7 @@ namespace RenlaVia.Device
         /// Pointer movement is forwarded only while a scene is open. The spot filter reports
         /// whether its position was reset, and that flag travels in the refresh argument.
         /// </summary>
-        internal void EvalSpotMove(int movx, int movy)
+        internal void EvalSpotMove(double movx, double movy)
         {
             if (hidEvalSceneOpen == true)
             {

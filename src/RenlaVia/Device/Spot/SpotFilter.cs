@@ -120,11 +120,12 @@ namespace RenlaVia.Device.Spot
     }
 
     /// <summary>
-    /// Moves the pointer of the simulated device by the mouse's own movement.
+    /// Moves the pointer of the simulated device by the mouse's own movement, in the filter's
+    /// units.
     /// </summary>
     internal class SpotMouse : SpotFilter
     {
-        internal bool SpotUpdate(int movx, int movy)
+        internal bool SpotUpdate(double movx, double movy)
         {
             return Move(movx, movy);
         }
