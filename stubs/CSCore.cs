@@ -221,24 +221,17 @@ namespace CSCore.SoundIn
 
     public class RecordingStoppedEventArgs : EventArgs
     {
-        public Exception Exception { get; }
-
-        internal RecordingStoppedEventArgs(Exception exception)
-        {
-            Exception = exception;
-        }
     }
 
     /// <summary>
-    /// Shared-mode WASAPI capture from Device; Stop returns once the capture has ended, so Start
-    /// may follow at once.
+    /// Shared-mode WASAPI capture from Device; DataAvailable comes only with data, and Stop returns
+    /// once the capture thread has ended, so Start may follow at once.
     /// </summary>
     public class WasapiCapture : ISoundIn
     {
         private readonly bool eventSync;
         private readonly int latency;
         private NAudio.CoreAudioApi.WasapiCapture capture;
-        private readonly ManualResetEventSlim stopped = new ManualResetEventSlim(true);
 
         public event EventHandler<DataAvailableEventArgs> DataAvailable;
         public event EventHandler<RecordingStoppedEventArgs> Stopped;
@@ -256,27 +249,31 @@ namespace CSCore.SoundIn
         public void Initialize()
         {
             capture = new NAudio.CoreAudioApi.WasapiCapture(Device.Device, eventSync, latency);
-            capture.DataAvailable += (s, e) => DataAvailable?.Invoke(this, new DataAvailableEventArgs(e.Buffer, 0, e.BytesRecorded));
-            capture.RecordingStopped += (s, e) =>
+            // NAudio also raises DataAvailable when a poll finds no packet; CSCore never does.
+            capture.DataAvailable += (s, e) =>
             {
-                stopped.Set();
-                Stopped?.Invoke(this, new RecordingStoppedEventArgs(e.Exception));
+                if (e.BytesRecorded > 0)
+                    DataAvailable?.Invoke(this, new DataAvailableEventArgs(e.Buffer, 0, e.BytesRecorded));
             };
+            capture.RecordingStopped += (s, e) => Stopped?.Invoke(this, new RecordingStoppedEventArgs());
             WaveFormat = new WaveFormat(capture.WaveFormat);
         }
 
         public void Start()
         {
-            stopped.Reset();
             capture.StartRecording();
         }
 
+        /// <summary>
+        /// Waits for the capture thread's own state rather than for RecordingStopped, which NAudio
+        /// posts to the very thread that is waiting here.
+        /// </summary>
         public void Stop()
         {
             if (capture.CaptureState == NAudio.CoreAudioApi.CaptureState.Stopped)
                 return;
             capture.StopRecording();
-            stopped.Wait(1000);
+            SpinWait.SpinUntil(() => capture.CaptureState == NAudio.CoreAudioApi.CaptureState.Stopped, 1000);
         }
 
         public void Dispose()
@@ -308,7 +305,6 @@ namespace CSCore.Streams
 
         public bool FillWithZeros
         {
-            get => buffer.ReadFully;
             set => buffer.ReadFully = value;
         }
 
@@ -340,12 +336,6 @@ namespace CSCore.SoundOut
 
     public class PlaybackStoppedEventArgs : EventArgs
     {
-        public Exception Exception { get; }
-
-        internal PlaybackStoppedEventArgs(Exception exception)
-        {
-            Exception = exception;
-        }
     }
 
     /// <summary>
@@ -373,7 +363,7 @@ namespace CSCore.SoundOut
         public void Initialize(IWaveSource source)
         {
             output = new NAudio.Wave.WasapiOut(Device.Device, NAudio.CoreAudioApi.AudioClientShareMode.Shared, eventSync, latency);
-            output.PlaybackStopped += (s, e) => Stopped?.Invoke(this, new PlaybackStoppedEventArgs(e.Exception));
+            output.PlaybackStopped += (s, e) => Stopped?.Invoke(this, new PlaybackStoppedEventArgs());
             output.Init(source.ToProvider());
         }
 
@@ -395,7 +385,9 @@ namespace CSCore.MediaFoundation
 {
     /// <summary>
     /// Encodes the data written to it into a file as it arrives: a Media Foundation encoder reads
-    /// the written data on its own thread until Dispose ends the stream.
+    /// the written data on its own thread until Dispose ends the stream. An encoder error ends
+    /// only the recording and is logged, as the program logs what CSCore raised on its thread;
+    /// data written after that is dropped.
     /// </summary>
     public class MediaFoundationEncoder : IDisposable
     {
@@ -412,7 +404,19 @@ namespace CSCore.MediaFoundation
             // The encoders take 16-bit PCM; a float capture is converted on the way.
             if (format.Format.Encoding == NAudio.Wave.WaveFormatEncoding.IeeeFloat)
                 input = new NAudio.Wave.WaveFloatTo16Provider(input);
-            worker = new Thread(() => encode(input)) { IsBackground = true };
+            worker = new Thread(() =>
+            {
+                try
+                {
+                    encode(input);
+                }
+                catch (Exception e)
+                {
+                    System.Diagnostics.Trace.WriteLine("Encoder error: " + e.Message);
+                }
+                lock (gate)
+                    closed = true;
+            }) { IsBackground = true };
             worker.Start();
         }
 
@@ -432,6 +436,8 @@ namespace CSCore.MediaFoundation
         {
             lock (gate)
             {
+                if (closed)
+                    return;
                 pending.AddSamples(buffer, offset, count);
                 written += count;
                 Monitor.PulseAll(gate);

@@ -623,7 +623,9 @@ namespace Presenter
         }
         private void OnMagnifierChange(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-            if (sliderMagnifierFactor == null) return;
+            // While the XAML loads, its Minimum moves the value up from 0: that is no choice of the
+            // user's and must not overwrite the saved factor.
+            if (sliderMagnifierFactor == null || !IsInitialized) return;
             // The factor is stored multiplied by 100 as an integer, so 1.5 is saved as 150.
             LocalConfig.MagnifierFactor = (uint)System.Math.Round(sliderMagnifierFactor.Value * 100);
             if (tabpageMagnifier.IsSelected)
