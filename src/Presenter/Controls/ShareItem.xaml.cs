@@ -36,8 +36,8 @@ namespace Presenter.Controls
         private bool FoldMore = true;
         private string url = "";
         private ulong changeTimestamp = 0;
-        private string uploadUrl = "https://cloud.share-host.example/ul/";
-        private string recognizeUrl = "https://www.share-host.example/recognize/";
+        private string uploadUrl = LocalConfig.CloudUrl("https://cloud.share-host.example/ul/");
+        private string recognizeUrl = LocalConfig.CloudUrl("https://www.share-host.example/recognize/");
         private uint fileId = 0;
 
         /// <summary>

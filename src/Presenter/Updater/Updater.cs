@@ -32,6 +32,7 @@ namespace Presenter.Updater
 				if (instance == null)
 				{
 					instance = new Updater();
+					instance.versionUrl = LocalConfig.CloudUrl(instance.versionUrl);
 				}
 				return instance;
 			}

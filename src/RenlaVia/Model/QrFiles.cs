@@ -27,7 +27,7 @@ namespace RenlaVia.Model
 
         CookieContainer Cookies;
 
-        private string uploadUrl = "https://cloud.example/ul/";
+        private string uploadUrl = LocalConfig.CloudUrl("https://cloud.example/ul/");
 
         internal List<CloudFile> Files = new List<CloudFile>();
 

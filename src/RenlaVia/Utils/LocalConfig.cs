@@ -176,6 +176,16 @@ namespace RenlaVia.Utils
         }
         private static string RegistryKey = @"Software\RenlaVia";
 
+        /// <summary>
+        /// The scheme and host of the Server value under the registry key, for example
+        /// http://127.0.0.1:5280, take the place of those in a cloud URL; without it the URL stands.
+        /// </summary>
+        internal static string CloudUrl(string url)
+        {
+            var server = config?.GetValue("Server") as string;
+            return string.IsNullOrEmpty(server) ? url : server.TrimEnd('/') + new Uri(url).PathAndQuery;
+        }
+
         private static void SetLastDeviceId(string devid)
         {
             string key = "LastDeviceId";
