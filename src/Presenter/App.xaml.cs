@@ -1336,6 +1336,7 @@ namespace Presenter
             double widthfactor = GetTransformFactor();
             spotScale = factor * widthfactor;
 
+
             NativeMethods.POINT pos;
             NativeMethods.GetCursorPos(out pos);
             System.Windows.Point point = new System.Windows.Point(factor * pos.X, factor * pos.Y);

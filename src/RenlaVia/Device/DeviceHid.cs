@@ -435,8 +435,7 @@ namespace RenlaVia.Device
             // receiver or remote is present, it is not made and takes no key.
             if (AllDevices.Values.Any(d => !d.IsDeviceEval && d.IsDeviceInsert()))
                 return false;
-            // It comes into being with its first plug-in key, so it stands beside no real device
-            // until it is asked for.
+            // It comes into being with its first plug-in key.
             if (keyCode == KeyboardHook.VKeys.F3 && GetActivated("eval") == null)
                 CreateEvalDevice();
             var activated = GetActivated("eval");
