@@ -50,11 +50,12 @@ app.MapPost("/ul/{**device}", async (HttpRequest req, string device) =>
             return Results.BadRequest();
         using var content = new MemoryStream();
         await upload.CopyToAsync(content);
+        var bytes = content.ToArray();
         // The hash the program sends: the first 8 bytes of MD5(vender and device, then the file).
-        var hash = BinaryPrimitives.ReadUInt64BigEndian(MD5.HashData([.. Encoding.UTF8.GetBytes(p["v"] + p["d"]), .. content.ToArray()]));
+        var hash = BinaryPrimitives.ReadUInt64BigEndian(MD5.HashData([.. Encoding.UTF8.GetBytes(p["v"] + p["d"]), .. bytes]));
         var folder = Directory.CreateDirectory(Path.Combine(Folder(p["d"]), "files", hash.ToString()));
         var file = Path.Combine(folder.FullName, Path.GetFileName(upload.FileName));
-        await File.WriteAllBytesAsync(file, content.ToArray());
+        await File.WriteAllBytesAsync(file, bytes);
         var record = FileRecord(req, p, file);
         record.Remark = form["remark"].ToString();
         return Json(Keep(record));
