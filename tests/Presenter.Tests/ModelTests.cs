@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using RenlaVia.Device;
@@ -35,13 +36,42 @@ namespace Presenter.Tests
         }
 
         [Fact]
-        public void HotKeyEventNamesIgnoreTheLockBit()
+        public void HotKeyEventNamesIgnoreTheLockAndOperatingSystemBits()
         {
             var locked = new HotKeyEvent((byte)(HotKeyEvent.LONG_PRESS | 0x80));
             Assert.True(locked.IsLocked());
             Assert.Equal("LPress", locked.Name());
-            Assert.Equal("Unknow", new HotKeyEvent((byte)(HotKeyEvent.CLICK | 0x20)).Name());
-            Assert.True(new HotKeyEvent(0x20).IsMacos());
+            var macos = new HotKeyEvent((byte)(HotKeyEvent.CLICK | 0x20));
+            Assert.Equal("Click", macos.Name());
+            Assert.Equal("点击", macos.Description());
+            Assert.True(macos.IsMacos());
+            Assert.False(new HotKeyEvent(0x60).IsMacos());
+        }
+
+        [Fact]
+        public void LogLinesWithControlCharactersMakeValidJson()
+        {
+            string json = LogCollect.ListToJson(new List<string> { "a \"b\"\tc\r\nd\\", "x" });
+            Assert.Equal("a \"b\"\tc\r\nd\\", System.Text.Json.JsonDocument.Parse(json).RootElement[0].GetString());
+            Assert.Equal(1, System.Text.Json.JsonDocument.Parse(json).RootElement.GetArrayLength());
+        }
+
+        [Fact]
+        public void ATimestampTakesTheOffsetOfItsOwnDate()
+        {
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            try
+            {
+                Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+                TimeZoneInfo.ClearCachedData();
+                // 2024-07-01 12:00 UTC is 14:00 summer time in Berlin.
+                Assert.Equal(new DateTime(2024, 7, 1, 14, 0, 0), StaticMethods.ConvertTimeStampToDateTime(1719835200));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]

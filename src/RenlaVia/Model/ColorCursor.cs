@@ -25,7 +25,8 @@ namespace RenlaVia.Model
         /// </summary>
         internal static System.Windows.Input.Cursor CreateCursor(System.Uri uri, System.Drawing.Color newColor)
         {
-            var bmp = new System.Drawing.Bitmap(System.Windows.Application.GetResourceStream(uri).Stream);
+            using var resource = System.Windows.Application.GetResourceStream(uri).Stream;
+            using var bmp = new System.Drawing.Bitmap(resource);
             System.Drawing.Color clr;
             for (int i = 0; i < bmp.Width; i++)
             {

@@ -25,6 +25,9 @@ namespace RenlaVia.Model
             uint cbSizeFileInfo,
             uint uFlags
         );
+
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
         /// <summary>
         /// Only the extension is used. With SHGFI_USEFILEATTRIBUTES and "*.ext" the shell answers
         /// from the type alone, so the file need not exist.
@@ -54,14 +57,20 @@ namespace RenlaVia.Model
                     SHGFI_ICON | SHGFI_SMALLICON | SHGFI_USEFILEATTRIBUTES
                 );
             }
-            // Any failure turning the handle into a bitmap yields null.
+            // Any failure turning the handle into a bitmap yields null. The shell's icon and the
+            // bitmap are released once the image holds its own copy.
             try
             {
-                return BitmapToBitmapImage(System.Drawing.Icon.FromHandle(shinfo.hIcon).ToBitmap());
+                using var bitmap = System.Drawing.Icon.FromHandle(shinfo.hIcon).ToBitmap();
+                return BitmapToBitmapImage(bitmap);
             }
             catch
             {
                 return null;
+            }
+            finally
+            {
+                DestroyIcon(shinfo.hIcon);
             }
         }
 

@@ -12,6 +12,7 @@ using System.Reflection;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace RenlaVia.Model
@@ -136,10 +137,10 @@ namespace RenlaVia.Model
                 request.KeepAlive = true;
                 request.ProtocolVersion = HttpVersion.Version11;
 
-                // The request stream is written but never closed, so the body relies on the
-                // explicit ContentLength being reached before GetResponse.
-                Stream post = request.GetRequestStream();
-                post.Write(body, 0, body.Length);
+                using (Stream post = request.GetRequestStream())
+                {
+                    post.Write(body, 0, body.Length);
+                }
 
                 bool bRequestAbort = false;
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
@@ -303,14 +304,15 @@ namespace RenlaVia.Model
         }
 
         /// <summary>
-        /// Cancels and wakes the worker so its loop ends; logThread stays set, so Enable will not
-        /// start a new thread after this.
+        /// Cancels and wakes the worker and waits for its loop to end before the handles go;
+        /// logThread stays set, so Enable will not start a new thread after this.
         /// </summary>
         internal static void Shutdown()
         {
             threadTokenSource?.Cancel();
-            threadTokenSource?.Dispose();
             threadResetEvent?.Set();
+            logThread?.Join();
+            threadTokenSource?.Dispose();
             threadResetEvent?.Dispose();
         }
 
@@ -325,9 +327,8 @@ namespace RenlaVia.Model
                 if (str.Length >= 2)
                 {
                     content.Append("\"");
-                    // Only backslashes and quotes are escaped; other control characters pass
-                    // through unchanged.
-                    content.Append(str.Replace("\\", "\\\\").Replace("\"", "\\\""));
+                    // Backslashes and quotes are escaped, and control characters as \u00XX.
+                    content.Append(Regex.Replace(str.Replace("\\", "\\\\").Replace("\"", "\\\""), "[\\x00-\\x1f]", m => "\\u" + ((int)m.Value[0]).ToString("x4")));
                     content.Append("\",");
                 }
             }

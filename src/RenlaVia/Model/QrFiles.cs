@@ -159,7 +159,7 @@ namespace RenlaVia.Model
                     try
                     {
                         HttpWebRequest req = asyncResult.AsyncState as HttpWebRequest;
-                        HttpWebResponse response = (HttpWebResponse)req.EndGetResponse(asyncResult);
+                        using HttpWebResponse response = (HttpWebResponse)req.EndGetResponse(asyncResult);
                         if (response.StatusCode == HttpStatusCode.OK)
                         {
                             string connection = response.Headers["Connection"];
@@ -195,9 +195,8 @@ namespace RenlaVia.Model
                                     LocalConfig.SetQrFile(file.Index, file);
                                 }
                             }
-                            // QrSyncDone runs only on a 200 response; in the WebException and
-                            // other error paths of the callback, it is never raised and Files is
-                            // not loaded from LocalConfig.
+                            // On an error the catches below load Files from LocalConfig and
+                            // raise QrSyncDone instead.
                             Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                             {
                                 var presenterApp = (Presenter.App)Application.Current;
@@ -222,10 +221,12 @@ namespace RenlaVia.Model
                         {
                             Trace.WriteLine(string.Format("二维码同步异常: {0}", e1.ToString()));
                         }
+                        SyncLocal();
                     }
                     catch (Exception e2)
                     {
                         Trace.WriteLine(string.Format("二维码同步异常: {0}", e2.ToString()));
+                        SyncLocal();
                     }
                 }, request);
             }
@@ -237,15 +238,22 @@ namespace RenlaVia.Model
                     request.Abort();
                 }
 
-                // The local copy is used only when setting up or starting the request fails
-                // synchronously.
-                Files = LocalConfig.GetQrFiles();
-                Application.Current.Dispatcher.BeginInvoke(new Action(() =>
-                {
-                    var presenterApp = (Presenter.App)Application.Current;
-                    presenterApp.QrSyncDone();
-                }), new object[] { });
+                SyncLocal();
             }
+        }
+
+        /// <summary>
+        /// The local copy stands in when the request cannot be made or the server answers with
+        /// an error.
+        /// </summary>
+        private void SyncLocal()
+        {
+            Files = LocalConfig.GetQrFiles();
+            Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                var presenterApp = (Presenter.App)Application.Current;
+                presenterApp.QrSyncDone();
+            }), new object[] { });
         }
     }
 }

@@ -73,7 +73,7 @@ namespace RenlaVia.Utils
 
 		static JLApi()
 		{
-			string paths = Path.Combine(Path.GetTempPath(), jlFirmwareUpgradeDll);
+			string paths = Path.Combine(LoadDll.DllFolder, jlFirmwareUpgradeDll);
 			LoadLibraryA(paths);
 		}
 
@@ -105,7 +105,7 @@ namespace RenlaVia.Utils
 		internal static extern int JL_queryDeviceDesc(byte chDrv, [MarshalAs(UnmanagedType.LPStr)] StringBuilder pBuffer, uint u32DescBufferLength);
 
 		[DllImport(jlFirmwareUpgradeDll, CallingConvention = CallingConvention.StdCall)]
-		internal static extern int JL_queryDeviceDescByPath(string pDevicePath, string pBuffer, uint u32DescBufferLength);
+		internal static extern int JL_queryDeviceDescByPath(string pDevicePath, [MarshalAs(UnmanagedType.LPStr)] StringBuilder pBuffer, uint u32DescBufferLength);
 
 		[DllImport(jlFirmwareUpgradeDll, CallingConvention = CallingConvention.StdCall)]
 		internal static extern void JL_clearPcModeName();

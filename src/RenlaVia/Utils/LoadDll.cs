@@ -17,16 +17,17 @@ namespace RenlaVia.Utils
 
 		private static Dictionary<string, object> Assemblies = new Dictionary<string, object>();
 
+		/// <summary>
+		/// The program's own folder, where the native DLLs are extracted and loaded from
+		/// </summary>
+		internal static readonly string DllFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Assembly.GetExecutingAssembly().GetName().Name);
+
 		private static Assembly AssemblyResolve(object sender, ResolveEventArgs args)
 		{
 			try
 			{
 				string key = new AssemblyName(args.Name).FullName;
-				if (LoadedDlls.TryGetValue(key, out Assembly asm) && asm != null)
-				{
-					LoadedDlls[key] = null;
-					return asm;
-				}
+				LoadedDlls.TryGetValue(key, out Assembly asm);
 				return asm;
 			}
 			catch (Exception e)
@@ -56,19 +57,19 @@ namespace RenlaVia.Utils
 				}
 				try
 				{
-					Stream stream = assembly.GetManifestResourceStream(resourceName);
+					using Stream stream = assembly.GetManifestResourceStream(resourceName);
 					byte[] buffer = new byte[stream.Length];
 					stream.Read(buffer, 0, (int)stream.Length);
 					if (resourceName.Contains("_x64.dll"))
 					{
-						if (Environment.Is64BitOperatingSystem)
+						if (Environment.Is64BitProcess)
 						{
 							ExtractResourceDll(ExtraceDllName(resourceName), buffer);
 						}
 					}
 					else if (resourceName.Contains("_x86.dll"))
 					{
-						if (!Environment.Is64BitOperatingSystem)
+						if (!Environment.Is64BitProcess)
 						{
 							ExtractResourceDll(ExtraceDllName(resourceName), buffer);
 						}
@@ -91,7 +92,8 @@ namespace RenlaVia.Utils
 
 		private static string ExtractResourceDll(string dllName, byte[] content)
 		{
-			string filename = Path.Combine(Path.GetTempPath(), dllName);
+			Directory.CreateDirectory(DllFolder);
+			string filename = Path.Combine(DllFolder, dllName);
 			using (FileStream stream = new FileStream(filename, FileMode.Create, FileAccess.Write))
 			{
 				stream.Write(content, 0, content.Length);

@@ -43,7 +43,10 @@ namespace RenlaVia.Utils
         {
             // CreateSubKey opens the key if it exists and creates it otherwise. The shared-file
             // methods return early while config is null, so Init must run before them.
+            // The key of an earlier device id is closed once the new one is in place.
+            var previous = config;
             config = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegistryKey);
+            previous?.Dispose();
 
             string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Assembly.GetExecutingAssembly().GetName().Name, deviceId);
             if (!Directory.Exists(path))
@@ -190,7 +193,7 @@ namespace RenlaVia.Utils
         {
             string key = "LastDeviceId";
             Microsoft.Win32.RegistryKey hklm = Microsoft.Win32.Registry.CurrentUser;
-            Microsoft.Win32.RegistryKey software = hklm.CreateSubKey(RegistryKey);
+            using Microsoft.Win32.RegistryKey software = hklm.CreateSubKey(RegistryKey);
             software.SetValue(key, devid, Microsoft.Win32.RegistryValueKind.String);
 
             LogCollect.WriteLine(" ");
@@ -204,7 +207,7 @@ namespace RenlaVia.Utils
             string devid = "0";
             string key = "LastDeviceId";
             Microsoft.Win32.RegistryKey hklm = Microsoft.Win32.Registry.CurrentUser;
-            Microsoft.Win32.RegistryKey software = hklm.CreateSubKey(RegistryKey);
+            using Microsoft.Win32.RegistryKey software = hklm.CreateSubKey(RegistryKey);
 
             var values = software.GetValueNames();
             if (values.Length > 0 && values.ToList().IndexOf(key) >= 0)
@@ -1034,11 +1037,11 @@ namespace RenlaVia.Utils
         {
             if (index > 0)
             {
-                var keys = config?.CreateSubKey("QrFiles");
+                using var keys = config?.CreateSubKey("QrFiles");
                 if (keys == null)
                     return null;
                 string name = string.Format("F{0}", index);
-                if (keys.GetValueKind(name) != Microsoft.Win32.RegistryValueKind.String)
+                if (keys.GetValue(name) == null || keys.GetValueKind(name) != Microsoft.Win32.RegistryValueKind.String)
                 {
                     keys.DeleteValue(name, false);
                     return null;
@@ -1075,7 +1078,7 @@ namespace RenlaVia.Utils
         /// </summary>
         internal static List<CloudFile> GetQrFiles()
         {
-            var keys = config?.CreateSubKey("QrFiles");
+            using var keys = config?.CreateSubKey("QrFiles");
             if (keys == null)
                 return null;
             var values = keys?.GetValueNames();
@@ -1122,7 +1125,7 @@ namespace RenlaVia.Utils
             if (index > 0)
             {
                 // CreateSubKey is used so the first save creates the QrFiles key.
-                var keys = config?.CreateSubKey("QrFiles");
+                using var keys = config?.CreateSubKey("QrFiles");
                 if (keys == null)
                     return;
                 string value = file.GetContent();
@@ -1137,7 +1140,7 @@ namespace RenlaVia.Utils
             {
                 // OpenSubKey with write access returns null when the key does not exist yet, and
                 // in that case there is nothing to remove.
-                var keys = config?.OpenSubKey("QrFiles", true);
+                using var keys = config?.OpenSubKey("QrFiles", true);
                 if (keys != null)
                 {
                     string name = string.Format("F{0}", index);
@@ -1206,10 +1209,9 @@ namespace RenlaVia.Utils
         // 获取字符串长度宽度
         internal static double MeasureTextWidth(string text, double fontSize, string fontFamily)
         {
-            // FormattedText takes pixels per dip, and DpiScaleX is already that ratio. Multiplying
-            // it by 96 gives a DPI-sized value, which is what gets passed here. The call also
-            // requires a main window to exist.
-            double pixelsPerDip = System.Windows.Media.VisualTreeHelper.GetDpi(Application.Current.MainWindow).DpiScaleX * 96;
+            // FormattedText takes pixels per dip, and DpiScaleX is that ratio. The call requires a
+            // main window to exist.
+            double pixelsPerDip = System.Windows.Media.VisualTreeHelper.GetDpi(Application.Current.MainWindow).DpiScaleX;
             System.Windows.Media.FormattedText formatted = new System.Windows.Media.FormattedText(text, System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, new System.Windows.Media.Typeface(fontFamily.ToString()), fontSize, System.Windows.Media.Brushes.Black, pixelsPerDip);
             return formatted.WidthIncludingTrailingWhitespace;
         }

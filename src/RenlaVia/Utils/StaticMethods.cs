@@ -110,10 +110,9 @@ namespace RenlaVia.Utils
 
         internal static DateTime ConvertTimeStampToDateTime(ulong timeStamp)
         {
-            // The epoch is converted to local time once and the seconds are then added, so the
-            // result is local wall-clock time.
-            DateTime startTime = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1));
-            return startTime.AddSeconds(timeStamp);
+            // The seconds are added to the epoch in UTC and the moment is then converted, so the
+            // result is local wall-clock time with that moment's offset.
+            return TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1).AddSeconds(timeStamp));
         }
 
         /// <summary>
@@ -265,12 +264,12 @@ namespace RenlaVia.Utils
             {
                 case IntersectionSide.Left:
                 case IntersectionSide.Right:
-                    if (p.X <= rect.X + corner || p.X >= rect.X + rect.Width - corner)
+                    if (p.Y <= rect.Y + corner || p.Y >= rect.Y + rect.Height - corner)
                         return true;
                     break;
                 case IntersectionSide.Top:
                 case IntersectionSide.Buttom:
-                    if (p.Y <= rect.Y + corner || p.Y >= rect.Y + rect.Height - corner)
+                    if (p.X <= rect.X + corner || p.X >= rect.X + rect.Width - corner)
                         return true;
                     break;
             }

@@ -422,15 +422,14 @@ namespace RenlaVia.Model.HotKey
 
         /// <summary>
         /// Packs the code into three bytes for the device: the type, then either the key and its
-        /// modifier mask, or the multimedia code low byte first. A keyboard value of 0 always takes
-        /// the multimedia branch, so a code with only modifiers set writes the multimedia bytes (0,
-        /// 0) instead of the mask.
+        /// modifier mask, or the multimedia code low byte first. A code with neither a key nor a
+        /// multimedia code still carries its modifier mask.
         /// </summary>
         internal byte[] Value()
         {
             byte[] codes = new byte[3];
             codes[0] = (byte)Type.Value();
-            if (Keyboard != 0)
+            if (Keyboard != 0 || Multimedia == 0)
             {
                 codes[1] = Keyboard;
                 codes[2] = Modifiers.Value();

@@ -40,9 +40,7 @@ namespace RenlaVia.Model.HotKey
 
         internal bool IsMacos()
         {
-            // Tests only bit 0x20. A value of 0x40 or 0x60 is not Windows by IsWindows but may
-            // still count as macOS here.
-            return ((Event & MACOS) == MACOS);
+            return ((Event & OS_MASK) == MACOS);
         }
 
         internal bool IsConfiguration()
@@ -57,9 +55,9 @@ namespace RenlaVia.Model.HotKey
 
         internal string Name()
         {
-            // The lock bit is masked off so that locked events get the same names, but the
-            // operating system bits are not. An event with them set falls through to "Unknow".
-            switch (Event & ~LOCK)
+            // The lock and operating system bits are masked off, so that every event of a kind
+            // gets the same name.
+            switch (Event & ~(LOCK | OS_MASK))
             {
                 case None: return "None";
                 case DOWN: return "Down";
@@ -75,7 +73,7 @@ namespace RenlaVia.Model.HotKey
 
         internal string Description()
         {
-            switch (Event & ~LOCK)
+            switch (Event & ~(LOCK | OS_MASK))
             {
                 case None: return "未定义";
                 case DOWN: return "按下";
