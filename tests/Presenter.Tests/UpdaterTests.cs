@@ -15,9 +15,12 @@ namespace Presenter.Tests
 {
     public class UpdaterTests
     {
-        [Fact]
-        public void ANewerSoftwareVersionIsDownloadedThenConfirmed()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void ANewerSoftwareVersionIsConfirmedOnlyOnceDownloaded(bool served)
         {
+            var outcome = served ? UpdaterEvent.Confirm : UpdaterEvent.Ready;
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -37,9 +40,12 @@ namespace Presenter.Tests
                     HttpListenerContext context;
                     try { context = http.GetContext(); } catch (HttpListenerException) { return; }
                     queries.Enqueue(context.Request.Url.PathAndQuery);
-                    byte[] body = context.Request.Url.AbsolutePath == "/version"
+                    bool version = context.Request.Url.AbsolutePath == "/version";
+                    byte[] body = version
                         ? Encoding.UTF8.GetBytes("{\"Version\":\"1.0.0.1\",\"MD5\":\"" + md5 + "\",\"Url\":\"" + server + "AiPresenter.exe\",\"Description\":\"d\"}")
                         : package;
+                    if (!version && !served)
+                        context.Response.StatusCode = 404;
                     context.Response.OutputStream.Write(body, 0, body.Length);
                     context.Response.Close();
                 }
@@ -57,8 +63,9 @@ namespace Presenter.Tests
                 Assert.Equal(UpdaterEvent.Downloading, first);
                 UpdaterEvent last;
                 do { Assert.True(events.TryTake(out last, 10000)); } while (last == UpdaterEvent.Downloading);
-                Assert.Equal(UpdaterEvent.Confirm, last);
-                Assert.True(updater.HasNewVersion());
+                Assert.Equal(outcome, last);
+                Assert.Equal(served, updater.HasNewVersion());
+                Assert.Equal(served, File.Exists(download + @"\AiPresenter.xml"));
 
                 var query = queries.First();
                 Assert.StartsWith("/version?os=win&target=software&vender=Vendor&model=H95&device=666666&r=", query);

@@ -64,8 +64,8 @@ namespace Presenter.Controls
                 return new GeometryGroup
                 {
                     Children = {
-                    new EllipseGeometry(new Point(radius,radius),radius,radius),
-                    new EllipseGeometry(new Point(radius,radius),radius - radiusBorderThickness,radius - radiusBorderThickness)
+                    new EllipseGeometry(new Point(radius + 10, radius + 10),radius,radius),
+                    new EllipseGeometry(new Point(radius + 10, radius + 10),radius - radiusBorderThickness,radius - radiusBorderThickness)
                 }
                 };
             }

@@ -23,7 +23,7 @@ namespace Presenter.Controls
         /// <summary>
         /// The timer and the QR code are exclusive: enabling the timer empties QrCode. SetValue
         /// runs first so that Refresh sees the new state. Every assignment of true runs
-        /// ShowScreenTimer, which creates and starts another DispatcherTimer.
+        /// ShowScreenTimer, which replaces the DispatcherTimer; false stops it.
         /// </summary>
         public bool TimerEnable
         {
@@ -42,6 +42,10 @@ namespace Presenter.Controls
                 if (value)
                 {
                     ShowScreenTimer();
+                }
+                else
+                {
+                    timeoutTimer?.Stop();
                 }
             }
         }
@@ -256,6 +260,7 @@ namespace Presenter.Controls
             {
                 this.ProgressbarAlarmCount.Value = 0;
             }
+            timeoutTimer?.Stop();
             timeoutTimer = new DispatcherTimer();
             timeoutTimer.Tick += new EventHandler(CountDownTimer);
             // Polling the device every 200 ms shows each change of its seconds count within a
@@ -275,9 +280,10 @@ namespace Presenter.Controls
                 this.ProgressbarAlarmCount.Value = 100;
                 if (null != playerTimerCount)
                 {
-                    // Any looping player is stopped before a new one starts, so only one alarm
-                    // plays.
+                    // Any looping player is stopped and released before a new one starts, so
+                    // only one alarm plays.
                     playerTimerCount.Stop();
+                    playerTimerCount.Dispose();
                     playerTimerCount = null;
                 }
                 string sysWavPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows) + "\\Media\\Alarm01.wav";
@@ -286,8 +292,7 @@ namespace Presenter.Controls
                     if (true == LocalConfig.GetTimerMusicEnable())
                     {
                         Trace.WriteLine("屏幕计时时间到");
-                        playerTimerCount = new SoundPlayer();
-                        playerTimerCount.Stream = new FileStream(sysWavPath, FileMode.Open, FileAccess.Read);
+                        playerTimerCount = new SoundPlayer(sysWavPath);
                         playerTimerCount.Load();
                         // The alarm loops until it is stopped by the next alarm or by Dispose. If
                         // the file is missing or music is disabled, the alarm stays silent.
@@ -325,7 +330,8 @@ namespace Presenter.Controls
         }
 
         /// <summary>
-        /// disposedValue makes repeated calls no-ops. Only the alarm player is released here.
+        /// disposedValue makes repeated calls no-ops. The countdown timer is stopped and the alarm
+        /// player released here.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -333,6 +339,7 @@ namespace Presenter.Controls
             {
                 if (disposing)
                 {
+                    timeoutTimer?.Stop();
                     if (null != playerTimerCount)
                     {
                         playerTimerCount.Stop();

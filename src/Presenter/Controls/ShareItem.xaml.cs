@@ -41,8 +41,8 @@ namespace Presenter.Controls
         private uint fileId = 0;
 
         /// <summary>
-        /// This default instance is shared by every ShareItem that has not set its own QrFile
-        /// value.
+        /// Every ShareItem sets a record of its own in its constructor, so this default instance
+        /// is never edited or saved.
         /// </summary>
         internal static readonly DependencyProperty QrFileProperty =
              DependencyProperty.Register("QrFile", typeof(CloudFile), typeof(ShareItem), new PropertyMetadata(new CloudFile(1)));
@@ -92,6 +92,7 @@ namespace Presenter.Controls
         internal ShareItem()
         {
             InitializeComponent();
+            SetValue(QrFileProperty, new CloudFile(1));
 
             qrExpires1H.Content = RenlaVia.Utils.StaticMethods.GetResource("QrExpires1H");
             qrExpires2H.Content = RenlaVia.Utils.StaticMethods.GetResource("QrExpires2H");
@@ -521,7 +522,7 @@ namespace Presenter.Controls
                 request.Headers["Authorization"] = authorization;
                 request.KeepAlive = true;
                 request.ProtocolVersion = HttpVersion.Version11;
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     string content = (new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8)).ReadToEnd();
@@ -646,7 +647,7 @@ namespace Presenter.Controls
                     percent = 100;
                 }
 
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     string content = (new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8)).ReadToEnd();
@@ -707,11 +708,11 @@ namespace Presenter.Controls
                 this.Dispatcher.BeginInvoke((Action)(() =>
                 {
                     MsgWnd.Show(null, "MessageTitleError", "ShareFileError", MSG_ICON_TYPE.MSG_ICON_ERROR);
+                    WaitingUpdate(false, 0);
                     if (checkBoxEnable.IsChecked == true)
                     {
                         checkBoxEnable.IsChecked = false;
                         textboxResource.Text = "";
-                        WaitingUpdate(false, 0);
                     }
                 }));
 
@@ -745,9 +746,10 @@ namespace Presenter.Controls
                 return;
             }
             var filename = fileDialog.FileName;
-            // The extension check is case-sensitive, so a name such as "A.PNG" goes down the
-            // file-share path.
-            if (filename.EndsWith(".png") || filename.EndsWith(".bmp") || filename.EndsWith(".jpg") || filename.EndsWith(".jpeg"))
+            // The extension check ignores case, so a name such as "A.PNG" is recognised as a QR
+            // image too.
+            var lowerName = filename.ToLower();
+            if (lowerName.EndsWith(".png") || lowerName.EndsWith(".bmp") || lowerName.EndsWith(".jpg") || lowerName.EndsWith(".jpeg"))
             {
                 textboxResource.Text = filename;
                 textboxRemark.Text = System.IO.Path.GetFileNameWithoutExtension(filename);
@@ -768,8 +770,8 @@ namespace Presenter.Controls
             try
             {
                 // Loading the file with System.Drawing only proves that it decodes as an image.
-                // The loaded image is not used after that.
-                System.Drawing.Image.FromFile(filename);
+                // The loaded image is released at once.
+                System.Drawing.Image.FromFile(filename).Dispose();
             }
             catch (Exception ex)
             {
@@ -825,7 +827,7 @@ namespace Presenter.Controls
             {
                 System.Diagnostics.Trace.WriteLine(string.Format("文件极速上传返回: {0}", cloudFile.GetContent()));
                 System.Diagnostics.Trace.WriteLine(string.Format("文件完成极速上传，下载地址: {0}", cloudFile.Url));
-                if (cloudFile.Code.Length > 0)
+                if (cloudFile.Code != null && cloudFile.Code.Length > 0)
                 {
                     System.Diagnostics.Trace.WriteLine("下载密码已设置");
                 }
@@ -1026,15 +1028,12 @@ namespace Presenter.Controls
                             //查找原创图标<link rel="shortcut icon"
                             Regex faviconRegex1 = new Regex("<link\\s+(rel=\"shortcut icon\")\\s.*?(href=.*?)[>|\\s]");
                             var iconMatch1 = faviconRegex1.Match(content);
-                            // A failed Match still reports as many groups as the pattern has, so
-                            // this count is 3 whether or not a link was found. An empty result
-                            // then reaches GetFavicon and fails inside its own try.
-                            if (iconMatch1.Groups.Count == 3)
+                            if (iconMatch1.Success)
                             {
-                                // Strips "href=" and the quotes, leaving the raw attribute value.
-                                // A relative or protocol-relative path is passed on unchanged.
+                                // Strips "href=" and the quotes, leaving the raw attribute value,
+                                // which is then taken relative to the page.
                                 string icon = iconMatch1.Groups[2].Value.Replace("href=", "").Replace("\"", "").Trim();
-                                GetFavicon(icon);
+                                GetFavicon(new Uri(urlInfo, icon).AbsoluteUri);
                                 isFound = true;
                             }
                             else
@@ -1042,17 +1041,17 @@ namespace Presenter.Controls
                                 //查找原创图标<link rel="icon" 
                                 Regex faviconRegex2 = new Regex("<link\\s+(rel=\"icon\")\\s.*?(href=.*?)[>|\\s]");
                                 var iconMatch2 = faviconRegex2.Match(content);
-                                if (iconMatch2.Groups.Count == 3)
+                                if (iconMatch2.Success)
                                 {
                                     string icon = iconMatch2.Groups[2].Value.Replace("href=", "").Replace("\"", "").Trim();
-                                    GetFavicon(icon);
+                                    GetFavicon(new Uri(urlInfo, icon).AbsoluteUri);
                                     isFound = true;
                                 }
                             }
                             //顺道获取网址名称
-                            Regex titleRegex = new Regex("<title>(.*?)</title>");
+                            Regex titleRegex = new Regex("<title>(.*?)</title>", RegexOptions.Singleline);
                             var titleMatch = titleRegex.Match(content);
-                            if (titleMatch.Groups.Count > 1)
+                            if (titleMatch.Success)
                             {
                                 string title = titleMatch.Groups[1].Value.Trim();
                                 //支持更新UI上的文本内容

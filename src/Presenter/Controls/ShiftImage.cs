@@ -6,8 +6,8 @@ using System.Windows.Media.Imaging;
 namespace Presenter.Controls
 {
     /// <summary>
-    /// Shows UnselectSource or SelectSource depending on Select; the picture is rebuilt only when
-    /// Select or UnselectSource changes.
+    /// Shows UnselectSource or SelectSource depending on Select; the picture is rebuilt when
+    /// Select or the source it shows changes.
     /// </summary>
     internal class ShiftImage : Image
     {
@@ -54,20 +54,23 @@ namespace Presenter.Controls
         }
 
         /// <summary>
-        /// Shows the unselected picture whatever Select currently is.
+        /// Shows the new unselected picture unless Select is 1.
         /// </summary>
         private static void OnUnselectSourceChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
             ShiftImage shiftImage = (ShiftImage)sender;
-            shiftImage.Source = new BitmapImage(shiftImage.UnselectSource);
+            if (shiftImage.Select != 1)
+                shiftImage.Source = new BitmapImage(shiftImage.UnselectSource);
         }
 
         /// <summary>
-        /// Changing SelectSource alone leaves the current picture; it appears on the next change of
-        /// Select to 1.
+        /// Shows the new selected picture while Select is 1.
         /// </summary>
         private static void OnSelectSourceChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
+            ShiftImage shiftImage = (ShiftImage)sender;
+            if (shiftImage.Select == 1)
+                shiftImage.Source = new BitmapImage(shiftImage.SelectSource);
         }
 
         /// <summary>

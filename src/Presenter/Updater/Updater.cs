@@ -89,7 +89,8 @@ namespace Presenter.Updater
 			});
 
 			dlClient.DownloadProgressChanged += new DownloadProgressChangedEventHandler((sender, args) => {
-				double percent = 100 * args.BytesReceived / args.TotalBytesToReceive;
+				// Without a content length the total is unknown and no percentage is reported.
+				double percent = args.TotalBytesToReceive > 0 ? 100 * args.BytesReceived / args.TotalBytesToReceive : 0;
 				int realPercent = (int)percent;
 				// 100 % is left to the completion handler, which confirms once the package is written.
 				if(realPercent != dlPercent && realPercent < 100)
@@ -116,7 +117,7 @@ namespace Presenter.Updater
 		{
 			try
 			{
-				FileStream file = new FileStream(fileName, FileMode.Open);
+				FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read);
 				MD5 md5 = new MD5CryptoServiceProvider();
 				byte[] retVal = md5.ComputeHash(file);
 				file.Close();
@@ -160,7 +161,7 @@ namespace Presenter.Updater
 						string md5String = root.Element("MD5").Value;
 						if (null != md5String && 32 == md5String.Length)
 						{
-							if (GetMD5FromFile(strExePath).Equals(md5String, StringComparison.OrdinalIgnoreCase))
+							if (md5String.Equals(GetMD5FromFile(strExePath), StringComparison.OrdinalIgnoreCase))
 							{
 								version = strNewVersion;
 								return true;
@@ -359,7 +360,7 @@ namespace Presenter.Updater
 					try
 					{
 						HttpWebRequest request = asyncResult.AsyncState as HttpWebRequest;
-						HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(asyncResult);
+						using HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(asyncResult);
 						if (response.StatusCode == HttpStatusCode.OK)
 						{
 							string responseConnection = response.Headers["Connection"];
