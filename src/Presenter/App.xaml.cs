@@ -1531,13 +1531,16 @@ namespace Presenter
         void TrayUpdate(bool ready, bool dongle)
         {
             // The connected state always shows the plug icon. Otherwise the text tells "no
-            // connection" apart from "no dongle" by the dongle flag.
+            // connection" apart from "no dongle" by the dongle flag. The icon reads its stream
+            // whole, so the stream and the icon it replaces are released.
+            var previousIcon = this.notifyIcon.Icon;
             if (ready)
             {
                 System.Windows.Resources.StreamResourceInfo streams;
                 streams = System.Windows.Application.GetResourceStream(new System.Uri("/Resources/Images/PlugIn.ico", System.UriKind.Relative));
 
-                this.notifyIcon.Icon = new System.Drawing.Icon(streams.Stream);
+                using (streams.Stream)
+                    this.notifyIcon.Icon = new System.Drawing.Icon(streams.Stream);
                 this.notifyIcon.Text = StaticMethods.GetResource("ApplicationName");
             }
             else
@@ -1545,7 +1548,8 @@ namespace Presenter
                 System.Windows.Resources.StreamResourceInfo streams;
                 streams = System.Windows.Application.GetResourceStream(new System.Uri("/Resources/Images/UnPlug.ico", System.UriKind.Relative));
 
-                this.notifyIcon.Icon = new System.Drawing.Icon(streams.Stream);
+                using (streams.Stream)
+                    this.notifyIcon.Icon = new System.Drawing.Icon(streams.Stream);
                 if (dongle == true)
                 {
                     this.notifyIcon.Text = StaticMethods.GetResource("HidNoConnect");
@@ -1555,6 +1559,7 @@ namespace Presenter
                     this.notifyIcon.Text = StaticMethods.GetResource("HidNoDongle");
                 }
             }
+            previousIcon?.Dispose();
         }
 
         #endregion taskbar icon
@@ -1805,7 +1810,8 @@ namespace Presenter
                 else
                 {
                     //路径不为空时删除文件(删除快捷方式)
-                    List<string> Files = GetQuickFromFolder(systemStartPath, appAllPath);
+                    // From a removable drive the startup shortcut targets the copied file.
+                    List<string> Files = GetQuickFromFolder(systemStartPath, IsProgramOnRemovable() ? copyFilePath : appAllPath);
                     if (Files.Count > 0)
                     {
                         for (int i = 0; i < Files.Count; i++)

@@ -286,9 +286,11 @@ namespace Presenter
                 using (var graphics = Graphics.FromImage(bitmap))
                 {
                     graphics.CopyFromScreen((int)(screen.Bounds.X * scaleFactor), (int)(screen.Bounds.Y * scaleFactor), 0, 0, bitmap.Size);
-                    // The GDI bitmap from GetHbitmap is converted to a WPF BitmapSource before the
-                    // Bitmap is disposed.
-                    this.screenBitmap = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(bitmap.GetHbitmap(), IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                    // The GDI bitmap from GetHbitmap is converted to a WPF BitmapSource, which holds
+                    // its own copy, and then deleted before the Bitmap is disposed.
+                    IntPtr hBitmap = bitmap.GetHbitmap();
+                    this.screenBitmap = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                    NativeMethods.DeleteObject(hBitmap);
                 }
             }
 

@@ -52,6 +52,16 @@ namespace Presenter
                 checkboxInkmarkEnable.Checked -= new RoutedEventHandler(OnCheckboxInkmarkEnable);
                 checkboxWhiteboardEnable.Checked -= new RoutedEventHandler(OnCheckboxWhiteboardEnable);
             }
+            else
+            {
+                // A different report is written to the config first, so the handlers that the
+                // changes below run each sync the reported mask and never a partial one.
+                LocalConfig.LaserEnable = ((scenes & 1) == 1);
+                LocalConfig.SpotlightEnable = ((scenes & 2) == 2);
+                LocalConfig.MagnifierEnable = ((scenes & 4) == 4);
+                LocalConfig.AnnotationEnable = ((scenes & 8) == 8);
+                LocalConfig.WhiteboardEnable = ((scenes & 16) == 16);
+            }
             checkboxLaserEnable.IsChecked = ((scenes & 1) == 1);
             checkboxSpotlightEnable.IsChecked = ((scenes & 2) == 2);
             checkboxMagnifierEnable.IsChecked = ((scenes & 4) == 4);
@@ -475,8 +485,7 @@ namespace Presenter
         {
             var enable = checkboxSpotlightEnable.IsChecked == true ? true : false;
             LocalConfig.SpotlightEnable = enable;
-            // Unlike the laser, this path does not return on failure. The label is updated from
-            // the config before the queued revert runs.
+            // As for the laser, the label keeps its state when the change is refused.
             if (!SceneMapSync())
             {
                 this.Dispatcher.BeginInvoke((Action)(() => {
@@ -487,6 +496,7 @@ namespace Presenter
                     MsgWnd.Show(this, "MessageTitleWarning", "DisableAllSceneIsForbidden", MSG_ICON_TYPE.MSG_ICON_WARNING);
                 }));
                 Trace.WriteLine("无法关闭所有场景");
+                return;
             }
             labelSpotlightEnable.Content = LocalConfig.SpotlightEnable ? StaticMethods.GetResource("LabelSpotlightEnable") : StaticMethods.GetResource("LabelSpotlightDisable");
             Trace.WriteLine(string.Format("聚光灯功能: {0} ", enable ? "开启" : "关闭"));
@@ -549,6 +559,7 @@ namespace Presenter
                     MsgWnd.Show(this, "MessageTitleWarning", "DisableAllSceneIsForbidden", MSG_ICON_TYPE.MSG_ICON_WARNING);
                 }));
                 Trace.WriteLine("无法关闭所有场景");
+                return;
             }
             labelMagnifierEnable.Content = LocalConfig.MagnifierEnable ? StaticMethods.GetResource("LabelMagnifierEnable") : StaticMethods.GetResource("LabelMagnifierDisable");
             Trace.WriteLine(string.Format("放大镜功能: {0} ", enable ? "开启" : "关闭"));

@@ -52,6 +52,7 @@ namespace Presenter
                     MsgWnd.Show(this, "MessageTitleWarning", "DisableAllSceneIsForbidden", MSG_ICON_TYPE.MSG_ICON_WARNING);
                 })));
                 Trace.WriteLine("无法关闭所有场景");
+                return;
             }
 
             labelInkmarkEnable.Content = LocalConfig.AnnotationEnable ? StaticMethods.GetResource("LabelInkmarkEnable") : StaticMethods.GetResource("LabelInkmarkDisable");
@@ -150,6 +151,7 @@ namespace Presenter
                     MsgWnd.Show(this, "MessageTitleWarning", "DisableAllSceneIsForbidden", MSG_ICON_TYPE.MSG_ICON_WARNING);
                 })));
                 Trace.WriteLine("无法关闭所有场景");
+                return;
             }
 
             labelWhiteboardEnable.Content = LocalConfig.WhiteboardEnable ? StaticMethods.GetResource("LabelWhiteboardEnable") : StaticMethods.GetResource("LabelWhiteboardDisable");
@@ -781,13 +783,6 @@ namespace Presenter
 
             if (LocalConfig.GetMicrophonePlayback() == true)
             {
-                // FillWithZeros lets the monitor output keep playing silence when no captured data
-                // is waiting, instead of ending the stream.
-                IWaveSource source = new CSCore.Streams.SoundInSource(capture)
-                {
-                    FillWithZeros = true
-                };
-
                 // This check runs after the capture has been stopped, so returning false here
                 // leaves the microphone stopped.
                 if (renderDevice == null)
@@ -800,6 +795,13 @@ namespace Presenter
                 // restart monitoring.
                 if (outputDevice == null)
                 {
+                    // The source listens to the capture, so it is made only for a new output.
+                    // FillWithZeros lets the monitor output keep playing silence when no captured
+                    // data is waiting, instead of ending the stream.
+                    IWaveSource source = new CSCore.Streams.SoundInSource(capture)
+                    {
+                        FillWithZeros = true
+                    };
                     outputDevice = new CSCore.SoundOut.WasapiOut(false, CSCore.CoreAudioAPI.AudioClientShareMode.Shared, 10);
                     outputDevice.Device = renderDevice;
                     outputDevice.Initialize(source);
@@ -817,39 +819,44 @@ namespace Presenter
             // The encoder is created or closed under the mutex because OnDataAvailable may still
             // be writing from the capture thread, even though capture was stopped above.
             microphoneMutex.WaitOne();
-
-            if (LocalConfig.GetMicrophoneRecorder() == true)
+            try
             {
-                // Use 128 kbit/s bit rate
-                if (encoderWriter == null)
+                if (LocalConfig.GetMicrophoneRecorder() == true)
                 {
+                    // Use 128 kbit/s bit rate
+                    if (encoderWriter == null)
+                    {
                     
-                    // Windows 10 and later get an MP3 file and earlier versions get an AAC file.
-                    // Both use 128000 bit/s and are named by the local time, e.g.
-                    // 20240102-030405.mp3, so two starts within the same second would produce the
-                    // same path.
-                    if (System.Environment.OSVersion.Version.Major >= 10)
-                    {
-                        string filename = string.Format("{0:yyyyMMdd-HHmmss}.mp3", DateTime.Now);
-                        encoderFilename = System.IO.Path.Combine(GetRecorderSaveDirectory(), filename);
+                        // Windows 10 and later get an MP3 file and earlier versions get an AAC file.
+                        // Both use 128000 bit/s and are named by the local time, e.g.
+                        // 20240102-030405.mp3, so two starts within the same second would produce the
+                        // same path.
+                        if (System.Environment.OSVersion.Version.Major >= 10)
+                        {
+                            string filename = string.Format("{0:yyyyMMdd-HHmmss}.mp3", DateTime.Now);
+                            encoderFilename = System.IO.Path.Combine(GetRecorderSaveDirectory(), filename);
                         
-                        encoderWriter = CSCore.MediaFoundation.MediaFoundationEncoder.CreateMP3Encoder(captureWaveFormat, encoderFilename, 128000);
-                    }
-                    else
-                    {
-                        string filename = string.Format("{0:yyyyMMdd-HHmmss}.aac", DateTime.Now);
-                        encoderFilename = System.IO.Path.Combine(GetRecorderSaveDirectory(), filename);
+                            encoderWriter = CSCore.MediaFoundation.MediaFoundationEncoder.CreateMP3Encoder(captureWaveFormat, encoderFilename, 128000);
+                        }
+                        else
+                        {
+                            string filename = string.Format("{0:yyyyMMdd-HHmmss}.aac", DateTime.Now);
+                            encoderFilename = System.IO.Path.Combine(GetRecorderSaveDirectory(), filename);
 
-                        encoderWriter = CSCore.MediaFoundation.MediaFoundationEncoder.CreateAACEncoder(captureWaveFormat, encoderFilename, 128000);
+                            encoderWriter = CSCore.MediaFoundation.MediaFoundationEncoder.CreateAACEncoder(captureWaveFormat, encoderFilename, 128000);
+                        }
                     }
                 }
+                else
+                {
+                    encoderClose(); // 如果正在录音, 则关闭encoder
+                }
             }
-            else
+            finally
             {
-                encoderClose(); // 如果正在录音, 则关闭encoder
+                // Released on an encoder error too, so the capture thread's next write goes on.
+                microphoneMutex.ReleaseMutex();
             }
-
-            microphoneMutex.ReleaseMutex();
 
             // 如果直接开始录音, 波形会有噪音, 延时100ms后开始录音
             Thread.Sleep(100);

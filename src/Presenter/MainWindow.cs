@@ -292,14 +292,12 @@ public partial class MainWindow : Window, IDisposable {
 
   void 
   OnKeyDown(object sender, KeyEventArgs e) {
-    // Compares key states instead of e.Key, so the handler fires when the event's key state
-    // matches the current state of F1 or Escape.
-    if (e.KeyStates == Keyboard.GetKeyStates(Key.F1)) {
+    if (e.Key == Key.F1) {
       ShowHelp();
       return;
     }
 
-    if (e.KeyStates == Keyboard.GetKeyStates(Key.Escape)) {
+    if (e.Key == Key.Escape) {
       if (Visibility == Visibility.Visible) {
         Visibility = Visibility.Hidden;
       }

@@ -338,6 +338,8 @@ namespace Presenter
             if (playerAntiLoss != null)
             {
                 playerAntiLoss.Stop();
+                playerAntiLoss.Stream?.Dispose();
+                playerAntiLoss.Dispose();
                 playerAntiLoss = null;
             }
 
@@ -362,6 +364,8 @@ namespace Presenter
             if (playerAntiLoss != null)
             {
                 playerAntiLoss.Stop();
+                playerAntiLoss.Stream?.Dispose();
+                playerAntiLoss.Dispose();
                 playerAntiLoss = null;
             }
 

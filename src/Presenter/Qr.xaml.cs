@@ -278,13 +278,14 @@ namespace Presenter
                     rects.Add(GetSquare(screen, new Rect(screen.Width / 2, screen.Height / 2, screen.Width / 2, screen.Height /2), QrAlign.Center));
                     break;
                 case 5:
-                    // Five codes use thirds across the width. The outer thirds each hold a top
-                    // square and a bottom square, and the middle third holds one centred square.
-                    rects.Add(GetSquare(screen, new Rect(0, 0, screen.Width / 3, screen.Height), QrAlign.Top));
-                    rects.Add(GetSquare(screen, new Rect(2 * screen.Width / 3, 0, screen.Width / 3, screen.Height), QrAlign.Top));
+                    // Five codes use thirds across the width. The outer thirds are split into a top
+                    // half and a bottom half with a square each, and the middle third holds one
+                    // centred square.
+                    rects.Add(GetSquare(screen, new Rect(0, 0, screen.Width / 3, screen.Height / 2), QrAlign.Top));
+                    rects.Add(GetSquare(screen, new Rect(2 * screen.Width / 3, 0, screen.Width / 3, screen.Height / 2), QrAlign.Top));
                     rects.Add(GetSquare(screen, new Rect(screen.Width / 3, 0, screen.Width / 3, screen.Height), QrAlign.Center));
-                    rects.Add(GetSquare(screen, new Rect(0, 0, screen.Width / 3, screen.Height), QrAlign.Bottom));
-                    rects.Add(GetSquare(screen, new Rect(2 * screen.Width / 3, 0, screen.Width / 3, screen.Height), QrAlign.Bottom));
+                    rects.Add(GetSquare(screen, new Rect(0, screen.Height / 2, screen.Width / 3, screen.Height / 2), QrAlign.Bottom));
+                    rects.Add(GetSquare(screen, new Rect(2 * screen.Width / 3, screen.Height / 2, screen.Width / 3, screen.Height / 2), QrAlign.Bottom));
                     break;
             }
             return rects.ToArray();

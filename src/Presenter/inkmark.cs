@@ -147,8 +147,8 @@ namespace Presenter
         }
 
         /// <summary>
-        /// Changes the canvas's own DefaultDrawingAttributes object after the first call, so later
-        /// edits here also reach strokes that hold the same instance.
+        /// Changes the canvas's own DefaultDrawingAttributes object after the first call; each
+        /// stroke takes its own copy, so later edits here reach only new strokes.
         /// </summary>
         void DrawingAttributeRefresh()
         {
@@ -264,7 +264,7 @@ namespace Presenter
             {
                 Point point = Mouse.GetPosition(this);
                 annotationStroke = new Stroke(new StylusPointCollection(new Point[]{new Point(point.X, point.Y)}));
-                annotationStroke.DrawingAttributes = drawingAttributes;
+                annotationStroke.DrawingAttributes = drawingAttributes.Clone();
                 drawingObj.Strokes.Add(annotationStroke);
             }
             else

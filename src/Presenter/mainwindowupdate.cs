@@ -203,7 +203,7 @@ namespace Presenter
             UpdateArg arg = (UpdateArg)param;
 
             Byte[] sysFileData;
-            using (FileStream sysFileStream = new FileStream(arg.Filename, FileMode.Open))
+            using (FileStream sysFileStream = new FileStream(arg.Filename, FileMode.Open, FileAccess.Read))
             {
                 using (BinaryReader sysFileReader = new BinaryReader(sysFileStream))
                 {
@@ -454,7 +454,7 @@ namespace Presenter
             UpdateArg arg = (UpdateArg)param;
 
             Byte[] sysFileData;
-            using (FileStream sysFileStream = new FileStream(arg.Filename, FileMode.Open))
+            using (FileStream sysFileStream = new FileStream(arg.Filename, FileMode.Open, FileAccess.Read))
             {
                 using (BinaryReader sysFileReader = new BinaryReader(sysFileStream))
                 {
@@ -658,7 +658,7 @@ namespace Presenter
             UpdateArg arg = (UpdateArg)param;
 
             Byte[] fileData;
-            using (FileStream fileStream = new FileStream(arg.Filename, FileMode.Open))
+            using (FileStream fileStream = new FileStream(arg.Filename, FileMode.Open, FileAccess.Read))
             {
                 using (BinaryReader fileReader = new BinaryReader(fileStream))
                 {
@@ -704,7 +704,7 @@ namespace Presenter
             {
                 transfer = (UInt32)fileData.Length - offset;
                 // Chunks are at most 56 bytes. A shorter last chunk is rounded up to a multiple of
-                // 4, for example (20 + 3) & ~3 = 20.
+                // 4, for example (21 + 3) & ~3 = 24, and padded with zeros past the data.
                 transfer = transfer > 56 ? (UInt32)56 : transfer;
                 if (transfer < 56)
                 {
@@ -712,7 +712,7 @@ namespace Presenter
                     transfer &= 0xFFFFFFFC;
                 }
                 Byte[] transferData = new Byte[transfer];
-                Array.Copy(fileData, offset, transferData, 0, transfer);
+                Array.Copy(fileData, offset, transferData, 0, Math.Min(transfer, (UInt32)fileData.Length - offset));
                 // Marked before each write. The wait loop below treats this code as "still
                 // pending" and treats Done as this chunk's acknowledgement.
                 updateStatus.Code = (byte)UpdateStatus.enumCode.UpdateStatusCodeUpdateData;
@@ -726,7 +726,7 @@ namespace Presenter
                 offset += transfer;
                 // With at most 2 MiB, offset * 100 is at most 209,715,200, so it fits in UInt32.
                 // For example, 56 bytes of a 20000-byte file shows 0%.
-                percent = (UInt32)((offset * 100) / (UInt32)fileData.Length);
+                percent = (UInt32)((Math.Min(offset, (UInt32)fileData.Length) * 100) / (UInt32)fileData.Length);
                 this.Dispatcher.BeginInvoke((Action)(() =>
                 {
                     UpdatePrompt(String.Format("升级更新中({0}%)...", percent), Visibility.Visible);
@@ -761,7 +761,15 @@ namespace Presenter
                 }
             }
             while (offset < (UInt32)fileData.Length);
-            Update.Verify(driveIndex);
+            // The last chunk left the status at Done, so it is reset to Init for the wait below.
+            updateStatus.Code = (byte)UpdateStatus.enumCode.UpdateStatusCodeInit;
+            if (!Update.Verify(driveIndex))
+            {
+                UpdateStatus statusComm = new UpdateStatus((byte)UpdateStatus.enumCode.UpdateStatusCodeDataCommError);
+                DeviceUpdateError(statusComm);
+                Trace.WriteLine(String.Format("升级失败: {0}", statusComm.GetString()));
+                return;
+            }
             retry = 0;
             while (true)
             {
@@ -783,6 +791,13 @@ namespace Presenter
                     ++retry;
                 }
                 Thread.Sleep(100);
+            }
+            // Codes from 250 up report a failed verification.
+            if (updateStatus.Code >= UpdateStatus.UPDATE_STATUS_WAIT_TIMEOUT)
+            {
+                DeviceUpdateError(updateStatus);
+                Trace.WriteLine(String.Format("升级失败: {0}", updateStatus.GetString()));
+                return;
             }
             this.Dispatcher.BeginInvoke((Action)(() =>
            {

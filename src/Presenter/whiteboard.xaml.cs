@@ -146,8 +146,8 @@ namespace Presenter
         {
             if (drawingAttributes == null)
             {
-                // The canvas defaults are shared, not copied, so strokes added with
-                // drawingAttributes keep following later changes.
+                // The canvas defaults are shared, not copied; each stroke takes its own copy, so
+                // later changes reach only new strokes.
                 drawingAttributes = inkCanvas.DefaultDrawingAttributes;
             }
            
@@ -267,7 +267,7 @@ namespace Presenter
                 // A stroke needs at least one stylus point, so it begins with the press point and
                 // later moves append to it.
                 whiteboardStroke = new Stroke(new StylusPointCollection(new[] { new Point(point.X, point.Y) }));
-                whiteboardStroke.DrawingAttributes = drawingAttributes;
+                whiteboardStroke.DrawingAttributes = drawingAttributes.Clone();
                 ink.Strokes.Add(whiteboardStroke);
             }
             else

@@ -24,8 +24,8 @@ namespace Presenter.Windows {
             AppName = StaticMethods.GetResource("ApplicationName");
         }
         /// <summary>
-        /// Serialization errors are only traced and swallowed, so the caller is never told a write
-        /// failed and the stream may hold partial JSON.
+        /// Serialization errors are traced and passed on to the caller, whose stream may then hold
+        /// partial JSON.
         /// </summary>
         public void Save(Stream stream) {
             try {
@@ -33,6 +33,7 @@ namespace Presenter.Windows {
                 serializer.WriteObject(stream, this);
             } catch(Exception ex) {
                 System.Diagnostics.Trace.WriteLine("写入Meta信息错误: " + ex.Message);
+                throw;
             }
 
         }

@@ -25,9 +25,6 @@ namespace RenlaVia.Model
             uint cbSizeFileInfo,
             uint uFlags
         );
-
-        [DllImport("user32.dll")]
-        private static extern bool DestroyIcon(IntPtr hIcon);
         /// <summary>
         /// Only the extension is used. With SHGFI_USEFILEATTRIBUTES and "*.ext" the shell answers
         /// from the type alone, so the file need not exist.
@@ -70,7 +67,7 @@ namespace RenlaVia.Model
             }
             finally
             {
-                DestroyIcon(shinfo.hIcon);
+                RenlaVia.Utils.NativeMethods.DestroyIcon(shinfo.hIcon);
             }
         }
 
