@@ -94,12 +94,36 @@ namespace Presenter.Tests
         }
 
         [Fact]
+        public void SwitchingScenesOnTheSimulatedRemoteClosesTheOpenOne()
+        {
+            var eval = new EvalHid();
+            var messages = new List<string>();
+            eval.NotifyMessage += (dev, msg, data) => messages.Add(msg + " " + data);
+            eval.EvalKeyDown(KeyboardHook.VKeys.F3, false);
+            eval.EvalKeyDown(KeyboardHook.VKeys.F4, false);
+            messages.Clear();
+
+            eval.EvalKeyDown(KeyboardHook.VKeys.KEY_1, true);
+            eval.EvalKeyDown(KeyboardHook.VKeys.KEY_2, true);
+            Assert.Equal(new[] { "SCENE_OPEN Laser", "SCENE_CLOSE Laser", "SCENE_OPEN Spotlight" }, messages);
+        }
+
+        [Fact]
         public void UsbDeviceThatIsNotOpenWritesNothing()
         {
             var device = new UsbDevice();
             Assert.False(device.IsConnected);
             Assert.False(device.SetReport(0xBA, new byte[] { 1, 2 }));
             Assert.True(new UsbHid(device).WriteReport(0xBA, new byte[] { 1, 2 }));
+        }
+
+        [Fact]
+        public void ACdromThatFailsACommandReportsTheFailure()
+        {
+            var cdrom = new UsbCdrom();
+            Assert.Null(cdrom.Read(0, 2));
+            Assert.False(cdrom.Write(0, 2, new byte[1024]));
+            Assert.False(cdrom.Program(0, 2, new byte[1024]));
         }
 
         [Theory]
@@ -125,6 +149,11 @@ namespace Presenter.Tests
                 return Commands[code].Sptw.Buffered.Spt.CommandDescriptorBlockLength;
             }
 
+            internal byte Direction(ScsiCommandCode code)
+            {
+                return Commands[code].Sptw.Buffered.Spt.DataIn;
+            }
+
             internal float CapacityOf(byte[] reply)
             {
                 Array.Copy(reply, ReadCapacity.Sptw.GetDataBuffer(), reply.Length);
@@ -140,6 +169,9 @@ namespace Presenter.Tests
             Assert.Equal(new byte[] { 0x28, 0, 1, 2, 3, 4, 0, 0, 64, 0 }, cdb[..10]);
             Assert.Equal(6, cdrom.CdbLength(ScsiCommandCode.Inquiry));
             Assert.Equal(10, cdrom.CdbLength(ScsiCommandCode.ReadCapacity));
+            // The system's codes: 0 out, 1 in, 2 unspecified.
+            Assert.Equal(1, cdrom.Direction(ScsiCommandCode.Read10));
+            Assert.Equal(2, cdrom.Direction(ScsiCommandCode.CdromErase));
             // 2048 blocks (last block 2047) of 512 bytes: 1 MiB.
             Assert.Equal(1f, cdrom.CapacityOf(new byte[] { 0, 0, 0x07, 0xFF, 0, 0, 0x02, 0 }));
         }

@@ -77,7 +77,7 @@ namespace RenlaVia.Device
                 {
                     this.devType = HidDeviceType.Remote;
                 }
-                Task.Delay(1000);
+                Task.Delay(1000).Wait();
                 Trace.WriteLine("发现服务: " + bleCore.GetServiceInfo(service));
 
                 bleCore.FindCharacteristic(service);
@@ -109,7 +109,7 @@ namespace RenlaVia.Device
                     // callback thread.
                     RunAsync(new Action(() =>
                     {
-                        Task.Delay(1000);
+                        Task.Delay(1000).Wait();
                         OnInserted();
                     }));
 
@@ -1013,6 +1013,7 @@ namespace RenlaVia.Device
                         m_bAttitudeReset = true;
                         Trace.WriteLine(string.Format("场景打开{0:d}", value));
                         NotifyMessage?.Invoke(dev, HidMessage.SCENE_OPEN, value);
+                        curScene = value;
                     }
                 }
                 if ((cmd & 0x08) == 0x08)

@@ -272,8 +272,14 @@ namespace RenlaVia.Device
         internal static void ChangeToNolock(string path)
         {
             // Re-selecting the current device is a no-op, so handlers are never subscribed twice.
+            // A device no longer listed is not switched to, so the current one stays hooked.
             if (path == ActivatePath)
                 return;
+            if (GetActivated(path) == null)
+            {
+                Trace.WriteLine("无法激活当前选定设备");
+                return;
+            }
 
             Trace.WriteLine("设备切换: " + path);
 
@@ -295,8 +301,6 @@ namespace RenlaVia.Device
                 Trace.WriteLine("无法取消当前选定设备");
             }
 
-            // Sent even if the target turns out to be missing. In that case ActivatePath keeps its
-            // old value while the old device's handler is already unhooked.
             OnNotifyMessage(HidDeviceType.NotDongle, HidMessage.DEVICE_CHANGE, null);
 
             // 设置当前设备为可操作
@@ -537,7 +541,9 @@ namespace RenlaVia.Device
                         if (ActivatePath == null && !AllDevices.IsEmpty)
                         {
                             Lock.WaitOne();
-                            ActivateOne();
+                            // Checked again under the lock, so two threads never both activate a device.
+                            if (ActivatePath == null)
+                                ActivateOne();
                             Lock.ReleaseMutex();
                         }
                     }
@@ -895,13 +901,17 @@ namespace RenlaVia.Device
                         value.HidBle.NotifyRemove += NotifyRemove;
                         value.HidBle.NotifyConnect += NotifyConnect;
                     }
-                    AllDevices.TryAdd(bluetoothLEDevice.DeviceId, value);
+                    // A device that another watcher listed meanwhile is left as it is.
+                    if (!AllDevices.TryAdd(bluetoothLEDevice.DeviceId, value))
+                        return;
                     OnNotifyMessage(HidDeviceType.NotDongle, HidMessage.DEVICE_REFRESH, null);
                     // Same rule as USB: only pick a device when none is active.
                     if (ActivatePath == null && !AllDevices.IsEmpty)
                     {
                         Lock.WaitOne();
-                        ActivateOne();
+                        // Checked again under the lock, so two threads never both activate a device.
+                        if (ActivatePath == null)
+                            ActivateOne();
                         Lock.ReleaseMutex();
                     }
                     // Init runs only after the device is listed and possibly activated, so events
@@ -921,23 +931,33 @@ namespace RenlaVia.Device
             devType = HidDeviceType.Ring;
             // Blocks the calling watcher thread until the device and its GATT services have been
             // queried.
-            BluetoothLEDevice _CurrentDevice = BluetoothLEDevice.FromIdAsync(deviceInfo.Id).AsTask().Result;
+            // The device and its services are opened only for this query and released after it.
+            using BluetoothLEDevice _CurrentDevice = BluetoothLEDevice.FromIdAsync(deviceInfo.Id).AsTask().Result;
             if (_CurrentDevice != null)
             {
-                foreach (GattDeviceService _Service in _CurrentDevice.GetGattServicesAsync().AsTask().Result.Services)
+                var _Services = _CurrentDevice.GetGattServicesAsync().AsTask().Result.Services;
+                try
                 {
-                    ushort _id = bleCore.ConvertUuidToShortId(_Service.Uuid);
-                    for (int i = 0; i < uuid.Length; i++)
+                    foreach (GattDeviceService _Service in _Services)
                     {
-                        if (uuid[i] == _id)
+                        ushort _id = bleCore.ConvertUuidToShortId(_Service.Uuid);
+                        for (int i = 0; i < uuid.Length; i++)
                         {
-                            // A match on 0xAEE0 marks a Remote, and any other listed id keeps
-                            // Ring. The first matching service decides the type.
-                            if(_id == 0xAEE0)
-                                devType = HidDeviceType.Remote;
-                            return true;
+                            if (uuid[i] == _id)
+                            {
+                                // A match on 0xAEE0 marks a Remote, and any other listed id keeps
+                                // Ring. The first matching service decides the type.
+                                if(_id == 0xAEE0)
+                                    devType = HidDeviceType.Remote;
+                                return true;
+                            }
                         }
                     }
+                }
+                finally
+                {
+                    foreach (GattDeviceService _Service in _Services)
+                        _Service.Dispose();
                 }
             }
             return false;
@@ -995,12 +1015,18 @@ namespace RenlaVia.Device
                         }
                         // Keyed by the device's DeviceId, which is the same key NotifyRemove gets
                         // from the watcher's Removed event.
-                        AllDevices.TryAdd(device.DeviceId, value);
+                        if (!AllDevices.TryAdd(device.DeviceId, value))
+                        {
+                            device.Dispose();
+                            return;
+                        }
                         OnNotifyMessage(HidDeviceType.NotDongle, HidMessage.DEVICE_REFRESH, null);
                         if (ActivatePath == null && !AllDevices.IsEmpty)
                         {
                             Lock.WaitOne();
-                            ActivateOne();
+                            // Checked again under the lock, so two threads never both activate a device.
+                            if (ActivatePath == null)
+                                ActivateOne();
                             Lock.ReleaseMutex();
                         }
                         value.Init();

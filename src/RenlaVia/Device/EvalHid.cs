@@ -283,6 +283,7 @@ namespace RenlaVia.Device
                 case KeyboardHook.VKeys.KEY_2:
                     // Steps through the scenes in a fixed loop: Laser, Spotlight, Magnifier,
                     // Inkmark, Whiteboard, then back to Laser. Any other value restarts at Laser.
+                    var openScene = curScene;
                     switch (curScene)
                     {
                         case Scene.Laser:
@@ -305,13 +306,13 @@ namespace RenlaVia.Device
                             break;
                     }
 
-                    // An open scene is closed after curScene has already advanced, so SCENE_CLOSE
-                    // carries the new scene rather than the one being closed.
+                    // An open scene is closed under the scene it was opened as, before the new one
+                    // opens.
                     if (hidEvalSceneOpen == true)
                     {
                         hidEvalSceneOpen = false;
                         Trace.WriteLine("模拟场景关闭");
-                        NotifyMessage?.Invoke(hidDevice, HidMessage.SCENE_CLOSE, curScene);
+                        NotifyMessage?.Invoke(hidDevice, HidMessage.SCENE_CLOSE, openScene);
                     }
 
                     Trace.WriteLine(string.Format("模拟场景切换到{0}", curScene));
@@ -497,12 +498,12 @@ namespace RenlaVia.Device
         }
 
         /// <summary>
-        /// Power state is checked before plug state, so an unplugged receiver with the remote on
-        /// still shows as connected.
+        /// The remote counts as connected only while the receiver is plugged in, as IsDeviceOpen
+        /// has it.
         /// </summary>
         internal string Status()
         {
-            if (this.hidEvalConnect == true)
+            if (this.hidEvalPlug == true && this.hidEvalConnect == true)
             {
                 return "已连接";
             }

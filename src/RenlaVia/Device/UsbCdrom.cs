@@ -31,7 +31,7 @@ namespace RenlaVia.Device
     internal byte[] Read(uint lba, uint sectors)
     {
       // Requests are split into chunks of at most 64 sectors (32768 bytes); a 150-sector read
-      // becomes 64, 64 and 22.
+      // becomes 64, 64 and 22. A chunk that fails to read makes the whole read null.
       byte[] buffer = new byte[sectors * 512];
       uint offset = 0;
       while (sectors > 0)
@@ -39,7 +39,11 @@ namespace RenlaVia.Device
         uint sects = sectors >= 64 ? 64 : sectors;
         uint bytes = sects * 512;
         Read10.SetBounds(lba, sects);
-        Execute(ScsiCommandCode.Read10);
+        if (Execute(ScsiCommandCode.Read10) == false)
+        {
+          Trace.WriteLine($"Error Ioctl: 0x{usb.GetError():X8}");
+          return null;
+        }
         // Only the first sects*512 bytes of the shared command buffer are copied; the rest may
         // hold data from an earlier chunk.
         byte[] data = Read10.Sptw.GetDataBuffer();
@@ -53,7 +57,7 @@ namespace RenlaVia.Device
       return buffer;
     }
 
-    internal void Write(uint lba, uint sectors, byte[] data)
+    internal bool Write(uint lba, uint sectors, byte[] data)
     {
       uint offset = 0;
       // Data is staged in the command's own buffer, so a chunk is copied in before each command
@@ -66,14 +70,17 @@ namespace RenlaVia.Device
         // data must hold at least sectors*512 bytes or Array.Copy throws on the last chunk.
         Array.Copy(data, offset, buffer, 0, bytes);
         Write10.SetBounds(lba, sects);
-        // A failed chunk is only traced; the loop goes on with the next LBA and nothing is
-        // returned to the caller.
+        // A failed chunk is traced and ends the write with false.
         if (Execute(ScsiCommandCode.Write10) == false)
+        {
           Trace.WriteLine($"Error Ioctl: 0x{usb.GetError():X8}");
+          return false;
+        }
         lba += sects;
         sectors -= sects;
         offset += bytes;
       }
+      return true;
     }
     internal byte[] DevInquiry()
     {
@@ -102,7 +109,7 @@ namespace RenlaVia.Device
       Execute(ScsiCommandCode.CdromErase);
     }
 
-    internal void Program(uint lba, uint sectors, byte[] data)
+    internal bool Program(uint lba, uint sectors, byte[] data)
     {
       uint offset = 0;
       // Same chunking as Write, using the program command's buffer.
@@ -114,11 +121,15 @@ namespace RenlaVia.Device
         Array.Copy(data, offset, buffer, 0, bytes);
         CdromProgram.SetBounds(lba, sects);
         if (Execute(ScsiCommandCode.CdromProgram) == false)
+        {
           Trace.WriteLine($"Error Ioctl: 0x{usb.GetError():X8}");
+          return false;
+        }
         lba += sects;
         sectors -= sects;
         offset += bytes;
       }
+      return true;
     }
 
     internal void Reload()

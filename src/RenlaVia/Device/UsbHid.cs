@@ -1060,6 +1060,7 @@ namespace RenlaVia.Device
                         m_bAttitudeReset = true;
                         Trace.WriteLine(String.Format("场景打开: {0}", SceneName(scene)));
                         NotifyMessage?.Invoke(dev, HidMessage.SCENE_OPEN, scene);
+                        curScene = scene;
                     }
                     if ((status & 0x08) == 0x08)
                     {

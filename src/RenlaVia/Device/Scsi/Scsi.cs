@@ -8,7 +8,7 @@ namespace RenlaVia.Device.Scsi
     {
         SCSI_IOCTL_OUT = 0,
         SCSI_IOCTL_IN = 1,
-        SCSI_IOCTL_DATA_UNSPECIFIED = 3
+        SCSI_IOCTL_DATA_UNSPECIFIED = 2
     }
     internal enum IoctlCodes
     {
