@@ -583,6 +583,10 @@ namespace Presenter
 
         private ComboBox FindComboxByHotKey(HotKey key)
         {
+            // The keys tab holds the Windows keys only; events of another operating system have
+            // no control.
+            if (!key.Event.IsWindows())
+                return null;
             // This builds the reverse of the naming that ComboxGetBindKey parses: the index goes
             // back to 1-based and the event name is appended.
             string comboName = string.Format("comboxK{0}{1}", key.Index + 1, key.Event.Name());
