@@ -919,7 +919,7 @@ namespace Presenter.Controls
                 {
                     try
                     {
-                        HttpWebResponse response = (HttpWebResponse)(asyncResult.AsyncState as HttpWebRequest).EndGetResponse(asyncResult);
+                        using HttpWebResponse response = (HttpWebResponse)(asyncResult.AsyncState as HttpWebRequest).EndGetResponse(asyncResult);
                         if (response.StatusCode == HttpStatusCode.OK)
                         {
                             //字节
@@ -1018,7 +1018,7 @@ namespace Presenter.Controls
                     bool isFound = false;
                     try
                     {
-                        HttpWebResponse response = (HttpWebResponse)(asyncResult.AsyncState as HttpWebRequest).EndGetResponse(asyncResult);
+                        using HttpWebResponse response = (HttpWebResponse)(asyncResult.AsyncState as HttpWebRequest).EndGetResponse(asyncResult);
                         // Only HTML pages are scanned for an icon link, a title and a "pwd" query
                         // value. For any other response, or on failure, isFound stays false and
                         // the site root's favicon.ico is tried.
@@ -1178,7 +1178,7 @@ namespace Presenter.Controls
                             {
                                 try
                                 {
-                                    HttpWebResponse response = (HttpWebResponse)(asyncRepResult.AsyncState as HttpWebRequest).EndGetResponse(asyncRepResult);
+                                    using HttpWebResponse response = (HttpWebResponse)(asyncRepResult.AsyncState as HttpWebRequest).EndGetResponse(asyncRepResult);
                                     if (response.StatusCode == HttpStatusCode.OK)
                                     {
                                         string content = (new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8)).ReadToEnd();
