@@ -52,8 +52,9 @@ namespace Presenter.Tests
         public void LogLinesWithControlCharactersMakeValidJson()
         {
             string json = LogCollect.ListToJson(new List<string> { "a \"b\"\tc\r\nd\\", "x" });
-            Assert.Equal("a \"b\"\tc\r\nd\\", System.Text.Json.JsonDocument.Parse(json).RootElement[0].GetString());
-            Assert.Equal(1, System.Text.Json.JsonDocument.Parse(json).RootElement.GetArrayLength());
+            var lines = System.Text.Json.JsonDocument.Parse(json).RootElement;
+            Assert.Equal("a \"b\"\tc\r\nd\\", lines[0].GetString());
+            Assert.Equal(1, lines.GetArrayLength());
         }
 
         [Fact]
