@@ -20,7 +20,7 @@ namespace Presenter.Windows
             buttonOK.Content = StaticMethods.GetResource("lblbuttonOK");
             buttonCancel.Content = StaticMethods.GetResource("lblbuttonCancel");
             Code = code;
-            textKey.Text = code.Promption();
+            textKey.Text = code.Prompt();
             Loaded += (s, e) => textKey.Focus();
         }
 
@@ -40,7 +40,7 @@ namespace Presenter.Windows
             if ((Keyboard.Modifiers & ModifierKeys.Alt) != 0) modifiers |= HotKeyModifiers.Alter;
             if ((Keyboard.Modifiers & ModifierKeys.Windows) != 0) modifiers |= HotKeyModifiers.Windows;
             Code = new HotKeyCode(key, modifiers);
-            textKey.Text = Code.Promption();
+            textKey.Text = Code.Prompt();
         }
 
         private void buttonOKClick(object sender, RoutedEventArgs e)

@@ -33,23 +33,22 @@ namespace RenlaVia.Model
         }
 
         /// <summary>
-        /// radio scales lightness: above 1 lightens, below 1 darkens. Nothing is clamped, so
-        /// results stay valid only while lightness × radio ≤ 1.
+        /// ratio scales lightness: above 1 lightens, below 1 darkens. Nothing is clamped, so
+        /// results stay valid only while lightness × ratio ≤ 1.
         /// </summary>
-        internal static Color AdjustBrightness(Color color, double radio)
+        internal static Color AdjustBrightness(Color color, double ratio)
         {
           
             double[] hsl = new double[3];
             byte[] rgb = new byte[3];
             RgbToHsl(color.R, color.G, color.B, hsl);
-            hsl[2] *= radio;
+            hsl[2] *= ratio;
             HslToRgb(hsl[0], hsl[1], hsl[2], rgb);
             return Color.FromRgb(rgb[0], rgb[1], rgb[2]);
         }
 
         /// <summary>
-        /// Here s holds lightness and l holds saturation, yet the output is stored as H, S, L, all
-        /// in 0-1. Pure red (255,0,0) gives (0, 1, 0.5).
+        /// The output is stored as H, S, L, all in 0-1. Pure red (255,0,0) gives (0, 1, 0.5).
         /// </summary>
         internal static void RgbToHsl(byte r, byte g, byte b, double[] hsl)
         {
@@ -61,18 +60,18 @@ namespace RenlaVia.Model
             double max = threeway_max(dr, dg, db);
             double min = threeway_min(dr, dg, db);
             double h = 0;
-            double l = 0;
-            double s = (max + min) / 2;
+            double s = 0;
+            double l = (max + min) / 2;
 
             // Grey input has no hue or saturation.
             if (max == min)
             {
-                h = l = 0;
+                h = s = 0;
             }
             else
             {
                 double d = max - min;
-                l = s > 0.5 ? d / (2 - max - min) : d / (max + min);
+                s = l > 0.5 ? d / (2 - max - min) : d / (max + min);
                 if (max == dr)
                     h = (dg - db) / d + (dg < db ? 6 : 0);
                 else if (max == dg)
@@ -83,8 +82,8 @@ namespace RenlaVia.Model
                 h = h / 6;
             }
             hsl[0] = h;
-            hsl[1] = l;
-            hsl[2] = s;
+            hsl[1] = s;
+            hsl[2] = l;
         }
 
         /// <summary>

@@ -53,29 +53,28 @@ namespace RenlaVia.Model
             using (var stream = new MemoryStream())
             {
                 bmp.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
-                var rawStream = stream.ToArray();
-                // Despite its name, width is the PNG byte count that the entry records as the
-                // image size.
-                var width = rawStream.GetLength(0);
-                using (var cusor = new MemoryStream())
+                var png = stream.ToArray();
+                // size is the PNG byte count that the entry records as the image size.
+                var size = png.GetLength(0);
+                using (var cursor = new MemoryStream())
                 {
-                    cusor.Write(BitConverter.GetBytes((short)0), 0, 2);    ///所有光标都以ICONDIR的reserved以0开头
-                    cusor.Write(BitConverter.GetBytes((short)2), 0, 2);    ///1表示图标，2表示光标
-                    cusor.Write(BitConverter.GetBytes((short)1), 0, 2);    ///1个图标/光标
+                    cursor.Write(BitConverter.GetBytes((short)0), 0, 2);    ///所有光标都以ICONDIR的reserved以0开头
+                    cursor.Write(BitConverter.GetBytes((short)2), 0, 2);    ///1表示图标，2表示光标
+                    cursor.Write(BitConverter.GetBytes((short)1), 0, 2);    ///1个图标/光标
                     // The header always claims 32×32 with a hotspot at (0,0), whatever the bitmap
                     // size.
-                    cusor.WriteByte((byte)32);   ///32宽
-                    cusor.WriteByte((byte)32);   ///32高
-                    cusor.WriteByte((byte)0);    ///如果颜色来自调色板，则指定调色板中的颜色数
-                    cusor.WriteByte((byte)0);    ///保留字节，必须为零
-                    cusor.Write(BitConverter.GetBytes((short)0), 0, 2);    ///热点x坐标，这些坐标是图像中“激活点”的位置。
-                    cusor.Write(BitConverter.GetBytes((short)0), 0, 2);    ///hotspot y坐标
-                    cusor.Write(BitConverter.GetBytes(width), 0, 4);   ///图像数据的大小（以字节为单位）
-                    cusor.Write(BitConverter.GetBytes(22), 0, 4);  ///图像数据的文件偏移量（以字节为单位），ICONDIR（6Bytes）+ICONDIRENT (16Bytes)：
-                    cusor.Write(rawStream, 0, width);
+                    cursor.WriteByte(32);   ///32宽
+                    cursor.WriteByte(32);   ///32高
+                    cursor.WriteByte(0);    ///如果颜色来自调色板，则指定调色板中的颜色数
+                    cursor.WriteByte(0);    ///保留字节，必须为零
+                    cursor.Write(BitConverter.GetBytes((short)0), 0, 2);    ///热点x坐标，这些坐标是图像中“激活点”的位置。
+                    cursor.Write(BitConverter.GetBytes((short)0), 0, 2);    ///hotspot y坐标
+                    cursor.Write(BitConverter.GetBytes(size), 0, 4);   ///图像数据的大小（以字节为单位）
+                    cursor.Write(BitConverter.GetBytes(22), 0, 4);  ///图像数据的文件偏移量（以字节为单位），ICONDIR（6Bytes）+ICONDIRENT (16Bytes)：
+                    cursor.Write(png, 0, size);
                     // Rewind so the Cursor reads the file from the ICONDIR.
-                    cusor.Seek(0, SeekOrigin.Begin);
-                    return new System.Windows.Input.Cursor(cusor);
+                    cursor.Seek(0, SeekOrigin.Begin);
+                    return new System.Windows.Input.Cursor(cursor);
                 }
             }
 

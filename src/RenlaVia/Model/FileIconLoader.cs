@@ -79,11 +79,11 @@ namespace RenlaVia.Model
         {
             BitmapImage bi = new BitmapImage();
             bi.BeginInit();
-            System.IO.MemoryStream MyStream = new System.IO.MemoryStream();
-            bitmap.Save(MyStream, System.Drawing.Imaging.ImageFormat.Png);
+            System.IO.MemoryStream stream = new System.IO.MemoryStream();
+            bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
             // Save leaves the position at the end; rewind so decoding starts at the PNG header.
-            MyStream.Seek(0, System.IO.SeekOrigin.Begin);
-            bi.StreamSource = MyStream;
+            stream.Seek(0, System.IO.SeekOrigin.Begin);
+            bi.StreamSource = stream;
             bi.EndInit();
             return bi;
         }

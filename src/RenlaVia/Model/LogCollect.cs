@@ -179,11 +179,11 @@ namespace RenlaVia.Model
             }
         }
 
-        internal static void ListReport(List<string> ja, string path, string auth = null)
+        internal static void ListReport(List<string> lines, string path, string auth = null)
         {
-            if (ja != null)
+            if (lines != null)
             {
-                byte[] bytes = Encoding.UTF8.GetBytes(ListToJson(ja));
+                byte[] bytes = Encoding.UTF8.GetBytes(ListToJson(lines));
                 // Bodies under 512 bytes are sent as plain UTF-8; bigger ones are gzip-compressed,
                 // with no header marking which form was sent.
                 if (bytes.Length < 512)
@@ -195,9 +195,9 @@ namespace RenlaVia.Model
                     var ms = new MemoryStream();
                     // leaveOpen is true, so closing the gzip stream flushes its footer while
                     // keeping ms readable for ToArray.
-                    var buf = new GZipStream(ms, CompressionMode.Compress, true);
-                    buf.Write(bytes, 0, bytes.Length);
-                    buf.Close();
+                    var gzip = new GZipStream(ms, CompressionMode.Compress, true);
+                    gzip.Write(bytes, 0, bytes.Length);
+                    gzip.Close();
 
                     Post(ms.ToArray(), path, auth);
                 }
@@ -219,7 +219,7 @@ namespace RenlaVia.Model
                 if (logEnabled == true && logQueue.Count > 0)
                 {
                     //把所有日志出列后上传
-                    List<string> ja = new List<string>();
+                    List<string> lines = new List<string>();
                     // Only lines present when draining starts are sure to be taken; lines enqueued
                     // meanwhile may join this batch or the next one.
                     while (logQueue.Count > 0)
@@ -227,10 +227,10 @@ namespace RenlaVia.Model
                         string str;
                         if (logQueue.TryDequeue(out str))
                         {
-                            ja.Add(str);
+                            lines.Add(str);
                         }
                     }
-                    ListReport(ja, "log");
+                    ListReport(lines, "log");
                 }
             }
         }
@@ -248,8 +248,7 @@ namespace RenlaVia.Model
             {
                 string auth = GetAuthorization(vender, model, deviceId);
 
-                string old;
-                if (deviceIds.TryGetValue(deviceId, out old) == false)
+                if (deviceIds.TryGetValue(deviceId, out _) == false)
                 {
                     // The id is recorded before the upload, so a failed upload is not retried for
                     // that id.
@@ -290,8 +289,7 @@ namespace RenlaVia.Model
             // over the limit.
             if (logQueue.Count > 10000)
             {
-                string dummy;
-                logQueue.TryDequeue(out dummy);
+                logQueue.TryDequeue(out _);
             }
         }
         

@@ -31,9 +31,9 @@ namespace RenlaVia.Model
 
         internal List<CloudFile> Files = new List<CloudFile>();
 
-        internal QrFiles(string vendee, string model, string deviceId)
+        internal QrFiles(string vender, string model, string deviceId)
         {
-            Vender = vendee;
+            Vender = vender;
             Model = model;
             DeviceId = deviceId;
         }

@@ -73,8 +73,8 @@ namespace RenlaVia.Utils
 
 		static JLApi()
 		{
-			string paths = Path.Combine(LoadDll.DllFolder, jlFirmwareUpgradeDll);
-			LoadLibraryA(paths);
+			string path = Path.Combine(LoadDll.DllFolder, jlFirmwareUpgradeDll);
+			LoadLibraryA(path);
 		}
 
 		[DllImport(jlFirmwareUpgradeDll, CallingConvention = CallingConvention.StdCall)]

@@ -48,8 +48,7 @@ namespace RenlaVia.Utils
 			AppDomain.CurrentDomain.AssemblyResolve += AssemblyResolve;
 			string[] resourceNames = assembly.GetManifestResourceNames();
 			Regex re = new Regex("^" + pattern.Replace(".", "\\.").Replace("*", ".*").Replace("_", ".") + "$", RegexOptions.IgnoreCase);
-			string[] array = resourceNames;
-			foreach (string resourceName in array)
+			foreach (string resourceName in resourceNames)
 			{
 				if (!re.IsMatch(resourceName))
 				{
@@ -64,14 +63,14 @@ namespace RenlaVia.Utils
 					{
 						if (Environment.Is64BitProcess)
 						{
-							ExtractResourceDll(ExtraceDllName(resourceName), buffer);
+							ExtractResourceDll(ExtractDllName(resourceName), buffer);
 						}
 					}
 					else if (resourceName.Contains("_x86.dll"))
 					{
 						if (!Environment.Is64BitProcess)
 						{
-							ExtractResourceDll(ExtraceDllName(resourceName), buffer);
+							ExtractResourceDll(ExtractDllName(resourceName), buffer);
 						}
 					}
 					else
@@ -101,7 +100,7 @@ namespace RenlaVia.Utils
 			return filename;
 		}
 
-		private static string ExtraceDllName(string resourceName)
+		private static string ExtractDllName(string resourceName)
 		{
 			string[] splits = resourceName.Split('.');
 			if (splits.Length <= 2)

@@ -86,7 +86,7 @@ namespace RenlaVia.Utils
 		private const ulong DEFAULT_REMIND = 0uL;
 
 		[DataMember]
-		public ulong Duration { get; set; } = 420uL;
+		public ulong Duration { get; set; } = DEFAULT_DURATION;
 
 		[DataMember]
 		public bool Music { get; set; }
@@ -173,10 +173,10 @@ namespace RenlaVia.Utils
 		public bool CursorShow { get; set; }
 
 		[DataMember]
-		public TimerSettings TimerOnce { get; set; } = new TimerSettings(0u);
+		public TimerSettings TimerOnce { get; set; } = new TimerSettings(TimerSettings.ModeOnce);
 
 		[DataMember]
-		public TimerSettings TimerCycle { get; set; } = new TimerSettings(1u);
+		public TimerSettings TimerCycle { get; set; } = new TimerSettings(TimerSettings.ModeCycle);
 
 		[DataMember]
 		public uint OpticalLaserBrightness { get; set; } = 5u;
@@ -188,7 +188,7 @@ namespace RenlaVia.Utils
 		public bool LaserEnable { get; set; } = true;
 
 		[DataMember]
-		public uint LaserScale { get; set; } = 50u;
+		public uint LaserScale { get; set; } = DEFAULT_LASER_SCALE;
 
 		[DataMember]
 		public uint LaserMode { get; set; } = 1u;
@@ -197,10 +197,10 @@ namespace RenlaVia.Utils
 		public bool SpotlightEnable { get; set; } = true;
 
 		[DataMember]
-		public uint SpotlightGray { get; set; } = 75u;
+		public uint SpotlightGray { get; set; } = DEFAULT_SPOTLIGHT_GRAY;
 
 		[DataMember]
-		public uint SpotlightScale { get; set; } = 50u;
+		public uint SpotlightScale { get; set; } = DEFAULT_SPOTLIGHT_SCALE;
 
 		[DataMember]
 		public bool MagnifierEnable { get; set; } = true;
@@ -209,13 +209,13 @@ namespace RenlaVia.Utils
 		public uint MagnifierMode { get; set; } = 1u;
 
 		[DataMember]
-		public uint MagnifierScale { get; set; } = 50u;
+		public uint MagnifierScale { get; set; } = DEFAULT_MAGNIFIER_SCALE;
 
 		[DataMember]
-		public uint MagnifierFactor { get; set; } = 200u;
+		public uint MagnifierFactor { get; set; } = DEFAULT_MAGNIFIER_FACTOR;
 
 		[DataMember]
-		public uint SpotSpeed { get; set; } = 40u;
+		public uint SpotSpeed { get; set; } = DEFAULT_SPOT_SPEED;
 
 		[DataMember]
 		public bool QrShowEnable { get; set; } = true;

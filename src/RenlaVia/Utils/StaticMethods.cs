@@ -238,15 +238,15 @@ namespace RenlaVia.Utils
             p.X = double.MinValue;
             p.Y = double.MinValue;
             double x1 = p1.X, y1 = p1.Y, x2 = p2.X, y2 = p2.Y, x3 = p3.X, y3 = p3.Y, x4 = p4.X, y4 = p4.Y;
-            var fenmu = (x3 - x4) * (y1 - y2) - (x1 - x2) * (y3 - y4);
-            var fenmu0 = (y1 - y2) * (x3 - x4) - (x1 - x2) * (y3 - y4);
+            var denominatorX = (x3 - x4) * (y1 - y2) - (x1 - x2) * (y3 - y4);
+            var denominatorY = (y1 - y2) * (x3 - x4) - (x1 - x2) * (y3 - y4);
 
             // A zero denominator means parallel or coincident lines; p then keeps the MinValue
             // sentinel.
-            if (fenmu != 0 && fenmu != 0 )
+            if (denominatorX != 0 && denominatorX != 0 )
             {
-                p.X = ((x1 - x2) * (x3 * y4 - x4 * y3) - (x3 - x4) * (x1 * y2 - x2 * y1)) / fenmu;
-                p.Y = ((y1 - y2) * (x3 * y4 - x4 * y3) - (x1 * y2 - x2 * y1) * (y3 - y4)) / fenmu0;
+                p.X = ((x1 - x2) * (x3 * y4 - x4 * y3) - (x3 - x4) * (x1 * y2 - x2 * y1)) / denominatorX;
+                p.Y = ((y1 - y2) * (x3 * y4 - x4 * y3) - (x1 * y2 - x2 * y1) * (y3 - y4)) / denominatorY;
             }
             return p;
         }
@@ -303,19 +303,19 @@ namespace RenlaVia.Utils
         /// </summary>
         internal static string ByteDump(byte[] data)
         {
-            var ss = new string[data.Length];
+            var parts = new string[data.Length];
             for (int i = 0; i < data.Length; i++)
             {
                 if ((i & 0x07) == 7)
                 {
-                    ss[i] = data[i].ToString("X2") + "  ";
+                    parts[i] = data[i].ToString("X2") + "  ";
                 }
                 else
                 {
-                    ss[i] = data[i].ToString("X2");
+                    parts[i] = data[i].ToString("X2");
                 }
             }
-            return string.Join(" ", ss);
+            return string.Join(" ", parts);
         }
 
         internal static bool ResourceExists(string resourcePath)
@@ -376,13 +376,13 @@ namespace RenlaVia.Utils
                 var bytes = new byte[4];
                 for (var i = 0; i < 4; ++i)
                 {
-                    var tempCs = colorStr.Substring(i * 2 + 1, 2).ToCharArray();
+                    var digits = colorStr.Substring(i * 2 + 1, 2).ToCharArray();
 
-                    var tempColor0 = toByte(tempCs[0]);
-                    var tempColor1 = toByte(tempCs[1]);
+                    var high = toByte(digits[0]);
+                    var low = toByte(digits[1]);
 
                     // The high nibble comes first: "8F" gives 8 << 4 | 15 = 143.
-                    bytes[i] = (byte)(tempColor1 | tempColor0 << 4);
+                    bytes[i] = (byte)(low | high << 4);
                 }
                 return System.Windows.Media.Color.FromArgb(bytes[0], bytes[1], bytes[2], bytes[3]);
             }
@@ -391,12 +391,12 @@ namespace RenlaVia.Utils
                 var bytes = new byte[3];
                 for (var i = 0; i < 3; ++i)
                 {
-                    var tempCs = colorStr.Substring(i * 2 + 1, 2).ToCharArray();
+                    var digits = colorStr.Substring(i * 2 + 1, 2).ToCharArray();
 
-                    var tempColor0 = toByte(tempCs[0]);
-                    var tempColor1 = toByte(tempCs[1]);
+                    var high = toByte(digits[0]);
+                    var low = toByte(digits[1]);
 
-                    bytes[i] = (byte)(tempColor1 | tempColor0 << 4);
+                    bytes[i] = (byte)(low | high << 4);
                 }
                 return System.Windows.Media.Color.FromRgb(bytes[0], bytes[1], bytes[2]);
             }

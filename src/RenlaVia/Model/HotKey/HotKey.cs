@@ -63,15 +63,15 @@ namespace RenlaVia.Model.HotKey
         {
             switch (Type.Value())
             {
-                case 1:
+                case HotKeyType.Function:
                     return "功能";
-                case 2:
+                case HotKeyType.Keyboard:
                     return "键盘";
-                case 3:
+                case HotKeyType.Multimedia:
                     return "多媒体";
-                case 4:
+                case HotKeyType.Compound:
                     return "复合";
-                case 5:
+                case HotKeyType.Mouse:
                     return "鼠标";
                 default:
                     return "未知";

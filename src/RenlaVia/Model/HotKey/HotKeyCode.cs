@@ -244,7 +244,7 @@ namespace RenlaVia.Model.HotKey
         private HotKeyModifiers Modifiers = new HotKeyModifiers();
         private ushort Multimedia = 0;
         private byte Keyboard = 0;
-        private HotKeyType Type = new HotKeyType((byte)0);
+        private HotKeyType Type = new HotKeyType(HotKeyType.None);
 
         private string Alias = "";
         private string CodeName = "";
@@ -265,7 +265,7 @@ namespace RenlaVia.Model.HotKey
         }
 
         /// <summary>
-        /// Builds an empty code. When customized is true, Alias is set so that Name and Promption
+        /// Builds an empty code. When customized is true, Alias is set so that Name and Prompt
         /// show it as a user-defined slot, not as "None".
         /// </summary>
         internal HotKeyCode(bool customized)
@@ -275,7 +275,7 @@ namespace RenlaVia.Model.HotKey
             {
                 Alias = "Customized";
             }
-            Type = new HotKeyType(HotKeyOS.Windows, (byte)0, customized);
+            Type = new HotKeyType(HotKeyOS.Windows, HotKeyType.None, customized);
             Multimedia = 0;
             Keyboard = 0;
         }
@@ -316,7 +316,7 @@ namespace RenlaVia.Model.HotKey
                     // A plain key that arrives with a nonzero modifier byte is promoted to type 4
                     // so that the modifiers are kept and matched. Mouse codes are left out,
                     // because their second byte is not a modifier mask.
-                    Type = new HotKeyType((byte)4, false);
+                    Type = new HotKeyType(HotKeyType.Compound, false);
                 }
             }
 
@@ -343,7 +343,7 @@ namespace RenlaVia.Model.HotKey
                 if (ret != null)
                 {
                     // For a customized match, the key name is derived from this code's own bytes,
-                    // because all customized entries compare equal when fullMath is false.
+                    // because all customized entries compare equal when fullMatch is false.
                     if (Type.IsCustomized())
                     {
                         Alias = "Customized";
@@ -368,7 +368,7 @@ namespace RenlaVia.Model.HotKey
         internal HotKeyCode(string name, ushort code)
         {
             CodeName = name;
-            Type = new HotKeyType(HotKeyOS.Windows, (byte)3, false);
+            Type = new HotKeyType(HotKeyOS.Windows, HotKeyType.Multimedia, false);
             Multimedia = code;
             Keyboard = 0;
             Modifiers = new HotKeyModifiers();
@@ -406,11 +406,11 @@ namespace RenlaVia.Model.HotKey
             Keyboard = code.Keyboard;
             if (modifiers == 0)
             {
-                Type = new HotKeyType((byte)2, true);
+                Type = new HotKeyType(HotKeyType.Keyboard, true);
             }
             else
             {
-                Type = new HotKeyType((byte)4, true);
+                Type = new HotKeyType(HotKeyType.Compound, true);
             }
             Modifiers = new HotKeyModifiers(modifiers);
         }
@@ -428,7 +428,7 @@ namespace RenlaVia.Model.HotKey
         internal byte[] Value()
         {
             byte[] codes = new byte[3];
-            codes[0] = (byte)Type.Value();
+            codes[0] = Type.Value();
             if (Keyboard != 0 || Multimedia == 0)
             {
                 codes[1] = Keyboard;
@@ -444,15 +444,15 @@ namespace RenlaVia.Model.HotKey
 
         /// <summary>
         /// A customized code never equals a built-in one. Two customized codes are equal without
-        /// comparing bytes unless fullMath is set, so that registry lookups can match any
+        /// comparing bytes unless fullMatch is set, so that registry lookups can match any
         /// customized slot.
         /// </summary>
-        internal bool Equals(HotKeyCode code, bool fullMath)
+        internal bool Equals(HotKeyCode code, bool fullMatch)
         {
             if ((code.Type.IsCustomized() && !Type.IsCustomized())
                 || (!code.Type.IsCustomized() && Type.IsCustomized())) {
                 return false;
-            } else if (code.Type.IsCustomized() && Type.IsCustomized() && !fullMath) {
+            } else if (code.Type.IsCustomized() && Type.IsCustomized() && !fullMatch) {
                 return true;
             }
 
@@ -497,7 +497,7 @@ namespace RenlaVia.Model.HotKey
         /// Shows the alias for built-in codes, and for everything else the modifier text joined to
         /// the key name. A code named "None" that has modifiers shows the modifiers alone.
         /// </summary>
-        internal string Promption()
+        internal string Prompt()
         {
             if (Alias != null && Alias.Length > 0 && !IsCustomized) {
                 return Alias;
@@ -529,7 +529,7 @@ namespace RenlaVia.Model.HotKey
                 ResourceName = Name;
             }
             if (IsCustomized) {
-                string prom = Promption();
+                string prom = Prompt();
                 if (prom != null && prom != "None") {
                     ResourceName += string.Format("({0})", prom);
                 }

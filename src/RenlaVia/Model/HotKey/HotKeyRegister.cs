@@ -298,7 +298,7 @@ namespace RenlaVia.Model.HotKey
         /// </summary>
         internal static HotKeyCode FindConfigurableHotKey(HotKeyCode code)
         {
-            List<HotKey> keys = GetHotKeys(255, new HotKeyEvent(0));
+            List<HotKey> keys = GetHotKeys(255, new HotKeyEvent(HotKeyEvent.None));
             foreach (HotKey k in keys)
             {
                 if (k.Code.Equals(code, false)) return k.Code;

@@ -180,17 +180,17 @@ namespace RenlaVia.Model.HotKey
         {
             switch (Type & Mask)
             {
-                case 0:
+                case None:
                     return "未定义";
-                case 1:
+                case Function:
                     return "功能";
-                case 2:
+                case Keyboard:
                     return "键盘";
-                case 3:
+                case Multimedia:
                     return "多媒体";
-                case 5:
+                case Mouse:
                     return "鼠标";
-                case 4:
+                case Compound:
                     return "组合";
                 default:
                     return "未知类型";
