@@ -108,7 +108,7 @@ namespace Presenter
             {
                 inkCanvas.Background = new SolidColorBrush(LocalConfig.WhiteboardBackgroundColor());
                 attributes.Color = LocalConfig.WhiteboardPenColor();
-                attributes.Width = attributes.Height = LocalConfig.WhiteboardPenWith();
+                attributes.Width = attributes.Height = LocalConfig.WhiteboardPenWidth();
                 attributes.IsHighlighter = LocalConfig.WhiteboardMode != (uint)WhiteboardPenMode.WHITEBOARD_WATERCOLOUR_PEN;
                 if (attributes.IsHighlighter)
                     attributes.Color = Color.FromArgb(LocalConfig.Settings.Whiteboard.Highlighter.Alpha, attributes.Color.R, attributes.Color.G, attributes.Color.B);

@@ -125,7 +125,7 @@ namespace Presenter
 
         private double InkWidth()
         {
-            return LocalConfig.WhiteboardPenWith();
+            return LocalConfig.WhiteboardPenWidth();
         }
 
         byte InkAlpha()

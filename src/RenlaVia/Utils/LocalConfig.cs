@@ -24,7 +24,7 @@ namespace RenlaVia.Utils
         internal const double ALPHA_MAX = 1.0;
 
         internal const double LASER_ZOOM = 0.5;
-        internal const uint LASER_THINKNESS = 20;
+        internal const uint LASER_THICKNESS = 20;
 
         internal const double ZOOMIN_SCALE = 2.0;
 
@@ -76,12 +76,12 @@ namespace RenlaVia.Utils
                     {
                         // The argument matches the TimerMode value used for the same slot: 1 for
                         // the cycle timer and 0 for the one-shot timer.
-                        Settings.TimerCycle = new TimerSettings(1);
+                        Settings.TimerCycle = new TimerSettings(TimerSettings.ModeCycle);
                     }
                     // 补充额外成员
                     if (Settings.TimerOnce == null)
                     {
-                        Settings.TimerOnce = new TimerSettings(0);
+                        Settings.TimerOnce = new TimerSettings(TimerSettings.ModeOnce);
                     }
 
                     loadSettings = true;
@@ -192,8 +192,8 @@ namespace RenlaVia.Utils
         private static void SetLastDeviceId(string devid)
         {
             string key = "LastDeviceId";
-            Microsoft.Win32.RegistryKey hklm = Microsoft.Win32.Registry.CurrentUser;
-            using Microsoft.Win32.RegistryKey software = hklm.CreateSubKey(RegistryKey);
+            Microsoft.Win32.RegistryKey currentUser = Microsoft.Win32.Registry.CurrentUser;
+            using Microsoft.Win32.RegistryKey software = currentUser.CreateSubKey(RegistryKey);
             software.SetValue(key, devid, Microsoft.Win32.RegistryValueKind.String);
 
             LogCollect.WriteLine(" ");
@@ -206,8 +206,8 @@ namespace RenlaVia.Utils
         {
             string devid = "0";
             string key = "LastDeviceId";
-            Microsoft.Win32.RegistryKey hklm = Microsoft.Win32.Registry.CurrentUser;
-            using Microsoft.Win32.RegistryKey software = hklm.CreateSubKey(RegistryKey);
+            Microsoft.Win32.RegistryKey currentUser = Microsoft.Win32.Registry.CurrentUser;
+            using Microsoft.Win32.RegistryKey software = currentUser.CreateSubKey(RegistryKey);
 
             var values = software.GetValueNames();
             if (values.Length > 0 && values.ToList().IndexOf(key) >= 0)
@@ -256,8 +256,8 @@ namespace RenlaVia.Utils
         {
             switch (Settings.TimerMode)
             {
-                case 0: return Settings.TimerOnce.Music;
-                case 1: return Settings.TimerCycle.Music;
+                case TimerSettings.ModeOnce: return Settings.TimerOnce.Music;
+                case TimerSettings.ModeCycle: return Settings.TimerCycle.Music;
             }
             return false;
         }
@@ -266,8 +266,8 @@ namespace RenlaVia.Utils
         {
             switch (Settings.TimerMode)
             {
-                case 0: Settings.TimerOnce.Music = enable; break;
-                case 1: Settings.TimerCycle.Music = enable; break;
+                case TimerSettings.ModeOnce: Settings.TimerOnce.Music = enable; break;
+                case TimerSettings.ModeCycle: Settings.TimerCycle.Music = enable; break;
                 default: return;
             }
 
@@ -282,14 +282,14 @@ namespace RenlaVia.Utils
         {
             switch (mode)
             {
-                case 0: return Settings.TimerOnce.Duration;
-                case 1: return Settings.TimerCycle.Duration;
+                case TimerSettings.ModeOnce: return Settings.TimerOnce.Duration;
+                case TimerSettings.ModeCycle: return Settings.TimerCycle.Duration;
             }
 
             switch (Settings.TimerMode)
             {
-                case 0: return Settings.TimerOnce.Duration;
-                case 1: return Settings.TimerCycle.Duration;
+                case TimerSettings.ModeOnce: return Settings.TimerOnce.Duration;
+                case TimerSettings.ModeCycle: return Settings.TimerCycle.Duration;
             }
 
             return 0;
@@ -303,13 +303,13 @@ namespace RenlaVia.Utils
         {
             switch (mode)
             {
-                case 0: Settings.TimerOnce.Duration = duration; break;
-                case 1: Settings.TimerCycle.Duration = duration; break;
+                case TimerSettings.ModeOnce: Settings.TimerOnce.Duration = duration; break;
+                case TimerSettings.ModeCycle: Settings.TimerCycle.Duration = duration; break;
                 default:
                     switch (Settings.TimerMode)
                     {
-                        case 0: Settings.TimerOnce.Duration = duration; break;
-                        case 1: Settings.TimerCycle.Duration = duration; break;
+                        case TimerSettings.ModeOnce: Settings.TimerOnce.Duration = duration; break;
+                        case TimerSettings.ModeCycle: Settings.TimerCycle.Duration = duration; break;
                         default: return;
                     }
                     break;
@@ -322,14 +322,14 @@ namespace RenlaVia.Utils
         {
             switch (mode)
             {
-                case 0: return Settings.TimerOnce.Remind;
-                case 1: return Settings.TimerCycle.Remind;
+                case TimerSettings.ModeOnce: return Settings.TimerOnce.Remind;
+                case TimerSettings.ModeCycle: return Settings.TimerCycle.Remind;
             }
 
             switch (Settings.TimerMode)
             {
-                case 0: return Settings.TimerOnce.Remind;
-                case 1: return Settings.TimerCycle.Remind;
+                case TimerSettings.ModeOnce: return Settings.TimerOnce.Remind;
+                case TimerSettings.ModeCycle: return Settings.TimerCycle.Remind;
             }
 
             return 0;
@@ -339,13 +339,13 @@ namespace RenlaVia.Utils
         {
             switch (mode)
             {
-                case 0: Settings.TimerOnce.Remind = duration; break;
-                case 1: Settings.TimerCycle.Remind = duration; break;
+                case TimerSettings.ModeOnce: Settings.TimerOnce.Remind = duration; break;
+                case TimerSettings.ModeCycle: Settings.TimerCycle.Remind = duration; break;
                 default:
                     switch (Settings.TimerMode)
                     {
-                        case 0: Settings.TimerOnce.Remind = duration; break;
-                        case 1: Settings.TimerCycle.Remind = duration; break;
+                        case TimerSettings.ModeOnce: Settings.TimerOnce.Remind = duration; break;
+                        case TimerSettings.ModeCycle: Settings.TimerCycle.Remind = duration; break;
                         default: return;
                     }
                     break;
@@ -369,14 +369,14 @@ namespace RenlaVia.Utils
         {
             switch (mode)
             {
-                case 0: return Settings.TimerOnce.Start;
-                case 1: return Settings.TimerCycle.Start;
+                case TimerSettings.ModeOnce: return Settings.TimerOnce.Start;
+                case TimerSettings.ModeCycle: return Settings.TimerCycle.Start;
             }
 
             switch (Settings.TimerMode)
             {
-                case 0: return Settings.TimerOnce.Start;
-                case 1: return Settings.TimerCycle.Start;
+                case TimerSettings.ModeOnce: return Settings.TimerOnce.Start;
+                case TimerSettings.ModeCycle: return Settings.TimerCycle.Start;
             }
 
             return 0;
@@ -386,13 +386,13 @@ namespace RenlaVia.Utils
         {
             switch (mode)
             {
-                case 0: Settings.TimerOnce.Start = start; break;
-                case 1: Settings.TimerCycle.Start = start; break;
+                case TimerSettings.ModeOnce: Settings.TimerOnce.Start = start; break;
+                case TimerSettings.ModeCycle: Settings.TimerCycle.Start = start; break;
                 default:
                     switch (Settings.TimerMode)
                     {
-                        case 0: Settings.TimerOnce.Start = start; break;
-                        case 1: Settings.TimerCycle.Start = start; break;
+                        case TimerSettings.ModeOnce: Settings.TimerOnce.Start = start; break;
+                        case TimerSettings.ModeCycle: Settings.TimerCycle.Start = start; break;
                         default: return;
                     }
                     break;
@@ -846,7 +846,7 @@ namespace RenlaVia.Utils
                 Persistence();
             }
         }
-        internal static double WhiteboardPenWith()
+        internal static double WhiteboardPenWidth()
         {
             if (Settings.Whiteboard.Mode == 0)
             {
