@@ -1992,7 +1992,7 @@ namespace Presenter
             if (timer)
             {
                 //定时器
-                uint seconds = DeviceHid.GetAlaramTime();
+                uint seconds = DeviceHid.GetAlarmTime();
                 Trace.WriteLine(string.Format("显示定时器, 定时时长: {0}秒", seconds));
                 // The timer item is added only when an alarm length above zero is set.
                 if (seconds > 0)

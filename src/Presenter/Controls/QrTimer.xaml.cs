@@ -251,9 +251,9 @@ namespace Presenter.Controls
             this.ProgressbarAlarmCount.Maximum = 100;
             if (0 < duration)
             {
-                var resTime = DeviceHid.GetAlaramResTime();
+                var resTime = DeviceHid.GetAlarmResTime();
                 // With a duration of 600 and 150 remaining, the bar starts at 75. The next tick
-                // recomputes it from GetAlaramTime.
+                // recomputes it from GetAlarmTime.
                 this.ProgressbarAlarmCount.Value = (duration - resTime) * 100 / duration;
             }
             else
@@ -272,7 +272,7 @@ namespace Presenter.Controls
         void CountDownTimer(object sender, EventArgs e)
         {
             this.labelCountDown.FontSize = this.Width / 3;
-            uint time = DeviceHid.GetAlaramResTime(); //sec
+            uint time = DeviceHid.GetAlarmResTime(); //sec
             // The alarm sounds only on a change from non-zero to zero. timerCount starts at 0, so
             // a timer that starts at or stays at zero never rings.
             if ((0 != timerCount) && (0 == time))
@@ -315,10 +315,10 @@ namespace Presenter.Controls
             {
                 this.labelCountDown.Content = string.Format("{0:D2}:{1:D2}", min, sec);
             }
-            var duration = DeviceHid.GetAlaramTime(); //sec
+            var duration = DeviceHid.GetAlarmTime(); //sec
             if (0 != duration)
             {
-                var resTime = DeviceHid.GetAlaramResTime();
+                var resTime = DeviceHid.GetAlarmResTime();
                 // The product is computed in integers and then divided as a double, so 600 total
                 // with 599 remaining gives 0.1667.
                 this.ProgressbarAlarmCount.Value = (double)((duration - resTime) * 100) / duration;

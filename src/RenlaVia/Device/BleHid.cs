@@ -1319,7 +1319,7 @@ namespace RenlaVia.Device
 
             // The remaining time is read after start and duration are stored, so an already
             // expired countdown turns into a disable.
-            uint rest = GetAlaramResTime();
+            uint rest = GetAlarmResTime();
             if(secs == 0 || rest == 0)
             {
                 enable = false;
@@ -1363,7 +1363,7 @@ namespace RenlaVia.Device
         /// Returns the remaining seconds, or 0 when no alarm is set or it has expired; e.g. start
         /// 100, duration 60 at time 130 gives 30.
         /// </summary>
-        internal uint GetAlaramResTime()
+        internal uint GetAlarmResTime()
         {
             if(alarmStartTime == 0 || alarmDuration == 0)
             {
@@ -1378,7 +1378,7 @@ namespace RenlaVia.Device
             return (uint)(alarmDuration - (timestamp - alarmStartTime));
         }
 
-        internal uint GetAlaramTime()
+        internal uint GetAlarmTime()
         {
             return alarmDuration;
         }

@@ -415,8 +415,8 @@ namespace RenlaVia.Device
             byte[] data = new byte[7]
             {
                 0x00,
-                (byte)phase,//Phase Magic
-                (byte)section,//Section Magic
+                phase,//Phase Magic
+                section,//Section Magic
                 0x00,//Miscellaneous
                 (byte)(val),
                 (byte)(val>>8),

@@ -236,14 +236,14 @@ namespace RenlaVia.Device
             return activated != null && activated.SetAlarm(handle, enable, start, secs, remind);
         }
 
-        internal static uint GetAlaramResTime()
+        internal static uint GetAlarmResTime()
         {
-            return GetActivated()?.GetAlaramResTime() ?? 0;
+            return GetActivated()?.GetAlarmResTime() ?? 0;
         }
 
-        internal static uint GetAlaramTime()
+        internal static uint GetAlarmTime()
         {
-            return GetActivated()?.GetAlaramTime() ?? 0;
+            return GetActivated()?.GetAlarmTime() ?? 0;
         }
 
         internal static void SpotReset(Rect screen, List<Rect> rects, Point point, double factor)
@@ -556,10 +556,10 @@ namespace RenlaVia.Device
                 Trace.WriteLine("等待设备插入");
                 // Poll in one second slices so the quit flag is noticed even if DevicePlugged is
                 // never called.
-                const int ms30 = 1 * 1000;           // 每秒检查一次
+                const int oneSecond = 1 * 1000;           // 每秒检查一次
                 while (true)
                 {
-                    bool flag = USBTask_Event.WaitOne(ms30);
+                    bool flag = USBTask_Event.WaitOne(oneSecond);
                     if (flag == true || m_bTaskUsbEnumQuit == true)
                         break;
                 }
@@ -588,24 +588,24 @@ namespace RenlaVia.Device
 
         internal static bool GetId(HidDeviceType dev = HidDeviceType.Dongle)
         {
-            return SendCommand(dev, 3, null);
+            return SendCommand(dev, Command.CMD_DEVID, null);
         }
         internal static bool GetFirmware(HidDeviceType dev)
         {
-            return SendCommand(dev, 6, null);
+            return SendCommand(dev, Command.CMD_FIRMWARE, null);
         }
         internal static bool GetHardware(HidDeviceType dev)
         {
-            return SendCommand(dev, 7, null);
+            return SendCommand(dev, Command.CMD_HARDWARE, null);
         }
         internal static bool GetVender(HidDeviceType dev = HidDeviceType.Dongle)
         {
-            return SendCommand(dev, 2, null);
+            return SendCommand(dev, Command.CMD_VENDER, null);
         }
 
         internal static bool GetModel(HidDeviceType dev = HidDeviceType.Dongle)
         {
-            return SendCommand(dev, 4, null);
+            return SendCommand(dev, Command.CMD_MODEL, null);
         }
 
         internal static bool GetFeature(HidDeviceType dev, byte index)
@@ -613,13 +613,13 @@ namespace RenlaVia.Device
             // Every payload below starts with a zero byte, and the command fields begin at index
             // 1.
             byte[] data = { 0, index };
-            return SendCommand(dev, 9, data);
+            return SendCommand(dev, Command.CMD_FEATURE, data);
         }
 
         internal static bool GetAddress(HidDeviceType dev, byte index)
         {
             byte[] cmd = { 0, index };
-            return SendCommand(dev, 5, cmd);
+            return SendCommand(dev, Command.CMD_ADDRESS, cmd);
         }
 
         internal static bool SetMaster(HidDeviceType dev, byte phase, byte section)
@@ -628,7 +628,7 @@ namespace RenlaVia.Device
             // PC是local时间，固件处理最好与时区无关
             uint seconds = (uint)(time.Hour * 3600 + time.Minute * 60 + time.Second);
             byte[] data = { 0, phase, section, 0, (byte)(seconds & 0xff), (byte)(seconds >> 8), (byte)(seconds >> 16) };
-            return SendCommand(dev, 1, data);
+            return SendCommand(dev, Command.CMD_MASTER, data);
         }
 
         internal static bool SetKeymap(HidDeviceType dev, HotKey key)
@@ -636,30 +636,30 @@ namespace RenlaVia.Device
             byte[] data = new byte[6];
             // Five bytes of the hotkey value go to data[1..5], and data[0] stays 0.
             Array.Copy(key.Value(), 0, data, 1, 5);
-            return SendCommand(dev, 8, data);
+            return SendCommand(dev, Command.CMD_KEYMAP, data);
         }
 
         internal static bool SetKeyConfig(HidDeviceType dev, byte index, byte ev, byte type, byte code0, byte code1)
         {
             byte[] data = { 0, index, ev, type, code0, code1 };
-            return SendCommand(dev, 8, data);
+            return SendCommand(dev, Command.CMD_KEYMAP, data);
         }
 
         internal static bool RestoreDefault(HidDeviceType dev, byte code = 0)
         {
             byte[] data = { 0, code };
-            return SendCommand(dev, 13, data);
+            return SendCommand(dev, Command.CMD_RESTORE, data);
         }
         internal static bool SetMotor(HidDeviceType dev, byte type, byte time)
         {
             byte[] data = { 0, type, time };
-            return SendCommand(dev, 15, data);
+            return SendCommand(dev, Command.CMD_MOTOR, data);
         }
 
         internal static bool SetSegment(HidDeviceType dev, byte test, byte icons, byte digit)
         {
             byte[] data = { 0, test, icons, digit };
-            return SendCommand(dev, 31, data);
+            return SendCommand(dev, Command.CMD_SEGMENT, data);
         }
 
         internal static bool SetCountdown(HidDeviceType dev, byte handle, ushort second, byte shock)
@@ -670,7 +670,7 @@ namespace RenlaVia.Device
             data[2] = (byte)(second & 0xff);
             data[3] = (byte)(second >> 8 & 0xff);
             data[4] = shock;
-            return SendCommand(dev, 14, data);
+            return SendCommand(dev, Command.CMD_COUNTDOWN, data);
         }
 
         internal static bool EnableMotor(int type, int time)
@@ -698,7 +698,7 @@ namespace RenlaVia.Device
         internal static bool SetLed(HidDeviceType dev, byte led, byte type, byte time)
         {
             byte[] data = { 0, led, type, time };
-            return SendCommand(dev, 17, data);
+            return SendCommand(dev, Command.CMD_LED, data);
         }
         
         internal static bool SetOpticalLaser(HidDeviceType dev, bool enable, uint brightness)
@@ -706,13 +706,13 @@ namespace RenlaVia.Device
             // Bit 0x8 is always set and bit 0x1 marks enable. Only the low byte of brightness is
             // sent.
             byte[] data = { 0, enable?(byte)(0x8 | 0x1):(byte)0x8, (byte)brightness };
-            return SendCommand(dev, 39, data);
+            return SendCommand(dev, Command.CMD_LASER, data);
         }
 
         internal static bool OpenOpticalLaser(HidDeviceType dev, byte open)
         {
             byte[] data = { 0, open!=0?(byte)0x90:(byte)0x80, 0};
-            return SendCommand(dev, 39, data);
+            return SendCommand(dev, Command.CMD_LASER, data);
         }
 
 
@@ -720,58 +720,58 @@ namespace RenlaVia.Device
         {
             // 按下
             byte[] data1 = { 0, modifiers, 0, code, 0, 0, 0 };
-            SendCommand(dev, 19, data1);
+            SendCommand(dev, Command.CMD_ECHO, data1);
 
             Thread.Sleep(100);
             // 释放
             byte[] data0 = { 0, 0, 0, 0, 0, 0, 0 };
-            return SendCommand(dev, 19, data0);
+            return SendCommand(dev, Command.CMD_ECHO, data0);
         }
 
         internal static bool SetSceneMap(HidDeviceType dev, byte sceneMap)
         {
             byte[] data = { 0, sceneMap };
-            return SendCommand(dev, 22, data);
+            return SendCommand(dev, Command.CMD_SCENEMAP, data);
         }
 
         internal static bool SetSpeed(HidDeviceType dev, byte speed)
         {
             byte[] data = { 0x00, speed };
-            return SendCommand(dev, 23, data);
+            return SendCommand(dev, Command.CMD_SPEED, data);
         }
 
         internal static bool SetUpdateMode(HidDeviceType dev)
         {
-            return SendCommand(dev, 24, null);
+            return SendCommand(dev, Command.CMD_UPDATE, null);
         }
 
         internal static bool SetCalibrate(HidDeviceType dev, byte item)
         {
             byte[] data = { 0x00, item };
-            return SendCommand(dev, 28, data);
+            return SendCommand(dev, Command.CMD_CALIBRATE, data);
         }
 
         internal static bool GetJlChip(HidDeviceType dev = HidDeviceType.Dongle)
         {
-            return SendCommand(dev, 49, null);
+            return SendCommand(dev, Command.CMD_JL_CHIP, null);
         }
 
         internal static bool GetJlPid(HidDeviceType dev = HidDeviceType.Dongle)
         {
             // Two requests sent 100 ms apart. Only the second result is returned.
-            SendCommand(dev, 50, null);
+            SendCommand(dev, Command.CMD_JL_PID0, null);
             Thread.Sleep(100);
-            return SendCommand(dev, 51, null);
+            return SendCommand(dev, Command.CMD_JL_PID1, null);
         }
 
         internal static bool GetJlVid(HidDeviceType dev = HidDeviceType.Dongle)
         {
-            return SendCommand(dev, 52, null);
+            return SendCommand(dev, Command.CMD_JL_VID, null);
         }
         internal static bool SetAdcGain(HidDeviceType dev, byte boost, byte gain)
         {
             byte[] data = { 0x00, boost, gain };
-            return SendCommand(dev, 30, data);
+            return SendCommand(dev, Command.CMD_ADC, data);
         }
 
         internal static bool SetAlias(HidDeviceType dev, byte[] alias)
@@ -794,7 +794,7 @@ namespace RenlaVia.Device
                 detail++;
 
                 Array.Copy(alias, offset, data, 2, len);
-                SendCommand(dev, 26, data);
+                SendCommand(dev, Command.CMD_ALIAS_WRITE, data);
 
                 // A 50 ms gap between chunks, and the send results are not checked, so this always
                 // returns true.
@@ -811,7 +811,7 @@ namespace RenlaVia.Device
         {
             byte[] data = new byte[6];
             Array.Copy(key.Value(), 0, data, 1, 5);
-            SendCommand(HidDeviceType.NotDongle, 8, data);
+            SendCommand(HidDeviceType.NotDongle, Command.CMD_KEYMAP, data);
         }
 
         internal static void AppSlideName(string name)
@@ -826,38 +826,38 @@ namespace RenlaVia.Device
             data[1] = 0x00;
             data[5] = 0x00;
             Array.Copy(name_code, 0, data, 2, 3);
-            SendCommand(HidDeviceType.NotDongle, 33, data );
+            SendCommand(HidDeviceType.NotDongle, Command.CMD_APPSYNC, data );
         }
 
         internal static void AppSlideQuitShow()
         {
             byte[] data = {0, 1};
-            SendCommand(HidDeviceType.NotDongle, 33, data);
+            SendCommand(HidDeviceType.NotDongle, Command.CMD_APPSYNC, data);
         }
 
         internal static void AppInnerQuit(InnerApp app)
         {
             byte[] data = { 0, 0x2, (byte)app };
-            SendCommand(HidDeviceType.NotDongle, 33, data);
+            SendCommand(HidDeviceType.NotDongle, Command.CMD_APPSYNC, data);
         }
 
         internal static void AppSceneClose(Scene scene)
         {
             byte[] data = { 0, 0x3, (byte)scene };
-            SendCommand(HidDeviceType.NotDongle, 33, data);
+            SendCommand(HidDeviceType.NotDongle, Command.CMD_APPSYNC, data);
         }
 
         internal static bool EnableAttitude(HidDeviceType dev, byte attitude)
         {
             byte[] data = { 0, attitude };
-            return SendCommand(dev, 34, data);
+            return SendCommand(dev, Command.CMD_ATTITUDE, data);
         }
     
         internal static bool SetResolution(HidDeviceType dev, ushort width, ushort height, byte op = 2)
         {
             // Little-endian 16-bit values. Example: width 1920 gives 0x80, 0x07.
             byte[] data = { 0, op, (byte)(width & 0xff), (byte)(width >> 8), (byte)(height & 0xff), (byte)(height >> 8) };
-            return SendCommand(dev, 35, data);
+            return SendCommand(dev, Command.CMD_RESOLUTION, data);
         }
 
         internal static bool SetMousePosition(HidDeviceType dev, short x, short y, byte abs = 1)
@@ -865,7 +865,7 @@ namespace RenlaVia.Device
             // Signed values in two's complement, little-endian. Example: x = -100 gives 0x9C,
             // 0xFF.
             byte[] data = { 0, abs, (byte)(x & 0xff), (byte)(x >> 8), (byte)(y & 0xff), (byte)(y >> 8) };
-            return SendCommand(dev, 36, data);
+            return SendCommand(dev, Command.CMD_MOUSE_POSITION, data);
         }
         
         internal static void TaskAdvertisementWatcher()
@@ -891,10 +891,10 @@ namespace RenlaVia.Device
                     // BitConverter gives the 64-bit address little-endian. Reversing it makes it
                     // big-endian, and skipping the top two bytes leaves the 6-byte address, shown
                     // as AA:BB:CC:DD:EE:FF.
-                    byte[] _Address = BitConverter.GetBytes(bluetoothLEDevice.BluetoothAddress);
-                    Array.Reverse(_Address);
-                    string _Result = BitConverter.ToString(_Address, 2, 6).Replace('-', ':').ToUpper();
-                    Trace.WriteLine("发现蓝牙设备：" + bluetoothLEDevice.Name + "  地址: " + _Result);
+                    byte[] address = BitConverter.GetBytes(bluetoothLEDevice.BluetoothAddress);
+                    Array.Reverse(address);
+                    string result = BitConverter.ToString(address, 2, 6).Replace('-', ':').ToUpper();
+                    Trace.WriteLine("发现蓝牙设备：" + bluetoothLEDevice.Name + "  地址: " + result);
                     value = new DeviceVirtual(bluetoothLEDevice, HidDeviceType.Ring, bluetoothLEDevice.Name);
                     if (value.IsDeviceBle)
                     {
@@ -932,22 +932,22 @@ namespace RenlaVia.Device
             // Blocks the calling watcher thread until the device and its GATT services have been
             // queried.
             // The device and its services are opened only for this query and released after it.
-            using BluetoothLEDevice _CurrentDevice = BluetoothLEDevice.FromIdAsync(deviceInfo.Id).AsTask().Result;
-            if (_CurrentDevice != null)
+            using BluetoothLEDevice device = BluetoothLEDevice.FromIdAsync(deviceInfo.Id).AsTask().Result;
+            if (device != null)
             {
-                var _Services = _CurrentDevice.GetGattServicesAsync().AsTask().Result.Services;
+                var services = device.GetGattServicesAsync().AsTask().Result.Services;
                 try
                 {
-                    foreach (GattDeviceService _Service in _Services)
+                    foreach (GattDeviceService service in services)
                     {
-                        ushort _id = bleCore.ConvertUuidToShortId(_Service.Uuid);
+                        ushort id = bleCore.ConvertUuidToShortId(service.Uuid);
                         for (int i = 0; i < uuid.Length; i++)
                         {
-                            if (uuid[i] == _id)
+                            if (uuid[i] == id)
                             {
                                 // A match on 0xAEE0 marks a Remote, and any other listed id keeps
                                 // Ring. The first matching service decides the type.
-                                if(_id == 0xAEE0)
+                                if(id == 0xAEE0)
                                     devType = HidDeviceType.Remote;
                                 return true;
                             }
@@ -956,8 +956,8 @@ namespace RenlaVia.Device
                 }
                 finally
                 {
-                    foreach (GattDeviceService _Service in _Services)
-                        _Service.Dispose();
+                    foreach (GattDeviceService service in services)
+                        service.Dispose();
                 }
             }
             return false;

@@ -325,35 +325,35 @@ namespace RenlaVia.Device
         /// Both alarm getters return 0 when no backend matches, which cannot be told apart from a
         /// real zero reading.
         /// </summary>
-        internal uint GetAlaramResTime()
+        internal uint GetAlarmResTime()
         {
             if (IsDeviceUsb && HidUsb != null)
             {
-                return HidUsb.GetAlaramResTime();
+                return HidUsb.GetAlarmResTime();
             }
             else if (IsDeviceBle && HidBle != null)
             {
-                return HidBle.GetAlaramResTime();
+                return HidBle.GetAlarmResTime();
             }
             else if (IsDeviceEval && HidEval != null)
             {
-                return HidEval.GetAlaramResTime();
+                return HidEval.GetAlarmResTime();
             }
             return 0;
         }
-        internal uint GetAlaramTime()
+        internal uint GetAlarmTime()
         {
             if (IsDeviceUsb && HidUsb != null)
             {
-                return HidUsb.GetAlaramTime();
+                return HidUsb.GetAlarmTime();
             }
             else if (IsDeviceBle && HidBle != null)
             {
-                return HidBle.GetAlaramTime();
+                return HidBle.GetAlarmTime();
             }
             else if (IsDeviceEval && HidEval != null)
             {
-                return HidEval.GetAlaramTime();
+                return HidEval.GetAlarmTime();
             }
             return 0;
         }

@@ -552,11 +552,11 @@ namespace RenlaVia.Device
             this.alarmStartTime = start;
             this.alarmDuration = secs;
 
-            // Start and duration must be stored before GetAlaramResTime runs, because it reads
+            // Start and duration must be stored before GetAlarmResTime runs, because it reads
             // them.
             this.isAlarmOpen = enable;
 
-            var lefetime = GetAlaramResTime();
+            var lefetime = GetAlarmResTime();
             if (secs == 0 || lefetime == 0)
             {
                 enable = false;
@@ -622,7 +622,7 @@ namespace RenlaVia.Device
         /// Returns the seconds remaining, or 0 when no alarm is set or it has expired. For example,
         /// start 1000, duration 300 and now 1100 give 200.
         /// </summary>
-        internal uint GetAlaramResTime()
+        internal uint GetAlarmResTime()
         {
             if (alarmStartTime == 0 || alarmDuration == 0)
             {
@@ -638,7 +638,7 @@ namespace RenlaVia.Device
             return (uint)(alarmDuration - (now - alarmStartTime));
         }
 
-        internal uint GetAlaramTime()
+        internal uint GetAlarmTime()
         {
             return alarmDuration;
         }

@@ -1370,7 +1370,7 @@ namespace RenlaVia.Device
             }
             this.alarmStartTime = start;
             this.alarmDuration = secs;
-            UInt32 res = this.GetAlaramResTime();
+            UInt32 res = this.GetAlarmResTime();
             if (secs == 0 || res == 0)
             {
                 enable = false;
@@ -1411,7 +1411,7 @@ namespace RenlaVia.Device
         /// This returns 0 when unset or expired. Otherwise it returns duration minus elapsed, so
         /// 600 s started 100 s ago gives 500.
         /// </summary>
-        internal UInt32 GetAlaramResTime()
+        internal UInt32 GetAlarmResTime()
         {
             if (this.alarmStartTime == 0 || this.alarmDuration == 0)
             {
@@ -1427,7 +1427,7 @@ namespace RenlaVia.Device
                 return (UInt32)(this.alarmDuration - (now - this.alarmStartTime));
             }
         }
-        internal UInt32 GetAlaramTime()
+        internal UInt32 GetAlarmTime()
         {
             return this.alarmDuration;
         }
