@@ -74,7 +74,7 @@ namespace RenlaVia.Device
 
         private void OnConnectionStatusChanged(BluetoothLEDevice sender, object args)
         {
-            // The characteristics are found anew after a reconnection, and SetOpertor then
+            // The characteristics are found anew after a reconnection, and SetOperator then
             // reports the pair complete again.
             if (sender.ConnectionStatus == BluetoothConnectionStatus.Disconnected)
                 ReleaseCharacteristics();
@@ -140,7 +140,7 @@ namespace RenlaVia.Device
         /// Takes the characteristic as the write one, the notify one, or both, as its properties
         /// allow, and enables its notifications. True when this call completes the pair.
         /// </summary>
-        internal bool SetOpertor(GattCharacteristic characteristic)
+        internal bool SetOperator(GattCharacteristic characteristic)
         {
             bool ready = writeCharacteristic != null && notifyCharacteristic != null;
             var properties = characteristic.CharacteristicProperties;

@@ -103,7 +103,7 @@ namespace RenlaVia.Device
                 {
                     this.devType = HidDeviceType.Remote;
                 }
-                if (bleCore.SetOpertor(characteristic))
+                if (bleCore.SetOperator(characteristic))
                 {
                     // OnInserted takes the report lock and sends messages, so it runs off the
                     // callback thread.
@@ -235,71 +235,71 @@ namespace RenlaVia.Device
         {
             // Bit 7 of the command byte is masked off, so a report with the top bit set dispatches
             // the same as one without; e.g. 0x8A and 0x0A both reach the event handler.
-            byte cmd = (byte)((byte)report[1] & ~0x80);
+            byte cmd = (byte)(report[1] & ~0x80);
 
             HidDeviceType dev = devType;
 
             switch (cmd)
             {
-                case 0xc:
+                case CMD_STATUS:
                     OnInputReportStatus(dev, report); break;
-                case 0x9:
+                case CMD_FEATURE:
                     OnInputReportFeature(dev, report); break;
-                case 0x4:
+                case CMD_MODEL:
                     OnInputReportModel(dev, report); break;
-                case 0x2:
+                case CMD_VENDER:
                     OnInputReportVender(dev, report); break;
-                case 0x7:
+                case CMD_HARDWARE:
                     OnInputReportHardware(dev, report); break;
-                case 0x6:
+                case CMD_FIRMWARE:
                     OnInputReportFirmware(dev, report); break;
-                case 0x3:
+                case CMD_DEVID:
                     OnInputReportDevID(dev, report); break;
-                case 0x19:
+                case CMD_UUID:
                     OnInputReportUUID(dev, report); break;
-                case 0x1a:
+                case CMD_REMOTE_MODEL:
                     OnInputReportRemoteModel(dev, report); break;
-                case 0x1b:
+                case CMD_REMOTE_ALIAS:
                     OnInputReportRemoteAlias(dev, report); break;
-                case 0x5:
+                case CMD_ADDRESS:
                     OnInputReportAddress(dev, report); break;
-                case 0xa:
+                case CMD_EVENTS:
                     OnInputReportEvent(dev, report); break;
-                case 0xb:
+                case CMD_BATTERY:
                     OnInputReportBattery(dev, report); break;
-                case 0x14:
+                case CMD_MEMS:
                     OnInputReportMemsModel(dev, report); break;
-                case 0x15:
+                case CMD_PLATFORM:
                     OnInputReportPlatform(dev, report); break;
-                case 0x8:
+                case CMD_KEYMAP:
                     OnInputReportKeymap(dev, report); break;
-                case 0x16:
+                case CMD_SCENEMAP:
                     OnInputReportSceneMap(dev, report); break;
-                case 0x17:
+                case CMD_SPEED:
                     OnInputReportSpeed(dev, report); break;
-                case 0x1d:
+                case CMD_MICROPHONE:
                     OnInputReportMicrophone(dev, report); break;
-                case 0x18:
+                case CMD_UPDATE:
                     OnInputReportUpdate(dev, report); break;
-                case 0x12:
+                case CMD_BOND:
                     OnInputReportBond(dev, report); break;
-                case 0x0E:
+                case CMD_COUNTDOWN:
                     OnInputReportCountdown(dev, report); break;
-                case 0x23:
+                case CMD_RESOLUTION:
                     OnInputReportAdapt(dev, report); break;
-                case 0x1C:
+                case CMD_CALIBRATE:
                     OnInputReportCalibrate(dev, report); break;
-                case 0x27:
+                case CMD_LASER:
                     OnInputReportLaser(dev, report); break;
-                case 0x25:
+                case CMD_QC:
                     OnInputReportQC(dev, report); break;
-                case 0x31:
+                case CMD_JL_CHIP:
                     OnInputReportJlChip(dev, report); break;
-                case 0x32:
+                case CMD_JL_PID0:
                     OnInputReportJlPid(dev, report, 0); break;
-                case 0x33:
+                case CMD_JL_PID1:
                     OnInputReportJlPid(dev, report, 1); break;
-                case 0x34:
+                case CMD_JL_VID:
                     OnInputReportJlVid(dev, report); break;
                 default:
                     break;
@@ -343,14 +343,14 @@ namespace RenlaVia.Device
 
         private void OnInputReportFeature(HidDeviceType dev, byte[] report)
         {
-            byte[] user = new byte[6];
-            user[0] = report[2];
-            user[1] = report[3];
-            user[2] = report[4];
-            user[3] = report[5];
-            user[4] = report[6];
-            user[5] = report[7];
-            RemoteFeature = new Feature(user);
+            byte[] data = new byte[6];
+            data[0] = report[2];
+            data[1] = report[3];
+            data[2] = report[4];
+            data[3] = report[5];
+            data[4] = report[6];
+            data[5] = report[7];
+            RemoteFeature = new Feature(data);
             Trace.WriteLine(string.Format("功能形态{0}: {1}", DeviceName(dev), RemoteFeature.FeatureInfo()));
             NotifyMessage?.Invoke(dev, HidMessage.DEV_FEATURE, RemoteFeature);
         }
@@ -360,9 +360,9 @@ namespace RenlaVia.Device
             string sz = "";
             // Zero bytes in the three-letter prefix become spaces so that Trim can drop them. An
             // all-blank prefix leaves the model empty and skips the numeric suffix.
-            sz += (char)(report[2] == 0 ? ' ' : (char)report[2]);
-            sz += (char)(report[3] == 0 ? ' ' : (char)report[3]);
-            sz += (char)(report[4] == 0 ? ' ' : (char)report[4]);
+            sz += report[2] == 0 ? ' ' : (char)report[2];
+            sz += report[3] == 0 ? ' ' : (char)report[3];
+            sz += report[4] == 0 ? ' ' : (char)report[4];
             sz = sz.Trim();
 
             if (sz.Length > 0)
@@ -387,9 +387,9 @@ namespace RenlaVia.Device
         private void OnInputReportRemoteModel(HidDeviceType dev, byte[] report)
         {
             string sz = "";
-            sz += (char)(report[2] == 0 ? ' ' : (char)report[2]);
-            sz += (char)(report[3] == 0 ? ' ' : (char)report[3]);
-            sz += (char)(report[4] == 0 ? ' ' : (char)report[4]);
+            sz += report[2] == 0 ? ' ' : (char)report[2];
+            sz += report[3] == 0 ? ' ' : (char)report[3];
+            sz += report[4] == 0 ? ' ' : (char)report[4];
             sz = sz.Trim();
 
             if (sz.Length > 0)
@@ -709,12 +709,12 @@ namespace RenlaVia.Device
 
         private void OnInputReportKeymap(HidDeviceType dev, byte[] report)
         {
-            byte flag = report[2];
+            byte handle = report[2];
             HotKeyEvent evt = new HotKeyEvent(report[3]);
             HotKeyType type = new HotKeyType(report[4]);
             HotKeyCode code = new HotKeyCode(evt, type, report[5], report[6]);
 
-            HotKey hotKey = new HotKey(flag, type, evt, code);
+            HotKey hotKey = new HotKey(handle, type, evt, code);
             NotifyMessage?.Invoke(dev, HidMessage.KEY_MAP, hotKey);
         }
 
@@ -914,21 +914,21 @@ namespace RenlaVia.Device
         {
             byte cmd = report[2];
             byte flag = report[3];
-            bool app = (flag & 0x20) == 0x20;
-            bool attitude = (flag & 0x80) == 0x80;
-            bool drawing = (flag & 0x40) == 0x40;
+            bool app = (flag & CMD_STATUS_INNERAPP) == CMD_STATUS_INNERAPP;
+            bool attitude = (flag & CMD_STATUS_MOVING) == CMD_STATUS_MOVING;
+            bool drawing = (flag & CMD_STATUS_DRAWING) == CMD_STATUS_DRAWING;
             if (app)
             {
                 // The low four bits of the flag byte select the app when bit 0x20 is set, and the
                 // scene otherwise.
                 InnerApp value = (InnerApp)(flag & 0x0F);
-                if ((cmd & 0x04) == 0x04)
+                if ((cmd & CMD_EVENTS_APP_CLOSE) == CMD_EVENTS_APP_CLOSE)
                 {
                     Trace.WriteLine(string.Format("应用关闭: {0}", AppName(curApp)));
                     NotifyMessage?.Invoke(dev, HidMessage.APP_CLOSE, curApp);
                     curApp = InnerApp.None;
                 }
-                else if ((cmd & 0x02) == 0x02)
+                else if ((cmd & CMD_EVENTS_APP_OPEN) == CMD_EVENTS_APP_OPEN)
                 {
                     if (curApp != InnerApp.None)
                     {
@@ -940,34 +940,34 @@ namespace RenlaVia.Device
                     curApp = value;
                 }
 
-                if ((cmd & 0x08) == 0x08)
+                if ((cmd & CMD_EVENTS_APP_START) == CMD_EVENTS_APP_START)
                 {
                     Trace.WriteLine(string.Format("应用绘制开始: {0}", AppName(curApp)));
                     NotifyMessage?.Invoke(dev, HidMessage.APP_DRAW, true);
                 }
-                else if ((cmd & 0x10) == 0x10)
+                else if ((cmd & CMD_EVENTS_APP_STOP) == CMD_EVENTS_APP_STOP)
                 {
                     Trace.WriteLine(string.Format("应用绘制结束: {0}", AppName(curApp)));
                     NotifyMessage?.Invoke(dev, HidMessage.APP_DRAW, false);
                 }
 
-                if ((cmd & 0x01) == 0x01)
+                if ((cmd & CMD_EVENTS_APP_CLICK) == CMD_EVENTS_APP_CLICK)
                 {
                     Trace.WriteLine(string.Format("应用点击{0:d}", AppName(curApp)));
                     NotifyMessage?.Invoke(dev, HidMessage.APP_CLICK, curApp);
                 }
 
-                if ((cmd & 0x20) == 0x20)
+                if ((cmd & CMD_EVENTS_APP_CLEAR) == CMD_EVENTS_APP_CLEAR)
                 {
                     Trace.WriteLine(string.Format("应用清屏擦{0:d}", AppName(curApp)));
                     NotifyMessage?.Invoke(dev, HidMessage.APP_CLEAR, curApp);
                 }
-                else if ((cmd & 0x40) == 0x40)
+                else if ((cmd & CMD_EVENTS_APP_RUBBER) == CMD_EVENTS_APP_RUBBER)
                 {
                     Trace.WriteLine(string.Format("应用橡皮擦{0:d}", AppName(curApp)));
                     NotifyMessage?.Invoke(dev, HidMessage.APP_RUBBER, value);
                 }
-                else if ((cmd & 0x80) == 0x80)
+                else if ((cmd & CMD_EVENTS_APP_INK) == CMD_EVENTS_APP_INK)
                 {
                     Trace.WriteLine(string.Format("应用墨迹擦{0:d}", AppName(curApp)));
                     NotifyMessage?.Invoke(dev, HidMessage.APP_INK, value);
@@ -978,7 +978,7 @@ namespace RenlaVia.Device
                 Scene value = (Scene)(flag & 0x0F);
                 // Bit 0x04 closes only an open scene; a close while nothing is open sends no
                 // message.
-                if ((cmd & 0x04) == 0x04)
+                if ((cmd & CMD_EVENTS_SCENCE_CLOSE) == CMD_EVENTS_SCENCE_CLOSE)
                 {
                     if (m_bSceneOpen)
                     {
@@ -990,7 +990,7 @@ namespace RenlaVia.Device
                 }
                 // A switch (0x01) closes any open scene before opening the new one, so listeners
                 // always see SCENE_CLOSE before the next SCENE_OPEN.
-                if ((cmd & 0x01) == 0x01)
+                if ((cmd & CMD_EVENTS_SCENCE_SWITCH) == CMD_EVENTS_SCENCE_SWITCH)
                 {
                     if (m_bSceneOpen)
                     {
@@ -1005,7 +1005,7 @@ namespace RenlaVia.Device
                     curScene = value;
                 }
                 // Bit 0x02 opens a scene only when none is open, so a repeated open is ignored.
-                if ((cmd & 0x02) == 0x02)
+                if ((cmd & CMD_EVENTS_SCENCE_OPEN) == CMD_EVENTS_SCENCE_OPEN)
                 {
                     if (!m_bSceneOpen)
                     {
@@ -1016,22 +1016,22 @@ namespace RenlaVia.Device
                         curScene = value;
                     }
                 }
-                if ((cmd & 0x08) == 0x08)
+                if ((cmd & CMD_EVENTS_SCENCE_START) == CMD_EVENTS_SCENCE_START)
                 {
                     Trace.WriteLine(string.Format("场景开始{0:d}", value));
                     NotifyMessage?.Invoke(dev, HidMessage.SCENE_START, value);
                 }
-                else if ((cmd & 0x10) == 0x10)
+                else if ((cmd & CMD_EVENTS_SCENCE_CLEAR) == CMD_EVENTS_SCENCE_CLEAR)
                 {
                     Trace.WriteLine(string.Format("场景重置{0:d}", value));
                     NotifyMessage?.Invoke(dev, HidMessage.SCENE_CLEAR, value);
                 }
-                if ((cmd & 0x20) == 0x20)
+                if ((cmd & CMD_EVENTS_SCENCE_ZOOMIN) == CMD_EVENTS_SCENCE_ZOOMIN)
                 {
                     Trace.WriteLine(string.Format("光圈放大"));
                     NotifyMessage?.Invoke(dev, HidMessage.SCENE_ZOOMIN, value);
                 }
-                else if ((cmd & 0x40) == 0x40)
+                else if ((cmd & CMD_EVENTS_SCENCE_ZOOMOUT) == CMD_EVENTS_SCENCE_ZOOMOUT)
                 {
                     Trace.WriteLine(string.Format("光圈缩小"));
                     NotifyMessage?.Invoke(dev, HidMessage.SCENE_ZOOMOUT, value);
@@ -1331,10 +1331,10 @@ namespace RenlaVia.Device
                 Trace.WriteLine(string.Format("开启定时器. 开始时间: {0}. 时长: {1}", date.ToString(), secs));
 
                 byte mode = (byte)LocalConfig.GetTimerMode();
-                byte state = 1;
+                byte shock = 1;
 
-                byte index = (byte)0;
-                SetCountdown(HidDeviceType.NotDongle, handle, mode, state, index, (ushort)rest, (ushort)remind);
+                byte music = 0;
+                SetCountdown(HidDeviceType.NotDongle, handle, mode, shock, music, (ushort)rest, (ushort)remind);
             }
             else
             {

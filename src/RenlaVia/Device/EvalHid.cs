@@ -33,7 +33,7 @@ namespace RenlaVia.Device
         /// Drawing state shared by the non-Ctrl KEY_4 toggle and the scene KEY_W toggle, so either
         /// key flips the state the other one sees.
         /// </summary>
-        private bool hidEvalAnnatationDrawing;
+        private bool hidEvalAnnotationDrawing;
 
         // timer       
         private bool isAlarmOpen;
@@ -256,9 +256,9 @@ namespace RenlaVia.Device
                         NotifyMessage?.Invoke(hidDevice, HidMessage.APP_CLICK, InnerApp.None);
                         return true;
                     case KeyboardHook.VKeys.KEY_4:
-                        hidEvalAnnatationDrawing = !hidEvalAnnatationDrawing;
-                        NotifyMessage?.Invoke(hidDevice, HidMessage.APP_DRAW, hidEvalAnnatationDrawing);
-                        Trace.WriteLine(string.Format("模拟绘制: {0}", (hidEvalAnnatationDrawing == true) ? "开" : "关"));
+                        hidEvalAnnotationDrawing = !hidEvalAnnotationDrawing;
+                        NotifyMessage?.Invoke(hidDevice, HidMessage.APP_DRAW, hidEvalAnnotationDrawing);
+                        Trace.WriteLine(string.Format("模拟绘制: {0}", (hidEvalAnnotationDrawing == true) ? "开" : "关"));
                         return true;
                 }
             }
@@ -365,12 +365,12 @@ namespace RenlaVia.Device
                     }
                     // KEY_W sends SCENE_START only when drawing turns on; turning it off sends no
                     // message.
-                    hidEvalAnnatationDrawing = !hidEvalAnnatationDrawing;
-                    if (hidEvalAnnatationDrawing == true)
+                    hidEvalAnnotationDrawing = !hidEvalAnnotationDrawing;
+                    if (hidEvalAnnotationDrawing == true)
                     {
                         NotifyMessage?.Invoke(hidDevice, HidMessage.SCENE_START, curScene);
                     }
-                    Trace.WriteLine(string.Format("模拟绘制: {0}", (hidEvalAnnatationDrawing == true) ? "开" : "关"));
+                    Trace.WriteLine(string.Format("模拟绘制: {0}", (hidEvalAnnotationDrawing == true) ? "开" : "关"));
                     break;
 
                 case KeyboardHook.VKeys.KEY_E:
@@ -399,7 +399,7 @@ namespace RenlaVia.Device
                 var reset = spotFilter.SpotUpdate(movx, movy);
 
                 var refresh = new RefreshArg();
-                refresh.Drawing = hidEvalAnnatationDrawing;
+                refresh.Drawing = hidEvalAnnotationDrawing;
                 refresh.Reset = reset;
 
                 var hidDevice = HidDeviceType.Remote;
@@ -556,8 +556,8 @@ namespace RenlaVia.Device
             // them.
             this.isAlarmOpen = enable;
 
-            var lefetime = GetAlarmResTime();
-            if (secs == 0 || lefetime == 0)
+            var remaining = GetAlarmResTime();
+            if (secs == 0 || remaining == 0)
             {
                 enable = false;
             }
@@ -658,7 +658,7 @@ namespace RenlaVia.Device
                 return false;
             }
 
-            if (cmd == 33 && data != null && data.Length >= 2)
+            if (cmd == Command.CMD_APPSYNC && data != null && data.Length >= 2)
             {
                 switch (data[1])
                 {

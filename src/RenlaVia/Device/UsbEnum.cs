@@ -68,9 +68,9 @@ namespace RenlaVia.Device
 
             details.Manufacturer = manName == null ? "" : manName;
             details.Product = prodName == null ? "" : prodName;
-            details.PID = (ushort)hidAttr.ProductID;
-            details.VID = (ushort)hidAttr.VendorID;
-            details.VersionNumber = (ushort)hidAttr.VersionNumber;
+            details.PID = hidAttr.ProductID;
+            details.VID = hidAttr.VendorID;
+            details.VersionNumber = hidAttr.VersionNumber;
             details.InReportByteLength = caps.InputReportByteLength;
             details.OutReportByteLength = caps.OutputReportByteLength;
             details.Usage = caps.Usage;
@@ -80,7 +80,7 @@ namespace RenlaVia.Device
             return details;
         }
 
-        private string getDeivceInstanceId(string devicePath)
+        private string getDeviceInstanceId(string devicePath)
         {
             // Only the first match is used; with no match the empty string becomes the shared
             // dictionary key.
@@ -102,7 +102,7 @@ namespace RenlaVia.Device
             Guid hidGuid = new Guid();
             NativeMethods.HidD_GetHidGuid(ref hidGuid);
 
-            IntPtr hwndDevInfo_ = NativeMethods.SetupDiGetClassDevs(ref hidGuid, IntPtr.Zero, IntPtr.Zero,
+            IntPtr deviceInfoSet = NativeMethods.SetupDiGetClassDevs(ref hidGuid, IntPtr.Zero, IntPtr.Zero,
                 NativeMethods.DIGCF_PRESENT | NativeMethods.DIGCF_DEVICEINTERFACE);
 
             NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA detailData = new NativeMethods.SP_DEVICE_INTERFACE_DETAIL_DATA();
@@ -122,7 +122,7 @@ namespace RenlaVia.Device
             while (doContinue)
             {
                 i += 1;
-                doContinue = NativeMethods.SetupDiEnumDeviceInterfaces(hwndDevInfo_, IntPtr.Zero, ref hidGuid, (uint)i, ref ifaceData);
+                doContinue = NativeMethods.SetupDiEnumDeviceInterfaces(deviceInfoSet, IntPtr.Zero, ref hidGuid, (uint)i, ref ifaceData);
 
                 // The error code is read right after the call, before any other interop can
                 // overwrite it.
@@ -132,7 +132,7 @@ namespace RenlaVia.Device
                     break;
 
                 uint size = 0;
-                NativeMethods.SetupDiGetDeviceInterfaceDetail(hwndDevInfo_, ref ifaceData, ref detailData, 256, out size, ref devInfoData);
+                NativeMethods.SetupDiGetDeviceInterfaceDetail(deviceInfoSet, ref ifaceData, ref detailData, 256, out size, ref devInfoData);
 
                 string path = detailData.DevicePath;
 
@@ -155,7 +155,7 @@ namespace RenlaVia.Device
 
                         if (details.PID != 0)
                         {
-                            string instanceId = this.getDeivceInstanceId(path);
+                            string instanceId = this.getDeviceInstanceId(path);
 
                             // Interfaces of one physical device share an instance id and are
                             // grouped under one UsbDevice; the first interface found sets its path
@@ -179,7 +179,7 @@ namespace RenlaVia.Device
 
             // The device info set is freed only after the loop; an early exception would leave it
             // open.
-            NativeMethods.SetupDiDestroyDeviceInfoList(hwndDevInfo_);
+            NativeMethods.SetupDiDestroyDeviceInfoList(deviceInfoSet);
 
             return devices.Values.ToArray();
         }

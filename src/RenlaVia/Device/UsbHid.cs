@@ -176,97 +176,97 @@ namespace RenlaVia.Device
 
             switch (cmd)
             {
-                case 0x0C:        //0x8C
+                case CMD_STATUS:        //0x8C
                     OnInputReportStatus(dev, report);
                     break;
-                case 0x09:   //0x89
+                case CMD_FEATURE:   //0x89
                     OnInputReportFeature(dev, report);
                     break;
-                case 0x04:   //0x84
+                case CMD_MODEL:   //0x84
                     OnInputReportModel(dev, report);
                     break;
-                case 0x02:   //0x82
+                case CMD_VENDER:   //0x82
                     OnInputReportVender(dev, report);
                     break;
-                case 0x07:  //0x87
+                case CMD_HARDWARE:  //0x87
                     OnInputReportHardware(dev, report);
                     break;
-                case 0x06:  //0x86
+                case CMD_FIRMWARE:  //0x86
                     OnInputReportFirmware(dev, report);
                     break;
-                case 0x03:   //0x83
+                case CMD_DEVID:   //0x83
                     // An ID or UUID reply shows the dongle answered the claim, so the two-second
                     // re-claim in OnTimer stops.
                     claimCheckTime = 0;
                     OnInputReportDevID(dev, report);
                     break;
-                case 0x19:  //0x99
+                case CMD_UUID:  //0x99
                     claimCheckTime = 0;
                     OnInputReportUUID(dev, report);
                     break;
-                case 0x1A:   //0x9a
+                case CMD_REMOTE_MODEL:   //0x9a
                     OnInputReportRemoteModel(dev, report);
                     break;
-                case 0x1B:   //0x9b
+                case CMD_REMOTE_ALIAS:   //0x9b
                     OnInputReportRemoteAlias(dev, report);
                     break;
-                case 0x05: //0x85
+                case CMD_ADDRESS: //0x85
                     OnInputReportAddress(dev, report);
                     break;
-                case 0x0A:   //0x8a
+                case CMD_EVENTS:   //0x8a
                     OnInputReportEvent(dev, report);
                     break;
-                case 0x0B://0x8B
+                case CMD_BATTERY://0x8B
                     OnInputReportBattery(dev, report);
                     break;
-                case 0x14:     //0x94
+                case CMD_MEMS:     //0x94
                     OnInputReportMemsModel(dev, report);
                     break;
-                case 0x15:     //0x95
+                case CMD_PLATFORM:     //0x95
                     OnInputReportPlatform(dev, report);
                     break;
-                case 0x08:    //0x88
+                case CMD_KEYMAP:    //0x88
                     OnInputReportKeymap(dev, report);
                     break;
 
-                case 0x16:     //0x96
+                case CMD_SCENEMAP:     //0x96
                     OnInputReportSceneMap(dev, report);
                     break;
-                case 0x17:    //0x97
+                case CMD_SPEED:    //0x97
                     OnInputReportSpeed(dev, report);
                     break;
 
-                case 0x1D:     //0x9d
+                case CMD_MICROPHONE:     //0x9d
                     OnInputReportMicrophone(dev, report);
                     break;
-                case 0x18: //0x98
+                case CMD_UPDATE: //0x98
                     OnInputReportUpdate(dev, report);
                     break;
-                case 0x12:    //0x92
+                case CMD_BOND:    //0x92
                     OnInputReportBond(dev, report);
                     break;
-                case 0x0E:  //0x8e
+                case CMD_COUNTDOWN:  //0x8e
                     OnInputReportCountdown(dev, report);
                     break;
-                case 0x1C: //0x9c
+                case CMD_CALIBRATE: //0x9c
                     OnInputReportCalibrate(dev, report);
                     break;
-                case 0x26: //0xA6
+                case CMD_CDROM: //0xA6
                     OnInputReportCdrom(dev, report);
                     break;
-                case 0x27:    //0xa7
+                case CMD_LASER:    //0xa7
                     OnInputReportLaser(dev, report);
                     break;
-                case 0x31:    //0x31
+                case CMD_JL_CHIP:    //0x31
                     OnInputReportJlChip(dev, report);
                     break;
-                case 0x32:    //0x32
+                case CMD_JL_PID0:    //0x32
                     OnInputReportJlPid(dev, report, 0);
                     break;
-                case 0x33:    //0x33
+                case CMD_JL_PID1:    //0x33
                     OnInputReportJlPid(dev, report, 1);
                     break;
-                case 0x34:    //0x34
+                case CMD_JL_VID:    //0x34
                     OnInputReportJlVid(dev, report);
                     break;
             }
@@ -340,15 +340,15 @@ namespace RenlaVia.Device
         private void OnInputReportModel(HidDeviceType dev, Byte[] report)
         {
             string s = "";
-            s += (char)(report[2] == 0 ? ' ' : (char)report[2]);
-            s += (char)(report[3] == 0 ? ' ' : (char)report[3]);
-            s += (char)(report[4] == 0 ? ' ' : (char)report[4]);
+            s += report[2] == 0 ? ' ' : (char)report[2];
+            s += report[3] == 0 ? ' ' : (char)report[3];
+            s += report[4] == 0 ? ' ' : (char)report[4];
 
             s = s.Trim();
             if (s.Length != 0)
             {
-                int minor = (int)report[5];
-                minor += ((int)report[6] << 8);
+                int minor = report[5];
+                minor += (report[6] << 8);
                 s += minor.ToString();
                 s += (char)report[7];
                 s = s.Replace(" ", "");
@@ -373,15 +373,15 @@ namespace RenlaVia.Device
         {
             
             string s = "";
-            s += (char)(report[2] == 0 ? ' ' : (char)report[2]);
-            s += (char)(report[3] == 0 ? ' ' : (char)report[3]);
-            s += (char)(report[4] == 0 ? ' ' : (char)report[4]);
+            s += report[2] == 0 ? ' ' : (char)report[2];
+            s += report[3] == 0 ? ' ' : (char)report[3];
+            s += report[4] == 0 ? ' ' : (char)report[4];
 
             s = s.Trim();
             if (s.Length != 0)
             {
-                int minor = (int)report[5];
-                minor += ((int)report[6] << 8);
+                int minor = report[5];
+                minor += (report[6] << 8);
                 s += minor.ToString();
                 s += (char)report[7];
                 s = s.Replace(" ", "");
@@ -398,8 +398,8 @@ namespace RenlaVia.Device
             s += (char)(report[2]);
             s += (char)(report[3]);
             s += (char)(report[4]);
-            int minor = (int)report[5];
-            minor += ((int)report[6] << 8);
+            int minor = report[5];
+            minor += (report[6] << 8);
             s += minor.ToString();
             s += (char)report[7];
             s = s.Replace(" ", "");
@@ -423,8 +423,8 @@ namespace RenlaVia.Device
             s += (char)(report[2]);
             s += (char)(report[3]);
             s += (char)(report[4]);
-            int minor = (int)report[5];
-            minor += ((int)report[6] << 8);
+            int minor = report[5];
+            minor += (report[6] << 8);
             s += minor.ToString();
             s += (char)report[7];
             s = s.Replace(" ", "");
@@ -820,7 +820,7 @@ namespace RenlaVia.Device
                 // The low size byte is log2 of the capacity in bytes. Subtracting 16 and
                 // multiplying by 65536 rebuilds it. For example, 0x1E gives 1<<14 * 65536, which
                 // is 1 GiB and shows as 1024 MB. Values below 16 make a negative shift count.
-                int pow = ((int)size & 0xFF) - ((int)16);
+                int pow = ((int)size & 0xFF) - 16;
                 int capacity = (1 << pow) * 65536;
                 s += String.Format(" (容量: {0}MB)", capacity / (1024 * 1024));
             }
@@ -966,9 +966,9 @@ namespace RenlaVia.Device
             byte status = report[2];
             byte context = report[3];
 
-            bool planar = ((context & 0x20) == 0x20);
-            bool motion = ((context & 0x80) == 0x80);
-            bool painting = ((context & 0x40) == 0x40);
+            bool planar = ((context & CMD_STATUS_INNERAPP) == CMD_STATUS_INNERAPP);
+            bool motion = ((context & CMD_STATUS_MOVING) == CMD_STATUS_MOVING);
+            bool painting = ((context & CMD_STATUS_DRAWING) == CMD_STATUS_DRAWING);
 
             // Bit 5 of the context selects app events, with the low nibble naming the app.
             // Otherwise the low nibble names a scene. Bit 7 marks attached motion data and bit 6
@@ -976,13 +976,13 @@ namespace RenlaVia.Device
             if (planar)
             {
                 InnerApp app = (InnerApp)(context & 0x0f);
-                if ((status & 0x04) == 0x04)
+                if ((status & CMD_EVENTS_APP_CLOSE) == CMD_EVENTS_APP_CLOSE)
                 {
                     Trace.WriteLine(String.Format("应用关闭: {0}", AppName(curApp)));
                     NotifyMessage?.Invoke(dev, HidMessage.APP_CLOSE, curApp);
                     curApp = InnerApp.None;
                 }
-                else if ((status & 0x02) == 0x02)
+                else if ((status & CMD_EVENTS_APP_OPEN) == CMD_EVENTS_APP_OPEN)
                 {
                     if (curApp != InnerApp.None)
                     {
@@ -993,32 +993,32 @@ namespace RenlaVia.Device
                     NotifyMessage?.Invoke(dev, HidMessage.APP_OPEN, app);
                     curApp = app;
                 }
-                if ((status & 0x08) == 0x08)
+                if ((status & CMD_EVENTS_APP_START) == CMD_EVENTS_APP_START)
                 {
                     Trace.WriteLine(String.Format("应用绘制开始: {0}", AppName(curApp)));
                     NotifyMessage?.Invoke(dev, HidMessage.APP_DRAW, true);
                 }
-                else if ((status & 0x10) == 0x10)
+                else if ((status & CMD_EVENTS_APP_STOP) == CMD_EVENTS_APP_STOP)
                 {
                     Trace.WriteLine(String.Format("应用绘制结束: {0}", AppName(curApp)));
                     NotifyMessage?.Invoke(dev, HidMessage.APP_DRAW, false);
                 }
-                if ((status & 0x01) == 0x01)
+                if ((status & CMD_EVENTS_APP_CLICK) == CMD_EVENTS_APP_CLICK)
                 {
                     Trace.WriteLine(String.Format("应用点击: {0}", AppName(curApp)));
                     NotifyMessage?.Invoke(dev, HidMessage.APP_CLICK, curApp);
                 }
-                if ((status & 0x20) == 0x20)
+                if ((status & CMD_EVENTS_APP_CLEAR) == CMD_EVENTS_APP_CLEAR)
                 {
                     Trace.WriteLine(String.Format("应用清屏擦: {0}", AppName(curApp)));
                     NotifyMessage?.Invoke(dev, HidMessage.APP_CLEAR, curApp);
                 }
-                else if ((status & 0x40) == 0x40)
+                else if ((status & CMD_EVENTS_APP_RUBBER) == CMD_EVENTS_APP_RUBBER)
                 {
                     Trace.WriteLine(String.Format("应用橡皮擦: {0}", AppName(curApp)));
                     NotifyMessage?.Invoke(dev, HidMessage.APP_RUBBER, app);
                 }
-                else if ((status & 0x80) == 0x80)
+                else if ((status & CMD_EVENTS_APP_INK) == CMD_EVENTS_APP_INK)
                 {
                     Trace.WriteLine(String.Format("应用墨迹擦: {0}", AppName(curApp)));
                     NotifyMessage?.Invoke(dev, HidMessage.APP_INK, app);
@@ -1030,7 +1030,7 @@ namespace RenlaVia.Device
                 Scene scene = (Scene)(context & 0x0F);
                 // A close report records the closing scene as current and is honoured only while a
                 // scene is open.
-                if ((status & 0x04) == 0x04 && m_bSceneOpen)
+                if ((status & CMD_EVENTS_SCENCE_CLOSE) == CMD_EVENTS_SCENCE_CLOSE && m_bSceneOpen)
                 {
                     m_bSceneOpen = false;
                     curScene = scene;
@@ -1040,7 +1040,7 @@ namespace RenlaVia.Device
                 {
                     // Switching first closes any open scene, so every SCENE_OPEN follows a
                     // matching SCENE_CLOSE.
-                    if ((status & 0x01) == 0x01)//切换场景
+                    if ((status & CMD_EVENTS_SCENCE_SWITCH) == CMD_EVENTS_SCENCE_SWITCH)//切换场景
                     {
                         if (m_bSceneOpen)
                         {
@@ -1054,7 +1054,7 @@ namespace RenlaVia.Device
                         NotifyMessage?.Invoke(dev, HidMessage.SCENE_OPEN, scene);
                         curScene = scene;
                     }
-                    if ((status & 0x02) == 0x02 && !m_bSceneOpen)//打开
+                    if ((status & CMD_EVENTS_SCENCE_OPEN) == CMD_EVENTS_SCENCE_OPEN && !m_bSceneOpen)//打开
                     {
                         m_bSceneOpen = true;
                         m_bAttitudeReset = true;
@@ -1062,22 +1062,22 @@ namespace RenlaVia.Device
                         NotifyMessage?.Invoke(dev, HidMessage.SCENE_OPEN, scene);
                         curScene = scene;
                     }
-                    if ((status & 0x08) == 0x08)
+                    if ((status & CMD_EVENTS_SCENCE_START) == CMD_EVENTS_SCENCE_START)
                     {
                         Trace.WriteLine(String.Format("场景开始: {0}", SceneName(scene)));
                         NotifyMessage?.Invoke(dev, HidMessage.SCENE_START, scene);
                     }
-                    else if ((status & 0x10) == 0x10)
+                    else if ((status & CMD_EVENTS_SCENCE_CLEAR) == CMD_EVENTS_SCENCE_CLEAR)
                     {
                         Trace.WriteLine(String.Format("场景重置: {0}", SceneName(scene)));
                         NotifyMessage?.Invoke(dev, HidMessage.SCENE_CLEAR, scene);
                     }
-                    if ((status & 0x20) == 0x20)
+                    if ((status & CMD_EVENTS_SCENCE_ZOOMIN) == CMD_EVENTS_SCENCE_ZOOMIN)
                     {
                         Trace.WriteLine(String.Format("光圈放大"));
                         NotifyMessage?.Invoke(dev, HidMessage.SCENE_ZOOMIN, scene);
                     }
-                    else if ((status & 0x40) == 0x40)
+                    else if ((status & CMD_EVENTS_SCENCE_ZOOMOUT) == CMD_EVENTS_SCENCE_ZOOMOUT)
                     {
                         Trace.WriteLine(String.Format("光圈缩小"));
                         NotifyMessage?.Invoke(dev, HidMessage.SCENE_ZOOMOUT, scene);
@@ -1381,9 +1381,9 @@ namespace RenlaVia.Device
                 Trace.WriteLine(String.Format("开启定时器. 开始时间: {0}. 时长: {1}", dt.ToString(), secs));
 
                 byte mode = (byte)LocalConfig.GetTimerMode();
-                byte type = 1;
-                byte unit = 0;
-                SetCountdown(HidDeviceType.NotDongle, handle, mode, type, unit, (ushort)res, (ushort)remind);
+                byte shock = 1;
+                byte music = 0;
+                SetCountdown(HidDeviceType.NotDongle, handle, mode, shock, music, (ushort)res, (ushort)remind);
             }
             else
             {
