@@ -133,16 +133,14 @@ namespace RenlaVia.Device
         internal static List<DeviceVirtual> GetDevices(out string choose)
         {
             choose = ActivatePath;
-            var list = AllDevices.Values.ToList();
-            return list;
+            return AllDevices.Values.ToList();
         }
 
         internal static int GetCount(bool connected = false)
         {
             if (!connected)
             {
-                int value = AllDevices.Count;
-                return value;
+                return AllDevices.Count;
             }
             else
             {
