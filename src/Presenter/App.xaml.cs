@@ -650,7 +650,7 @@ namespace Presenter
                 else
                 {
                     this.winMain.Hide();
-                    this.winPrompt.UpdatePromtp(null);
+                    this.winPrompt.UpdatePrompt(null);
                     this.winPrompt.Show();
                     this.Dispatcher.Invoke(new System.Action(() =>
                     {
@@ -760,7 +760,7 @@ namespace Presenter
         {
             // Only timer mode 0 turns itself off when the alarm fires. The main window then
             // reloads its settings to show the change.
-            if (LocalConfig.GetTimerMode() == 0)
+            if (LocalConfig.GetTimerMode() == TimerSettings.ModeOnce)
             {
                 LocalConfig.SetTimerEnable(false);
                 winMain?.Reconfiguration(true);
@@ -799,11 +799,11 @@ namespace Presenter
                     }
                 case HidMessage.SCENE_OPEN:
                     {
-                        // Silence goes through ShowSlience so it opens with both the timer and QR
+                        // Silence goes through ShowSilence so it opens with both the timer and QR
                         // items. Other scenes get empty arguments.
                         if ((Scene)param == Scene.Silence)
                         {
-                            ShowSlience();
+                            ShowSilence();
                         }
                         else
                         {
@@ -1185,8 +1185,7 @@ namespace Presenter
                         // level, e.g. 0x0105 gives wired = true and level 5.
                         bool wire = (((uint)param >> 8) != 0);
                         uint level = (uint)param & 0xFF;
-                        MainWindow mw = winMain;
-                        if (mw != null)
+                        if (winMain != null)
                         {
                             winMain.OpticalLaserInit(wire, level);
                         }
@@ -1598,15 +1597,15 @@ namespace Presenter
 
             try
             {
-                string destApPath = System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData).ToString();
-                destApPath += "\\";
-                destApPath += Assembly.GetExecutingAssembly().GetName().Name;
-                if (!System.IO.Directory.Exists(destApPath))
+                string destAppPath = System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData).ToString();
+                destAppPath += "\\";
+                destAppPath += Assembly.GetExecutingAssembly().GetName().Name;
+                if (!System.IO.Directory.Exists(destAppPath))
                 {
-                    System.IO.Directory.CreateDirectory(destApPath);
+                    System.IO.Directory.CreateDirectory(destAppPath);
                 }
 
-                destApPath = destApPath + "\\" + Path.GetFileName(appAllPath);
+                destAppPath = destAppPath + "\\" + Path.GetFileName(appAllPath);
 
                 //快捷方式名
                 string workName = StaticMethods.GetResource("ApplicationName");
@@ -1616,7 +1615,7 @@ namespace Presenter
                 desktop += "\\";
 
                 //快捷方式已经桌面存在和目标文件已经安装则不再执行操作
-                if (!System.IO.File.Exists(desktop + workName + ".lnk") || !System.IO.File.Exists(destApPath))
+                if (!System.IO.File.Exists(desktop + workName + ".lnk") || !System.IO.File.Exists(destAppPath))
                 {
                     //删除已经存在的快捷方式
                     if (System.IO.File.Exists(desktop + workName + ".lnk"))
@@ -1625,12 +1624,12 @@ namespace Presenter
                     }
 
                     //拷贝文件
-                    System.IO.File.Copy(appAllPath, destApPath, true);
-                    Trace.WriteLine(string.Format("复制可执行文件到以下目录: {0}", destApPath));
+                    System.IO.File.Copy(appAllPath, destAppPath, true);
+                    Trace.WriteLine(string.Format("复制可执行文件到以下目录: {0}", destAppPath));
                 }
                 // The path is set even when the copy was skipped. If the copy throws, it stays
                 // empty.
-                copyFilePath = destApPath;
+                copyFilePath = destAppPath;
             }
             catch (System.Exception ex)
             {
@@ -1675,8 +1674,7 @@ namespace Presenter
             get
             {
 
-                var exePath = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
-                return exePath;
+                return System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
             }
         }
 
@@ -1850,9 +1848,8 @@ namespace Presenter
                 shortcut.Save();
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string str = ex.Message;
             }
             return false;
         }
@@ -1964,20 +1961,20 @@ namespace Presenter
 
             this.OsVersion = name;
 
-            string ss;
+            string version;
             // If ResourceAssembly cannot be read, the version falls back to major.minor of the
             // executing assembly.
             try
             {
-                ss = "应用版本：" + System.Windows.Application.ResourceAssembly.GetName().Version.ToString();
+                version = "应用版本：" + System.Windows.Application.ResourceAssembly.GetName().Version.ToString();
             }
             catch
             {
                 Version ver = Assembly.GetExecutingAssembly().GetName().Version;
-                ss = "应用版本：" + ver.Major.ToString() + "." + ver.Minor.ToString();
+                version = "应用版本：" + ver.Major.ToString() + "." + ver.Minor.ToString();
             }
-            Trace.WriteLine(ss);
-            this.AppVersion = ss;
+            Trace.WriteLine(version);
+            this.AppVersion = version;
         }
         #endregion 安装, 快捷方式, 自启动
 
@@ -2064,7 +2061,7 @@ namespace Presenter
         /// <summary>
         /// 静屏场景显示
         /// </summary>
-        internal void ShowSlience()
+        internal void ShowSilence()
         {
             if (this.winSilence != null)
             {
@@ -2305,7 +2302,7 @@ namespace Presenter
 
         internal void UpdatePrompt(string content)
         {
-            winPrompt?.UpdatePromtp(content);
+            winPrompt?.UpdatePrompt(content);
         }
         #endregion
     }

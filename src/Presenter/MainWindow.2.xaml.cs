@@ -93,8 +93,8 @@ namespace Presenter
             {
                 // Index is zero based, but control names start at 1. Index 0 therefore maps to
                 // "comboxK1" followed by the event name. The name is only used in the trace.
-                var _key = string.Format("comboxK{0}{1}", key.Index + 1, key.Event.Name());
-                Trace.WriteLine(string.Format("设备上报{0}, 无对应控件: {1}", key.Description(), _key));
+                var comboName = string.Format("comboxK{0}{1}", key.Index + 1, key.Event.Name());
+                Trace.WriteLine(string.Format("设备上报{0}, 无对应控件: {1}", key.Description(), comboName));
                 return;
             }
             // For a locked event, the combo is reduced to one disabled item that shows the
@@ -122,16 +122,16 @@ namespace Presenter
             var index = 0;
             foreach (ComboBoxItem item in combo.Items)
             {
-                var _key = item.DataContext as HotKey;
+                var itemKey = item.DataContext as HotKey;
                 // Each item's DataContext is expected to be a HotKey, because it is read without a
                 // null check.
-                if (_key.Customized && _key.Customized == key.Customized)
+                if (itemKey.Customized && itemKey.Customized == key.Customized)
                 {
                     item.DataContext = key;
                     item.Content = key.ResName;
                     break;
                 }
-                else if (!_key.Customized && (string)item.Content == key.ResName)
+                else if (!itemKey.Customized && (string)item.Content == key.ResName)
                 {
                     break;
                 }
@@ -509,7 +509,7 @@ namespace Presenter
                 // 153 and 100 gives 255.
                 double ratio = (double)gray / 100;// max:0.8+0.2
                 byte alpha = (byte)(0xFF * (ratio * 0.8 + 0.2));
-                sceneSpotlight.Fill = new SolidColorBrush(Color.FromArgb((byte)alpha, 0x00, 0x00, 0x00));
+                sceneSpotlight.Fill = new SolidColorBrush(Color.FromArgb(alpha, 0x00, 0x00, 0x00));
             }
         }
         private void SetSpotlightScale(uint scale)
@@ -573,7 +573,7 @@ namespace Presenter
                 var factor = (double)sliderMagnifierFactor.Value;
                 // The factor is scaled by displayed width over pixel width, so that the crop below
                 // is measured in source pixels.
-                factor *= imageSportLight.Width / (double)bmp.PixelWidth;
+                factor *= imageSportLight.Width / bmp.PixelWidth;
                 // The crop is the preview size divided by the factor, centred on the image. A
                 // 200-wide preview at a factor of 2 crops 100 pixels.
                 var naturalWidth = (int)(sceneMagnifierNaturalRect.Rect.Width / factor);
@@ -592,11 +592,11 @@ namespace Presenter
                 var bmp = new System.Windows.Media.Imaging.BitmapImage(new Uri(StaticMethods.GetImageResourceUri("SpotLight.jpg"), UriKind.RelativeOrAbsolute));
                 var brush = new ImageBrush();
                 var factor = (double)sliderMagnifierFactor.Value;
-                factor *= imageSportLight.Width / (double)bmp.PixelWidth;
+                factor *= imageSportLight.Width / bmp.PixelWidth;
                 var centerRadius = (int)sceneMagnifierOuterCircle.RadiusX;
                 // centerRadius * 2 is cast to int before the division, so normalSize is a double.
                 // It is truncated again when the rectangle is built.
-                var normalSize = (int)(centerRadius * 2) / factor;
+                var normalSize = centerRadius * 2 / factor;
                 var normalX = (int)(bmp.PixelWidth / 2 - centerRadius / factor);
                 var normalY = (int)(bmp.PixelHeight / 2 - centerRadius / factor);
                 brush.ImageSource = new System.Windows.Media.Imaging.CroppedBitmap(bmp, new Int32Rect(normalX, normalY, (int)normalSize, (int)normalSize));

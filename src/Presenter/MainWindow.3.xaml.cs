@@ -41,7 +41,7 @@ namespace Presenter
                 // The rollback is deferred to the dispatcher so it runs after the current Checked
                 // event has finished. The handler is detached while the box is reset so that the
                 // revert does not fire it again.
-                this.Dispatcher.BeginInvoke(new Action(new System.Action(() =>
+                this.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     LocalConfig.AnnotationEnable = !enable;
 
@@ -50,7 +50,7 @@ namespace Presenter
                     checkboxInkmarkEnable.Checked += OnCheckboxInkmarkEnable;
                     
                     MsgWnd.Show(this, "MessageTitleWarning", "DisableAllSceneIsForbidden", MSG_ICON_TYPE.MSG_ICON_WARNING);
-                })));
+                }));
                 Trace.WriteLine("无法关闭所有场景");
                 return;
             }
@@ -140,7 +140,7 @@ namespace Presenter
             
             if (SceneMapSync() == false)
             {
-                this.Dispatcher.BeginInvoke(new Action(new System.Action(() =>
+                this.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     LocalConfig.WhiteboardEnable = !enable;
 
@@ -149,7 +149,7 @@ namespace Presenter
                     checkboxWhiteboardEnable.Checked += OnCheckboxWhiteboardEnable;
                     
                     MsgWnd.Show(this, "MessageTitleWarning", "DisableAllSceneIsForbidden", MSG_ICON_TYPE.MSG_ICON_WARNING);
-                })));
+                }));
                 Trace.WriteLine("无法关闭所有场景");
                 return;
             }
@@ -530,7 +530,7 @@ namespace Presenter
             return false;
         }
 
-        private void OnComboxDrapDownClosed(object sender, EventArgs e)
+        private void OnComboxDropDownClosed(object sender, EventArgs e)
         {
             ComboBox box = sender as ComboBox;
             // The drop-down also closes on focus loss or Escape. A key is bound only when the
@@ -884,11 +884,11 @@ namespace Presenter
             }
             microphoneMutex.ReleaseMutex();
 
-            int bitIndex = (captureWaveFormat.BitsPerSample / 8);
+            int bytesPerSample = (captureWaveFormat.BitsPerSample / 8);
             // Treats each sample as a 32-bit float, so the step is BitsPerSample/8 bytes; this
             // only reads valid samples when the capture format is IEEE float. The peak sample
             // becomes the meter value, e.g. a peak of 0.42 shows as 42 on the progress bar.
-            var max = Enumerable.Range(0, e.ByteCount / bitIndex).Select(i => BitConverter.ToSingle(e.Data, i * bitIndex)).ToArray().Max();
+            var max = Enumerable.Range(0, e.ByteCount / bytesPerSample).Select(i => BitConverter.ToSingle(e.Data, i * bytesPerSample)).ToArray().Max();
             double percent = max;
             
             // DataAvailable is raised on the capture thread, so the progress bar and the recording

@@ -258,7 +258,7 @@ public partial class MainWindow : Window, IDisposable {
     /* 加载倒计时设置 */
     buttonScreenTimer.IsEnabled = false;
 
-    if (LocalConfig.GetTimerMode() == 0) {
+    if (LocalConfig.GetTimerMode() == TimerSettings.ModeOnce) {
       buttonTimerModeOnce.IsChecked = true;
     } else {
       buttonTimerModeCycle.IsChecked = true;
@@ -381,8 +381,8 @@ public partial class MainWindow : Window, IDisposable {
 
     /* 设置翻页定时器 */
     InitialTimerUI();
-    bool swith = LocalConfig.GetTimerEnable(true);
-    TimerAction(swith, !alarmOnly);
+    bool timerSwitch = LocalConfig.GetTimerEnable(true);
+    TimerAction(timerSwitch, !alarmOnly);
   }
 
   /// <summary>

@@ -166,10 +166,10 @@ namespace Presenter
         /// Center, Left/Right or Top/Bottom each come out a third of the time. Passing true returns
         /// left/right choices, which suits cells stacked vertically.
         /// </summary>
-        private QrAlign GetRandAlign(bool horizaontal)
+        private QrAlign GetRandAlign(bool horizontal)
         {
             var direction = rnd.Next(0, 1000000) % 3;
-            if (horizaontal)
+            if (horizontal)
             {
                 switch (direction)
                 {

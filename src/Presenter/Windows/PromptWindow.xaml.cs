@@ -85,7 +85,7 @@ namespace Presenter.Windows {
                 }
             }
         }
-        internal void UpdatePromtp(string content) {
+        internal void UpdatePrompt(string content) {
             this.labelUpdate.Content = content;
             // Null or empty content hides the label.
             if(content != null && content.Length > 0) {
