@@ -61,7 +61,7 @@ namespace Presenter
             // Loaded rather than in the constructor.
             var hwnd = new WindowInteropHelper(this);
             var val = NativeMethods.GetWindowLong(hwnd.Handle, NativeMethods.GWL_EXSTYLE);
-            val |= 128;
+            val |= NativeMethods.WS_EX_TOOLWINDOW;
             NativeMethods.SetWindowLong(hwnd.Handle, NativeMethods.GWL_EXSTYLE, val);
         }
 
@@ -91,11 +91,11 @@ namespace Presenter
             pos.X = pos.X / factor;
             pos.Y = pos.Y / factor;
 
-            var scrir = new Rect(0, 0, this.Width, this.Height);
+            var screenRect = new Rect(0, 0, this.Width, this.Height);
 
             // The mouse follows the spot only while the scene is open and the spot is inside the
             // window. SetCursorPos gets screen coordinates back, so Left and Top are added again.
-            if (opened && scrir.Contains(pos))
+            if (opened && screenRect.Contains(pos))
             {
                 // A zero return means SetCursorPos failed. The window is then activated.
                 if (NativeMethods.SetCursorPos((int)((pos.X + this.Left) / scaleFactor), (int)((pos.Y + this.Top) / scaleFactor)) == 0)
@@ -106,7 +106,7 @@ namespace Presenter
 
             // MagnifierFactor is a percentage, so 200 gives a 2x zoom.
             var zoom = (double)LocalConfig.MagnifierFactor;
-            zoom = zoom / (double)100;
+            zoom = zoom / 100;
 
             // This is half the visible source area. At 1920 wide and 2x, w is 480, so the source
             // window is 960 pixels, or 0.5 of the width.
@@ -155,8 +155,8 @@ namespace Presenter
             pos.X = pos.X / factor;
             pos.Y = pos.Y / factor;
 
-            var scrir = new Rect(0, 0, this.Width, this.Height);
-            if (opened && scrir.Contains(pos))
+            var screenRect = new Rect(0, 0, this.Width, this.Height);
+            if (opened && screenRect.Contains(pos))
             {
                 if (NativeMethods.SetCursorPos((int)((pos.X + this.Left) / scaleFactor), (int)((pos.Y + this.Top) / scaleFactor)) == 0)
                 {
@@ -176,7 +176,7 @@ namespace Presenter
 
 
             var zoom = (double)LocalConfig.MagnifierFactor;
-            zoom = zoom / (double)100;
+            zoom = zoom / 100;
 
             // The source area is r / zoom across, so the lens shows it enlarged by zoom. Unlike
             // full-screen mode, it is not clamped at the edges.

@@ -469,7 +469,7 @@ namespace Presenter
                 buttonTimerModeOnce.IsEnabled = false;
                 buttonScreenTimer.IsEnabled = true;
 
-                labelTimerSwith.Content = (string)StaticMethods.GetResource("LabelTimerSwithOff");
+                labelTimerSwith.Content = StaticMethods.GetResource("LabelTimerSwithOff");
                 labelTimerMode.Foreground = new SolidColorBrush(Colors.Gray);
                 labelTimerDurationInterval.Foreground = new SolidColorBrush(Colors.Gray);
                 labelTimerRemindInterval.Foreground = new SolidColorBrush(Colors.Gray);
@@ -487,7 +487,7 @@ namespace Presenter
                 buttonTimerModeOnce.IsEnabled = true;
                 buttonScreenTimer.IsEnabled = false;
 
-                labelTimerSwith.Content = (String)StaticMethods.GetResource("LabelTimerSwithOn");
+                labelTimerSwith.Content = StaticMethods.GetResource("LabelTimerSwithOn");
                 labelTimerMode.Foreground = new SolidColorBrush(Colors.White);
                 labelTimerDurationInterval.Foreground = new SolidColorBrush(Colors.White);
                 labelTimerRemindInterval.Foreground = new SolidColorBrush(Colors.White);
@@ -530,8 +530,8 @@ namespace Presenter
             bool enable = !LocalConfig.GetTimerEnable(false);
             if (enable)
             {
-                ulong tsp = StaticMethods.GetTimeStamp(false);
-                LocalConfig.SetTimerStart(uint.MaxValue, tsp);
+                ulong now = StaticMethods.GetTimeStamp(false);
+                LocalConfig.SetTimerStart(uint.MaxValue, now);
             }
             else
             {
@@ -553,12 +553,12 @@ namespace Presenter
             if (button == buttonTimerModeOnce)
             {
                 Trace.WriteLine("定时模式: 单次");
-                LocalConfig.SetTimerMode(0);
+                LocalConfig.SetTimerMode(TimerSettings.ModeOnce);
             }
             else if (button == buttonTimerModeCycle)
             {
                 Trace.WriteLine("定时模式: 循环");
-                LocalConfig.SetTimerMode(1);
+                LocalConfig.SetTimerMode(TimerSettings.ModeCycle);
             }
             // Rebuilds the timer UI so the duration and remind fields match the new mode.
             InitialTimerUI();
@@ -648,9 +648,9 @@ namespace Presenter
                 return;
             // Both firmware paths pass the same flags; only the first argument chooses dongle
             // (true) or remote (false).
-            bool enableOTA = true;
-            bool allowPIDSame = true;
-            JLUpdateClick(true, enableOTA, allowPIDSame, "", "");
+            bool profileUpdate = true;
+            bool macUpdate = true;
+            JLUpdateClick(true, profileUpdate, macUpdate, "", "");
         }
 
         private void buttonRemoteFirmwareUpdaterClick(object sender, RoutedEventArgs e)
@@ -659,9 +659,9 @@ namespace Presenter
             bool? ret = Windows.MsgWnd.Show(null, "MessageTitleWarning", "RemoteFirmwareUpdateConfirm", Windows.MSG_ICON_TYPE.MSG_ICON_WARNING, Windows.MSGBOX_BTN.MSG_BTN_OKCANCEL);
             if (ret != true)
                 return;
-            bool enableOTA = true;
-            bool allowPIDSame = true;
-            JLUpdateClick(false, enableOTA, allowPIDSame, "", "");
+            bool profileUpdate = true;
+            bool macUpdate = true;
+            JLUpdateClick(false, profileUpdate, macUpdate, "", "");
         }
 
         private void UpdateEvent(object sender, Updater.UpdaterEventArgs e)
@@ -677,10 +677,10 @@ namespace Presenter
                 // Progress below 100 only updates the label. Reaching 100 offers to install, and
                 // the button is reset whether or not the user accepts.
                 if(e.Percent != 100)
-                    buttonSoftwareUpdate.Content = string.Format((string)StaticMethods.GetResource("UpdaterDownloading"), e.Percent);
+                    buttonSoftwareUpdate.Content = string.Format(StaticMethods.GetResource("UpdaterDownloading"), e.Percent);
                 else
                 {
-                    buttonSoftwareUpdate.Content = (string)StaticMethods.GetResource("ButtonUpdate");
+                    buttonSoftwareUpdate.Content = StaticMethods.GetResource("ButtonUpdate");
                     buttonSoftwareUpdate.IsEnabled = true;
 
                     bool? ret = Windows.MsgWnd.Show(this, "MessageTitleInfo", "UpdaterApply", Windows.MSG_ICON_TYPE.MSG_ICON_OK, Windows.MSGBOX_BTN.MSG_BTN_OKCANCEL);
@@ -689,7 +689,7 @@ namespace Presenter
                         Updater.Updater.Instance.UpdateApply();
                         Environment.Exit(1);
                     }
-                    buttonSoftwareUpdate.Content = (string)StaticMethods.GetResource("ButtonUpdate");
+                    buttonSoftwareUpdate.Content = StaticMethods.GetResource("ButtonUpdate");
                     buttonSoftwareUpdate.IsEnabled = true;
                 }
             }
@@ -698,7 +698,7 @@ namespace Presenter
                 // The mode decides what the next click does: apply, report the latest, or check.
                 buttonSoftwareUpdate.Mode = e.Event == Updater.UpdaterEvent.Confirm ? Controls.UpdateMode.Confirm
                     : e.Event == Updater.UpdaterEvent.Lastest ? Controls.UpdateMode.Lastest : Controls.UpdateMode.Ready;
-                buttonSoftwareUpdate.Content = (string)StaticMethods.GetResource("ButtonUpdate");
+                buttonSoftwareUpdate.Content = StaticMethods.GetResource("ButtonUpdate");
                 buttonSoftwareUpdate.IsEnabled = true;
             }
         }

@@ -59,7 +59,7 @@ namespace Presenter
         {
             var hwnd = new WindowInteropHelper(this);
             var val = NativeMethods.GetWindowLong(hwnd.Handle, NativeMethods.GWL_EXSTYLE);
-            val |= 128;
+            val |= NativeMethods.WS_EX_TOOLWINDOW;
             NativeMethods.SetWindowLong(hwnd.Handle, NativeMethods.GWL_EXSTYLE, val);
         }
 
@@ -216,16 +216,16 @@ namespace Presenter
                         // In side-by-side cells the two squares get opposite vertical alignments,
                         // so they sit diagonally, or both in the centre.
                         var firstAlign = GetRandAlign(false);
-                        var secNAlign = GetOppositeAlign(firstAlign);
+                        var secondAlign = GetOppositeAlign(firstAlign);
                         rects.Add(GetSquare(screen, new Rect(0, 0, screen.Width / 2, screen.Height), firstAlign));
-                        rects.Add(GetSquare(screen, new Rect(screen.Width / 2, 0, screen.Width / 2, screen.Height), secNAlign));
+                        rects.Add(GetSquare(screen, new Rect(screen.Width / 2, 0, screen.Width / 2, screen.Height), secondAlign));
                     }
                     else
                     {
                         var firstAlign = GetRandAlign(true);
-                        var secNAlign = GetOppositeAlign(firstAlign);
+                        var secondAlign = GetOppositeAlign(firstAlign);
                         rects.Add(GetSquare(screen, new Rect(0, 0, screen.Width, screen.Height / 2), firstAlign));
-                        rects.Add(GetSquare(screen, new Rect(0, screen.Height / 2, screen.Width, screen.Height / 2), secNAlign));
+                        rects.Add(GetSquare(screen, new Rect(0, screen.Height / 2, screen.Width, screen.Height / 2), secondAlign));
                     }
                     break;
                 case 3:

@@ -78,9 +78,9 @@ namespace Presenter
             {
                 if (s.Primary)
                 {
-                    double num = s.Bounds.Width > s.Bounds.Height ? s.Bounds.Height : s.Bounds.Width;
-                    min = (uint)(num * 0.05);
-                    max = (uint)(num / 1);
+                    double shorterSide = s.Bounds.Width > s.Bounds.Height ? s.Bounds.Height : s.Bounds.Width;
+                    min = (uint)(shorterSide * 0.05);
+                    max = (uint)(shorterSide / 1);
                     return;
                 }
             }

@@ -83,15 +83,15 @@ namespace Presenter
 
         internal void SceneRefresh(object sender, EventArgs e)
         {
-            double bc = 1;
-            var pt = DeviceHid.SpotPosition(ref bc);
+            double factor = 1;
+            var pt = DeviceHid.SpotPosition(ref factor);
 
             /*调整光标位置*/
             pt.X -= Left;
             pt.Y -= Top;
 
             /*解决光标位置显示错位问题*/
-            var p = new Point(pt.X / bc, pt.Y / bc);
+            var p = new Point(pt.X / factor, pt.Y / factor);
             laserEllipse.Center = p;
             laserNaturalOuterCircle.Center = p;
             laserNaturalInneCircler.Center = p;

@@ -223,8 +223,8 @@ namespace Presenter
 
 
             UInt16 sysFileCrc16 = 0;
-            UInt32 sysFileLengh = 0;
-            result = JLApi.JL_getUfwDataCrc(ref sysFileCrc16, ref sysFileLengh);
+            UInt32 sysFileLength = 0;
+            result = JLApi.JL_getUfwDataCrc(ref sysFileCrc16, ref sysFileLength);
             if (result != 0)
             {
                 String status = DeviceJLUpdateError(result);
@@ -281,13 +281,13 @@ namespace Presenter
 
                 // Snapshot of the removable drives before the mode switch. The drive that appears
                 // afterwards is taken to be the device.
-                List<String> remova1bledisklist = new List<string>();
+                List<String> removableDisks = new List<string>();
                 DriveInfo[] drives = DriveInfo.GetDrives();
                 foreach (DriveInfo drive in drives)
                 {
                     if (drive.DriveType == DriveType.Removable)
                     {
-                        remova1bledisklist.Add(drive.Name);
+                        removableDisks.Add(drive.Name);
                     }
                 }
 
@@ -300,23 +300,23 @@ namespace Presenter
                 {
                     Thread.Sleep(1000);
 
-                    List<String> remova1bledisklist1 = new List<string>();
-                    DriveInfo[] drives1 = DriveInfo.GetDrives();
-                    foreach (DriveInfo drive in drives1)
+                    List<String> removableDisksNow = new List<string>();
+                    DriveInfo[] drivesNow = DriveInfo.GetDrives();
+                    foreach (DriveInfo drive in drivesNow)
                     {
                         if (drive.DriveType == DriveType.Removable)
                         {
-                            remova1bledisklist1.Add(drive.Name);
+                            removableDisksNow.Add(drive.Name);
                         }
                     }
                     // Any change in the count ends the wait. If a drive disappeared instead, no
                     // new name is found and diskName stays empty, which the check below reports.
-                    if (remova1bledisklist.Count != remova1bledisklist1.Count)
+                    if (removableDisks.Count != removableDisksNow.Count)
                     {
-                        foreach (String name1 in remova1bledisklist1)
+                        foreach (String name1 in removableDisksNow)
                         {
                             bool isNew = true;
-                            foreach (String name in remova1bledisklist)
+                            foreach (String name in removableDisks)
                             {
                                 if (name1 == name)
                                 {
@@ -472,8 +472,8 @@ namespace Presenter
 
 
             UInt16 sysFileCrc16 = 0;
-            UInt32 sysFileLengh = 0;
-            result = JLAW3Api.JL_getUfwDataCrc(ref sysFileCrc16, ref sysFileLengh);
+            UInt32 sysFileLength = 0;
+            result = JLAW3Api.JL_getUfwDataCrc(ref sysFileCrc16, ref sysFileLength);
             if (result != 0)
             {
                 String status = DeviceJLAW3UpdateError(result);
@@ -522,13 +522,13 @@ namespace Presenter
                     return;
                 }
 
-                List<String> remova1bledisklist = new List<string>();
+                List<String> removableDisks = new List<string>();
                 DriveInfo[] drives = DriveInfo.GetDrives();
                 foreach (DriveInfo drive in drives)
                 {
                     if (drive.DriveType == DriveType.Removable)
                     {
-                        remova1bledisklist.Add(drive.Name);
+                        removableDisks.Add(drive.Name);
                     }
                 }
 
@@ -540,21 +540,21 @@ namespace Presenter
                 {
                     Thread.Sleep(1000);
 
-                    List<String> remova1bledisklist1 = new List<string>();
-                    DriveInfo[] drives1 = DriveInfo.GetDrives();
-                    foreach (DriveInfo drive in drives1)
+                    List<String> removableDisksNow = new List<string>();
+                    DriveInfo[] drivesNow = DriveInfo.GetDrives();
+                    foreach (DriveInfo drive in drivesNow)
                     {
                         if (drive.DriveType == DriveType.Removable)
                         {
-                            remova1bledisklist1.Add(drive.Name);
+                            removableDisksNow.Add(drive.Name);
                         }
                     }
-                    if (remova1bledisklist.Count != remova1bledisklist1.Count)
+                    if (removableDisks.Count != removableDisksNow.Count)
                     {
-                        foreach (String name1 in remova1bledisklist1)
+                        foreach (String name1 in removableDisksNow)
                         {
                             bool isNew = true;
-                            foreach (String name in remova1bledisklist)
+                            foreach (String name in removableDisks)
                             {
                                 if (name1 == name)
                                 {
@@ -705,7 +705,7 @@ namespace Presenter
                 transfer = (UInt32)fileData.Length - offset;
                 // Chunks are at most 56 bytes. A shorter last chunk is rounded up to a multiple of
                 // 4, for example (21 + 3) & ~3 = 24, and padded with zeros past the data.
-                transfer = transfer > 56 ? (UInt32)56 : transfer;
+                transfer = transfer > 56 ? 56 : transfer;
                 if (transfer < 56)
                 {
                     transfer += 3;
@@ -726,7 +726,7 @@ namespace Presenter
                 offset += transfer;
                 // With at most 2 MiB, offset * 100 is at most 209,715,200, so it fits in UInt32.
                 // For example, 56 bytes of a 20000-byte file shows 0%.
-                percent = (UInt32)((Math.Min(offset, (UInt32)fileData.Length) * 100) / (UInt32)fileData.Length);
+                percent = (Math.Min(offset, (UInt32)fileData.Length) * 100) / (UInt32)fileData.Length;
                 this.Dispatcher.BeginInvoke((Action)(() =>
                 {
                     UpdatePrompt(String.Format("升级更新中({0}%)...", percent), Visibility.Visible);

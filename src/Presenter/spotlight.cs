@@ -84,13 +84,13 @@ namespace Presenter
         /// </summary>
         internal void SceneRefresh(object sender, EventArgs e)
         {
-            double scale = 1;
-            Point point = Device.DeviceHid.SpotPosition(ref scale);
+            double factor = 1;
+            Point point = Device.DeviceHid.SpotPosition(ref factor);
             point.X -= Left;
             point.Y -= Top;
-            // Dividing by the scale from SpotPosition turns the device position into window units,
+            // Dividing by the factor from SpotPosition turns the device position into window units,
             // relative to this screen.
-            Point newPoint = new Point(point.X / scale, point.Y / scale);
+            Point newPoint = new Point(point.X / factor, point.Y / factor);
             spotlightCircle.Center = newPoint;
 
             Rect rect = new Rect(0, 0, Width, Height);

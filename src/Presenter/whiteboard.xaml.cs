@@ -292,18 +292,18 @@ namespace Presenter
 
         internal void SceneRefresh(object sender, EventArgs e)
         {
-            var kp = (RefreshArg)e;
+            var arg = (RefreshArg)e;
             if (opened)
             {
-                double bc = 1;
-                var pt = DeviceHid.SpotPosition(ref bc);
+                double factor = 1;
+                var pt = DeviceHid.SpotPosition(ref factor);
 
                 /*调整光标位置*/
                 pt.X -= Left;
                 pt.Y -= Top;
 
                 /*解决光标位置显示错位问题*/
-                var p = new Point(pt.X / bc, pt.Y / bc);
+                var p = new Point(pt.X / factor, pt.Y / factor);
                 var rt = new Rect(0, 0, Width, Height);
                 // The device point is returned to screen pixels by adding the window offset and
                 // dividing by scaleFactor; the window is activated only when SetCursorPos returns
@@ -313,7 +313,7 @@ namespace Presenter
                 {
                     Activate();
                 }
-                if (kp.Drawing && !mouseDraw)
+                if (arg.Drawing && !mouseDraw)
                 {
                     if (whiteboardEditMode == EditMode.Rubber)
                     {
