@@ -18,12 +18,12 @@ namespace Presenter.Controls
             double value = System.Convert.ToDouble(values[0]);
             double min = System.Convert.ToDouble(values[1]);
             double max = System.Convert.ToDouble(values[2]);
-            double wid = System.Convert.ToDouble(values[3]);
-            double hei = System.Convert.ToDouble(values[4]);
+            double width = System.Convert.ToDouble(values[3]);
+            double height = System.Convert.ToDouble(values[4]);
 
             // The outer radius is half the smaller side, less a 10-pixel inset when it is large
             // enough. For example, 100 by 80 gives 40, then 30.
-            double radius = Math.Min(wid, hei) / 2;
+            double radius = Math.Min(width, height) / 2;
             double radiusBorderThickness = System.Convert.ToDouble(values[5]);
             if (radius > 10)
                 radius -= 10;
@@ -45,10 +45,10 @@ namespace Presenter.Controls
                 double OutRadius = radius;
                 double InnerRadius = radius - radiusBorderThickness;
                 Point CenterPoint = new Point(radius + 10, radius + 10);
-                Point StartPoint = GetPointByAngel(CenterPoint, OutRadius, 0);
-                Point EndPoint = GetPointByAngel(CenterPoint, OutRadius, valueAngle);
-                Point SmallStartPoint = GetPointByAngel(CenterPoint, InnerRadius, 0);
-                Point SmallEndPoint = GetPointByAngel(CenterPoint, InnerRadius, valueAngle);
+                Point StartPoint = GetPointByAngle(CenterPoint, OutRadius, 0);
+                Point EndPoint = GetPointByAngle(CenterPoint, OutRadius, valueAngle);
+                Point SmallStartPoint = GetPointByAngle(CenterPoint, InnerRadius, 0);
+                Point SmallEndPoint = GetPointByAngle(CenterPoint, InnerRadius, valueAngle);
                 // The outline runs clockwise along the outer arc, inward, counterclockwise back
                 // along the inner arc, then out again, which closes the band.
                 PathFigure pathFigure = new PathFigure { StartPoint = StartPoint };
@@ -74,12 +74,12 @@ namespace Presenter.Controls
         /// Zero degrees is the top, and angles grow clockwise because screen Y points down.
         /// Example: 90 degrees gives (cx + r, cy).
         /// </summary>
-        private Point GetPointByAngel(Point CenterPoint, double r, double angel)
+        private Point GetPointByAngle(Point CenterPoint, double r, double angle)
         {
             return new Point
             {
-                X = Math.Sin(angel * Math.PI / 180) * r + CenterPoint.X,
-                Y = CenterPoint.Y - Math.Cos(angel * Math.PI / 180) * r
+                X = Math.Sin(angle * Math.PI / 180) * r + CenterPoint.X,
+                Y = CenterPoint.Y - Math.Cos(angle * Math.PI / 180) * r
             };
         }
 

@@ -120,7 +120,6 @@ namespace Presenter.Controls
         /// </summary>
         public void ApplyTimer()
         {
-            var converter = new System.Windows.Media.ColorConverter();
             Color color = (Color)System.Windows.Media.ColorConverter.ConvertFromString("Yellow");
             this.Foreground = new SolidColorBrush(color);
         }
@@ -236,7 +235,6 @@ namespace Presenter.Controls
                 Text = value.ToString(CultureInfo.InvariantCulture);
                 this.SelectionStart = Text.Length;
             }
-            var converter = new System.Windows.Media.ColorConverter();
             Color color = (Color)System.Windows.Media.ColorConverter.ConvertFromString("White");
             this.Foreground = new SolidColorBrush(color);
         }
@@ -304,7 +302,7 @@ namespace Presenter.Controls
                     value = GetValue();
                     // Values of 10 or less go to 0, so 15 becomes 5 and 7 becomes 0. The result is
                     // then clamped.
-                    if ((uint)10 < value)
+                    if (10 < value)
                     {
                         value -= 10;
                     }

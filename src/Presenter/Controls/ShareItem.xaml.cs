@@ -104,13 +104,13 @@ namespace Presenter.Controls
             qrExpires7D.Content = RenlaVia.Utils.StaticMethods.GetResource("QrExpires7D");
 
             Fold();
-            textboxResource.TextChanged += OnResouceChanged;
+            textboxResource.TextChanged += OnResourceChanged;
             textboxRemark.TextChanged += OnRemarkChanged;
             textboxPassword.TextChanged += OnPasswordTextChanged;
             checkBoxEnable.Checked += OnShareChecked;
             checkBoxEnable.Unchecked += OnShareChecked;
-            checkBoxPassword.Checked += OnPassowrdChecked;
-            checkBoxPassword.Unchecked += OnPassowrdChecked;
+            checkBoxPassword.Checked += OnPasswordChecked;
+            checkBoxPassword.Unchecked += OnPasswordChecked;
             comboBoxExpires.DropDownClosed += OnExpiresDropDownClosed;
         }
 
@@ -179,13 +179,13 @@ namespace Presenter.Controls
         /// </summary>
         private void Refresh(bool favicon)
         {
-            textboxResource.TextChanged -= OnResouceChanged;
+            textboxResource.TextChanged -= OnResourceChanged;
             textboxRemark.TextChanged -= OnRemarkChanged;
             textboxPassword.TextChanged -= OnPasswordTextChanged;
             checkBoxEnable.Checked -= OnShareChecked;
             checkBoxEnable.Unchecked -= OnShareChecked;
-            checkBoxPassword.Checked -= OnPassowrdChecked;
-            checkBoxPassword.Unchecked -= OnPassowrdChecked;
+            checkBoxPassword.Checked -= OnPasswordChecked;
+            checkBoxPassword.Unchecked -= OnPasswordChecked;
             comboBoxExpires.DropDownClosed -= OnExpiresDropDownClosed;
 
             // Type 0 is a file (password and expiry shown), type 1 is a link (password only), and
@@ -246,13 +246,13 @@ namespace Presenter.Controls
                     }
                     break;
             }
-            textboxResource.TextChanged += OnResouceChanged;
+            textboxResource.TextChanged += OnResourceChanged;
             textboxRemark.TextChanged += OnRemarkChanged;
             textboxPassword.TextChanged += OnPasswordTextChanged;
             checkBoxEnable.Checked += OnShareChecked;
             checkBoxEnable.Unchecked += OnShareChecked;
-            checkBoxPassword.Checked += OnPassowrdChecked;
-            checkBoxPassword.Unchecked += OnPassowrdChecked;
+            checkBoxPassword.Checked += OnPasswordChecked;
+            checkBoxPassword.Unchecked += OnPasswordChecked;
             comboBoxExpires.DropDownClosed += OnExpiresDropDownClosed;
         }
 
@@ -274,7 +274,7 @@ namespace Presenter.Controls
         /// Menu index to seconds. For example, index 5 gives 2 × 24 × 3600 = 172800. Any index
         /// outside 0–7 falls back to one day.
         /// </summary>
-        private uint GetExpireDruation()
+        private uint GetExpireDuration()
         {
             uint duration = 1 * 24 * 3600;
             switch (comboBoxExpires.SelectedIndex)
@@ -384,12 +384,12 @@ namespace Presenter.Controls
             ConfigUpdate(false);
         }
 
-        private void OnPassowrdChecked(object sender, RoutedEventArgs e)
+        private void OnPasswordChecked(object sender, RoutedEventArgs e)
         {
             ConfigUpdate(false);
         }
 
-        private void OnResouceChanged(object sender, TextChangedEventArgs e)
+        private void OnResourceChanged(object sender, TextChangedEventArgs e)
         {
             if (textboxResource.Text.StartsWith("https://") || textboxResource.Text.StartsWith("http://"))
             {
@@ -448,13 +448,13 @@ namespace Presenter.Controls
         private ulong GetHash(string path)
         {
             string venderDevice = Vender + DeviceId;
-            byte[] bufValue1 = System.Text.Encoding.UTF8.GetBytes(venderDevice);
-            byte[] bufValue2 = System.IO.File.ReadAllBytes(path);
-            byte[] bufValue3 = new byte[bufValue1.Length + bufValue2.Length];
-            bufValue1.CopyTo(bufValue3, 0);
-            bufValue2.CopyTo(bufValue3, bufValue1.Length);
+            byte[] deviceBytes = System.Text.Encoding.UTF8.GetBytes(venderDevice);
+            byte[] fileBytes = System.IO.File.ReadAllBytes(path);
+            byte[] hashSource = new byte[deviceBytes.Length + fileBytes.Length];
+            deviceBytes.CopyTo(hashSource, 0);
+            fileBytes.CopyTo(hashSource, deviceBytes.Length);
             MD5 md5 = MD5.Create();
-            byte[] result = md5.ComputeHash(bufValue3);
+            byte[] result = md5.ComputeHash(hashSource);
             // Keeps the first 8 bytes of the MD5 digest as a 64-bit value. For example, a digest
             // that starts with 0123456789abcdef becomes 0x0123456789ABCDEF.
             return Convert.ToUInt64("0x" + BitConverter.ToString(result).Replace("-", "").Substring(0, 16), 16);
@@ -465,7 +465,7 @@ namespace Presenter.Controls
             string language = System.Threading.Thread.CurrentThread.CurrentCulture.Name;
             bool passwordEnable = checkBoxPassword.IsChecked.Value;
             bool shareEnable = checkBoxEnable.IsChecked.Value;
-            uint duration = GetExpireDruation();
+            uint duration = GetExpireDuration();
             int number = new Random((int)StaticMethods.GetTimeStamp(false)).Next(0, int.MaxValue);
             // The server reads these parameters as they are written, in a fixed order of
             // single-letter keys. "a" is a number seeded from the current timestamp, and "t" is
@@ -831,7 +831,6 @@ namespace Presenter.Controls
                 {
                     System.Diagnostics.Trace.WriteLine("下载密码已设置");
                 }
-                var app = (App)App.Current;
                 checkBoxEnable.IsEnabled = true; //相信快传，比较快；
                 QrFile = cloudFile;
                 LocalConfig.SetQrFile(fileId, cloudFile);
@@ -1116,25 +1115,25 @@ namespace Presenter.Controls
             //解决二维码变成空白，导致上网过程中自动修改配置错误的BUG！修改标题
             if (force == false && QrFile.Name.Length == 0 && QrFile.Url.Length == 0)
                 return;
-            uint duration = GetExpireDruation();
+            uint duration = GetExpireDuration();
             //加快读取速度，防止主线程访问checkboxUI控件导致问题
             bool password = checkBoxPassword.IsChecked.Value;
             bool share = checkBoxEnable.IsChecked.Value;
             string remark = textboxRemark.Text;
-            string passowrd = textboxPassword.Text;
+            string code = textboxPassword.Text;
 
             //判断值是否与现有二维码一致,一致就不更新
             if (force || (QrFile.Password != checkBoxPassword.IsChecked
                 || QrFile.Share != checkBoxEnable.IsChecked
                 || QrFile.Duration != duration
                 || QrFile.Remark != remark
-                || QrFile.Code != passowrd))
+                || QrFile.Code != code))
             {
                 QrFile.Duration = duration;
                 QrFile.Password = password;
                 QrFile.Share = share;
                 QrFile.Remark = remark;
-                QrFile.Code = passowrd;
+                QrFile.Code = code;
                 // Saves locally before the network call, so the local setting survives even if the
                 // upload fails or times out.
                 LocalConfig.SetQrFile(fileId, QrFile);
@@ -1146,11 +1145,11 @@ namespace Presenter.Controls
                     int number = new Random().Next(0, int.MaxValue);
                     string uploadUrl = this.uploadUrl + string.Format("/{0}?r={1}", DeviceId, number);
                     var uploadRequest = (HttpWebRequest)HttpWebRequest.Create(uploadUrl);
-                    ServicePoint spLog = uploadRequest.ServicePoint;
+                    ServicePoint sPoint = uploadRequest.ServicePoint;
                     // Get ServicePoint instance of the current HttpWebRequest instance
-                    Type type = spLog.GetType();
+                    Type type = sPoint.GetType();
                     PropertyInfo prop = type.GetProperty("HttpBehaviour", BindingFlags.NonPublic | BindingFlags.Instance);
-                    prop?.SetValue(spLog, (byte)0, null);
+                    prop?.SetValue(sPoint, (byte)0, null);
                     uploadRequest.Method = "POST";
                     uploadRequest.Timeout = 3000;
                     uploadRequest.KeepAlive = true;

@@ -101,8 +101,8 @@ namespace Presenter.Controls
                         var t = player.Length;
                         // Hours come from TotalHours so lengths of a day or more do not wrap.
                         // Example: 62 minutes 3 seconds shows 01:02:03.
-                        string colseTime = string.Format("{0:D2}:{1:D2}:{2:D2}", (int)t.TotalHours, (int)t.Minutes, (int)t.Seconds);
-                        labelTimeDuration.Content = colseTime;
+                        string durationText = string.Format("{0:D2}:{1:D2}:{2:D2}", (int)t.TotalHours, t.Minutes, t.Seconds);
+                        labelTimeDuration.Content = durationText;
 
                         // A zero-length file still gets a nonzero range.
                         sliderPlay.Maximum = t.TotalMilliseconds == 0 ? 1.0 : t.TotalMilliseconds;
@@ -198,10 +198,9 @@ namespace Presenter.Controls
 
         internal void UpdateRecordingDuration(TimeSpan duration)
         {
-            var t = duration;
             // 90 minutes shows 01:30:00.
-            string colseTime = string.Format("{0:D2}:{1:D2}:{2:D2}", (int)t.TotalHours, (int)t.Minutes, (int)t.Seconds);
-            labelTimeDuration.Content = colseTime;
+            string durationText = string.Format("{0:D2}:{1:D2}:{2:D2}", (int)duration.TotalHours, duration.Minutes, duration.Seconds);
+            labelTimeDuration.Content = durationText;
             sliderPlay.Value = duration.TotalMilliseconds;
         }
 

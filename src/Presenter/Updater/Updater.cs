@@ -137,8 +137,7 @@ namespace Presenter.Updater
 
 		internal bool HasNewVersion()
 		{
-			string versionString = "";
-			return HasNewVersion(out versionString);
+			return HasNewVersion(out _);
 		}
 
 		bool HasNewVersion(out string version)

@@ -24,11 +24,11 @@ namespace Presenter.Windows {
         /// </summary>
         private Window LocationWindow;
 
-        internal MsgWnd(Window parent, string Title, string msg, MSG_ICON_TYPE type, MSGBOX_BTN btn) {
+        internal MsgWnd(Window parent, string title, string msg, MSG_ICON_TYPE type, MSGBOX_BTN btn) {
             this.Topmost = true;
             this.InitializeComponent();
-            // Title and msg are resource keys, not display text.
-            MessageTitle.Content = StaticMethods.GetResource(Title);
+            // title and msg are resource keys, not display text.
+            MessageTitle.Content = StaticMethods.GetResource(title);
             MsgText.Text = StaticMethods.GetResource(msg);
             // Only MSG_BTN_YESNO relabels the buttons; every other value uses the OK/Cancel
             // labels.
@@ -99,9 +99,9 @@ namespace Presenter.Windows {
                 this.Top = LocationWindow.Top + (LocationWindow.Height - this.Height) / 2;
                 this.Left = LocationWindow.Left + (LocationWindow.Width - this.Width) / 2;
             } else {
-                Window MainWindow = Application.Current.MainWindow;
-                this.Left = MainWindow.Left + (MainWindow.Width - this.ActualWidth) / 2;
-                this.Top = MainWindow.Top + (MainWindow.Height - this.ActualHeight) / 2;
+                Window mainWindow = Application.Current.MainWindow;
+                this.Left = mainWindow.Left + (mainWindow.Width - this.ActualWidth) / 2;
+                this.Top = mainWindow.Top + (mainWindow.Height - this.ActualHeight) / 2;
             }
             buttonOK.Focus();
         }
@@ -109,8 +109,8 @@ namespace Presenter.Windows {
         /// <summary>
         /// Blocks until the dialog closes; OK/Yes sets true, Cancel/No sets false.
         /// </summary>
-        internal static bool? Show(Window parent, string Title, string msg, MSG_ICON_TYPE type, MSGBOX_BTN btn_type) {
-            MsgWnd msgWnd = new MsgWnd(parent, Title, msg, type, btn_type);
+        internal static bool? Show(Window parent, string title, string msg, MSG_ICON_TYPE type, MSGBOX_BTN btn_type) {
+            MsgWnd msgWnd = new MsgWnd(parent, title, msg, type, btn_type);
             return msgWnd.ShowDialog();
         }
 
@@ -118,8 +118,8 @@ namespace Presenter.Windows {
         /// <summary>
         /// Same as above with only an OK button.
         /// </summary>
-        internal static bool? Show(Window parent, string Title, string msg, MSG_ICON_TYPE type) {
-            MsgWnd msgWnd = new MsgWnd(parent, Title, msg, type, MSGBOX_BTN.MSG_BTN_OK);
+        internal static bool? Show(Window parent, string title, string msg, MSG_ICON_TYPE type) {
+            MsgWnd msgWnd = new MsgWnd(parent, title, msg, type, MSGBOX_BTN.MSG_BTN_OK);
             return msgWnd.ShowDialog();
 
         }
