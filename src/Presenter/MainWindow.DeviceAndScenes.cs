@@ -36,11 +36,11 @@ namespace Presenter
             // Rebuilds the mask from the local config using the same bit layout. For example,
             // laser plus magnifier gives 1 + 4 = 5, so a report of 5 counts as unchanged.
             byte old_scenes = 0;
-            old_scenes += (byte)(LocalConfig.LaserEnable ? 1 : 0);
-            old_scenes += (byte)(LocalConfig.SpotlightEnable ? 2 : 0);
-            old_scenes += (byte)(LocalConfig.MagnifierEnable ? 4 : 0);
-            old_scenes += (byte)(LocalConfig.AnnotationEnable ? 8 : 0);
-            old_scenes += (byte)(LocalConfig.WhiteboardEnable ? 16 : 0);
+            old_scenes += (byte)(LocalConfig.LaserEnable ? SCENE_MODE_LASER : 0);
+            old_scenes += (byte)(LocalConfig.SpotlightEnable ? SCENE_MODE_SPOTLIGHT : 0);
+            old_scenes += (byte)(LocalConfig.MagnifierEnable ? SCENE_MODE_MAGNIFIER : 0);
+            old_scenes += (byte)(LocalConfig.AnnotationEnable ? SCENE_MODE_INKMARK : 0);
+            old_scenes += (byte)(LocalConfig.WhiteboardEnable ? SCENE_MODE_WHITEBOARD : 0);
             // When the report matches the local config, the Checked handlers are detached. Setting
             // IsChecked below then does not run the enable handlers, which would write config and
             // call SceneMapSync again.
@@ -56,17 +56,17 @@ namespace Presenter
             {
                 // A different report is written to the config first, so the handlers that the
                 // changes below run each sync the reported mask and never a partial one.
-                LocalConfig.LaserEnable = ((scenes & 1) == 1);
-                LocalConfig.SpotlightEnable = ((scenes & 2) == 2);
-                LocalConfig.MagnifierEnable = ((scenes & 4) == 4);
-                LocalConfig.AnnotationEnable = ((scenes & 8) == 8);
-                LocalConfig.WhiteboardEnable = ((scenes & 16) == 16);
+                LocalConfig.LaserEnable = ((scenes & SCENE_MODE_LASER) == SCENE_MODE_LASER);
+                LocalConfig.SpotlightEnable = ((scenes & SCENE_MODE_SPOTLIGHT) == SCENE_MODE_SPOTLIGHT);
+                LocalConfig.MagnifierEnable = ((scenes & SCENE_MODE_MAGNIFIER) == SCENE_MODE_MAGNIFIER);
+                LocalConfig.AnnotationEnable = ((scenes & SCENE_MODE_INKMARK) == SCENE_MODE_INKMARK);
+                LocalConfig.WhiteboardEnable = ((scenes & SCENE_MODE_WHITEBOARD) == SCENE_MODE_WHITEBOARD);
             }
-            checkboxLaserEnable.IsChecked = ((scenes & 1) == 1);
-            checkboxSpotlightEnable.IsChecked = ((scenes & 2) == 2);
-            checkboxMagnifierEnable.IsChecked = ((scenes & 4) == 4);
-            checkboxInkmarkEnable.IsChecked = ((scenes & 8) == 8);
-            checkboxWhiteboardEnable.IsChecked = ((scenes & 16) == 16);
+            checkboxLaserEnable.IsChecked = ((scenes & SCENE_MODE_LASER) == SCENE_MODE_LASER);
+            checkboxSpotlightEnable.IsChecked = ((scenes & SCENE_MODE_SPOTLIGHT) == SCENE_MODE_SPOTLIGHT);
+            checkboxMagnifierEnable.IsChecked = ((scenes & SCENE_MODE_MAGNIFIER) == SCENE_MODE_MAGNIFIER);
+            checkboxInkmarkEnable.IsChecked = ((scenes & SCENE_MODE_INKMARK) == SCENE_MODE_INKMARK);
+            checkboxWhiteboardEnable.IsChecked = ((scenes & SCENE_MODE_WHITEBOARD) == SCENE_MODE_WHITEBOARD);
             // Reattaches the handlers under the same condition as the detach above. The two blocks
             // must stay paired, or a handler ends up attached twice or lost.
             if (scenes == old_scenes)

@@ -631,11 +631,11 @@ public partial class MainWindow : Window, IDisposable {
   internal bool
   SceneMapSync() {
     byte scene = 0;
-    scene |= (byte)(LocalConfig.LaserEnable ? 1 : 0);
-    scene |= (byte)(LocalConfig.SpotlightEnable ? 2 : 0);
-    scene |= (byte)(LocalConfig.MagnifierEnable ? 4 : 0);
-    scene |= (byte)(LocalConfig.AnnotationEnable ? 8 : 0);
-    scene |= (byte)(LocalConfig.WhiteboardEnable ? 16 : 0);
+    scene |= (byte)(LocalConfig.LaserEnable ? SCENE_MODE_LASER : 0);
+    scene |= (byte)(LocalConfig.SpotlightEnable ? SCENE_MODE_SPOTLIGHT : 0);
+    scene |= (byte)(LocalConfig.MagnifierEnable ? SCENE_MODE_MAGNIFIER : 0);
+    scene |= (byte)(LocalConfig.AnnotationEnable ? SCENE_MODE_INKMARK : 0);
+    scene |= (byte)(LocalConfig.WhiteboardEnable ? SCENE_MODE_WHITEBOARD : 0);
     // When every mode is off, nothing is sent to the remote and the method returns false. An
     // all-zero map therefore never reaches the device.
     if (scene == 0) return false;

@@ -198,35 +198,35 @@ namespace Presenter
         {
             // Mode 0 is the one-shot timer and any other value uses the cycle texts. TimerMode and
             // Reload must receive the same mode so the boxes match the labels.
-            if (LocalConfig.GetTimerMode() == 0)
+            if (LocalConfig.GetTimerMode() == TimerSettings.ModeOnce)
             {
                 labelTimerDurationInterval.Content = StaticMethods.GetResource("LabelTimerOnceDurationInterval");
                 labelTimerRemindInterval.Content = StaticMethods.GetResource("LabelTimerOnceRemindInterval");
-                ToolTip tooltipTimerDuratuon = new ToolTip();
-                tooltipTimerDuratuon.Content = StaticMethods.GetResource("tooltipnumericBoxTimerOnceDuration");
-                numericBoxTimerDuration.ToolTip = tooltipTimerDuratuon;
+                ToolTip tooltipTimerDuration = new ToolTip();
+                tooltipTimerDuration.Content = StaticMethods.GetResource("tooltipnumericBoxTimerOnceDuration");
+                numericBoxTimerDuration.ToolTip = tooltipTimerDuration;
                 ToolTip tooltipTimerRemind = new ToolTip();
                 tooltipTimerRemind.Content = StaticMethods.GetResource("tooltipnumericBoxTimerOnceRemind");
                 numericBoxTimerRemind.ToolTip = tooltipTimerRemind;
-                numericBoxTimerDuration.TimerMode = 0;
-                numericBoxTimerRemind.TimerMode = 0;
-                numericBoxTimerDuration.Reload(0);
-                numericBoxTimerRemind.Reload(0);
+                numericBoxTimerDuration.TimerMode = TimerSettings.ModeOnce;
+                numericBoxTimerRemind.TimerMode = TimerSettings.ModeOnce;
+                numericBoxTimerDuration.Reload(TimerSettings.ModeOnce);
+                numericBoxTimerRemind.Reload(TimerSettings.ModeOnce);
             }
             else
             {
                 labelTimerDurationInterval.Content = StaticMethods.GetResource("LabelTimerCycleDurationInterval");
                 labelTimerRemindInterval.Content = StaticMethods.GetResource("LabelTimerCycleRemindInterval");
-                ToolTip tooltipTimerDuratuon = new ToolTip();
-                tooltipTimerDuratuon.Content = StaticMethods.GetResource("tooltipnumericBoxTimerCycleDuration");
-                numericBoxTimerDuration.ToolTip = tooltipTimerDuratuon;
+                ToolTip tooltipTimerDuration = new ToolTip();
+                tooltipTimerDuration.Content = StaticMethods.GetResource("tooltipnumericBoxTimerCycleDuration");
+                numericBoxTimerDuration.ToolTip = tooltipTimerDuration;
                 ToolTip tooltipTimerRemind = new ToolTip();
                 tooltipTimerRemind.Content = StaticMethods.GetResource("tooltipnumericBoxTimerCycleRemind");
                 numericBoxTimerRemind.ToolTip = tooltipTimerRemind;
-                numericBoxTimerDuration.TimerMode = 1;
-                numericBoxTimerRemind.TimerMode = 1;
-                numericBoxTimerDuration.Reload(1);
-                numericBoxTimerRemind.Reload(1);
+                numericBoxTimerDuration.TimerMode = TimerSettings.ModeCycle;
+                numericBoxTimerRemind.TimerMode = TimerSettings.ModeCycle;
+                numericBoxTimerDuration.Reload(TimerSettings.ModeCycle);
+                numericBoxTimerRemind.Reload(TimerSettings.ModeCycle);
             }
         }
     }
