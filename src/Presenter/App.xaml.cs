@@ -900,7 +900,7 @@ namespace Presenter
                 case HidMessage.POWER_LOW:
                     {
                         // The low-battery popup shows even when the main window is hidden.
-                        this.winFly.Popup(1);
+                        this.winFly.Popup(FlyWindow.POPUP_POWER_LOW);
                         winMain.BatteryLow();
                         break;
                     }

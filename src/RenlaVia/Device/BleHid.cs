@@ -1101,7 +1101,7 @@ namespace RenlaVia.Device
 
                 // In interval mode (1) the alarm restarts from now; any other mode is one-shot and
                 // clears the alarm.
-                if (LocalConfig.GetTimerMode() == 1)
+                if (LocalConfig.GetTimerMode() == TimerSettings.ModeCycle)
                 {
                     alarmStartTime = current;
                 }

@@ -1154,10 +1154,10 @@ namespace RenlaVia.Device
                 DateTime dt = StaticMethods.ConvertTimeStampToDateTime(this.alarmStartTime);
                 uint mod = RenlaVia.Utils.LocalConfig.GetTimerMode();
 
-                Trace.WriteLine(String.Format("{0}定时器时间到. 开始时间: {1}. 时长: {2}", mod == 0 ? "单次" : "间隔", dt.ToString(), this.alarmDuration));
+                Trace.WriteLine(String.Format("{0}定时器时间到. 开始时间: {1}. 时长: {2}", mod == TimerSettings.ModeOnce ? "单次" : "间隔", dt.ToString(), this.alarmDuration));
 
                 NotifyMessage?.Invoke(HidDeviceType.Remote, HidMessage.ALARM, null);
-                if (RenlaVia.Utils.LocalConfig.GetTimerMode() == 1)
+                if (RenlaVia.Utils.LocalConfig.GetTimerMode() == TimerSettings.ModeCycle)
                 {
                     this.alarmStartTime = nowSecs;
                 }
