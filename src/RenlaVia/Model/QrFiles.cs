@@ -55,18 +55,18 @@ namespace RenlaVia.Model
         private ulong GetHash(string path)
         {
             string dev = Vender + DeviceId;
-            byte[] src1 = Encoding.UTF8.GetBytes(dev);
+            byte[] deviceBytes = Encoding.UTF8.GetBytes(dev);
 
-            byte[] src2 = File.ReadAllBytes(path);
+            byte[] fileBytes = File.ReadAllBytes(path);
 
             //拼接
-            byte[] src = new byte[src1.Length + src2.Length];
-            src1.CopyTo(src, 0);
-            src2.CopyTo(src, src1.Length);
+            byte[] hashSource = new byte[deviceBytes.Length + fileBytes.Length];
+            deviceBytes.CopyTo(hashSource, 0);
+            fileBytes.CopyTo(hashSource, deviceBytes.Length);
 
             //hash算法
             MD5 md5 = MD5.Create();
-            byte[] hash = md5.ComputeHash(src);
+            byte[] hash = md5.ComputeHash(hashSource);
 
             // Keeps the first 8 MD5 bytes (16 hex digits), read as a big-endian 64-bit value.
             string hex = "0x" + BitConverter.ToString(hash).Replace("-", "").Substring(0, 16);
